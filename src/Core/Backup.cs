@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace Cylelix.Core
+{
+    /// <summary>
+    /// Guarda o valor de cada recurso ANTES de mexer nele, pra poder reverter.
+    /// Uma chave por recurso, gravada UMA vez na primeira alteração e removida ao reverter.
+    /// O valor vai em Base64 pra sobreviver a aspas, tabs e caminhos com espaço.
+    /// </summary>
+    public static class Backup
+    {
+        private static readonly object Lock = new object();
+        private static Dictionary<string, string> _data;
+
+        private static string FilePath { get { return Path.Combine(Brand.DataDir, "backup.dat"); } }
+
+        /// <summary>
+        /// Loaded once and cached. Lines with no tab or an empty key are skipped. A bad Base64
+        /// value is logged and ends reading, keeping only the lines before it. Callers hold Lock.
+        /// </summary>
+        private static Dictionary<string, string> Data
+        {
+            get
+            {
+                if (_data != null) return _data;
+                // Keys are case-insensitive, so keys that differ only in case share one entry.
+                _data = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                try
+                {
+                    if (File.Exists(FilePath))
+                    {
+                        foreach (var line in File.ReadAllLines(FilePath, Encoding.UTF8))
+                        {
+                            int tab = line.IndexOf('\t');
+                            if (tab <= 0) continue;
+                            string key = line.Substring(0, tab);
+                            string value = Encoding.UTF8.GetString(Convert.FromBase64String(line.Substring(tab + 1)));
+                            _data[key] = value;
+                        }
+                    }
+                }
+                catch (Exception e) { Log.Error("Falha ao ler backup", e); }
+                return _data;
+            }
+        }
+
+        /// <summary>
+        /// The whole map goes to a .tmp file first and then replaces the real file, so a failed
+        /// write leaves the old backup in place. The caller must hold Lock.
+        /// </summary>
+        private static void Save()
+        {
+            var sb = new StringBuilder();
+            foreach (var kv in Data)
+                sb.Append(kv.Key).Append('\t').Append(Convert.ToBase64String(Encoding.UTF8.GetBytes(kv.Value))).Append("\r\n");
+            string tmp = FilePath + ".tmp";
+            File.WriteAllText(tmp, sb.ToString(), Encoding.UTF8);
+            if (File.Exists(FilePath)) File.Delete(FilePath);
+            File.Move(tmp, FilePath);
+        }
+
+        /// <summary>
+        /// Only the first value is kept and later calls do nothing, so a revert restores the value
+        /// from before any change.
+        /// </summary>
+        public static void StoreIfAbsent(string key, string originalValue)
+        {
+            lock (Lock)
+            {
+                if (Data.ContainsKey(key)) return;
+                Data[key] = originalValue;
+                Save();
+            }
+        }
+
+        /// <summary>
+        /// Unlike StoreIfAbsent, this overwrites an existing value.
+        /// </summary>
+        public static void Set(string key, string value)
+        {
+            lock (Lock)
+            {
+                Data[key] = value;
+                Save();
+            }
+        }
+
+        public static bool TryGet(string key, out string value)
+        {
+            lock (Lock) return Data.TryGetValue(key, out value);
+        }
+
+        public static void Remove(string key)
+        {
+            lock (Lock)
+            {
+                // The file is rewritten only when the key existed.
+                if (Data.Remove(key)) Save();
+            }
+        }
+
+        public static int Count
+        {
+            get { lock (Lock) return Data.Count; }
+        }
+
+        public static List<string> Keys
+        {
+            get { lock (Lock) return Data.Keys.ToList(); }
+        }
+    }
+}

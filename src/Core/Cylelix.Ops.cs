@@ -479,6 +479,10 @@ namespace Cylelix.Core
     // Medidor de ping/latência
     // =====================================================================
 
+    /// <summary>
+    /// TcpOnly skips ICMP entirely. TcpPort is used only on the TCP path, so a target that answers
+    /// ping never touches it.
+    /// </summary>
     public sealed class PingTarget
     {
         public string Id;
@@ -492,6 +496,10 @@ namespace Cylelix.Core
     public sealed class PingResult
     {
         public PingTarget Target;
+        /// <summary>
+        /// All stay null when no sample succeeded or the result was intercepted. Previous is the
+        /// average saved by an earlier run.
+        /// </summary>
         public double? Avg;       // ms
         public double? Min;
         public double? Max;
@@ -500,6 +508,10 @@ namespace Cylelix.Core
         public string Method = "";
         public double? Previous;
         public bool Intercepted;
+        /// <summary>
+        /// A result with zero probes sent is not dead; only "sent some, lost all" counts.
+        /// </summary>
+        public bool Dead { get { return Sent > 0 && Lost >= Sent; } }
 
         /// <summary>
         /// With nothing sent, loss is reported as 100%.

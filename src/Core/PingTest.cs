@@ -10,34 +10,6 @@ using System.Threading;
 namespace Cylelix.Core
 {
     /// <summary>
-    /// TcpOnly skips ICMP entirely. TcpPort is used only on the TCP path, so a target that answers
-    /// ping never touches it.
-    /// </summary>
-    public sealed class PingTarget
-    {
-        public string Id, Name, Games, Host;
-        public int TcpPort;
-        public bool TcpOnly;
-    }
-
-    public sealed class PingResult
-    {
-        public PingTarget Target;
-        /// <summary>
-        /// All stay null when no sample succeeded or the result was intercepted. Previous is the
-        /// average saved by an earlier run.
-        /// </summary>
-        public double? Min, Avg, Max, Jitter, Previous;
-        public int Sent, Lost;
-        public string Method;
-        public bool Intercepted;
-        /// <summary>
-        /// A result with zero probes sent is not dead; only "sent some, lost all" counts.
-        /// </summary>
-        public bool Dead { get { return Sent > 0 && Lost >= Sent; } }
-    }
-
-    /// <summary>
     /// Mede a latência real até cada servidor. O ping normal costuma ser bloqueado pelo
     /// antivírus/roteador, então o teste cai para uma conexão TCP quando o ICMP não
     /// funciona. Guarda a última média nas configurações para comparar o antes e o depois.

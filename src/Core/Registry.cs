@@ -75,7 +75,7 @@ namespace Cylelix.Core
             catch { return RegistryValueKind.Unknown; }
         }
 
-        public static void Set(Hive h, string path, string name, object value, RegistryValueKind kind)
+        public static void Set(Hive h, string path, string name, object value, RegistryValueKind kind = RegistryValueKind.String)
         {
             using (var root = Root(h))
             using (var k = root.CreateSubKey(path, true))

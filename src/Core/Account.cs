@@ -33,7 +33,7 @@ namespace Cylelix.Core
         /// <summary>Nome salvo da conta (ou null).</summary>
         public static string SavedName { get { try { return File.Exists(NamePath) ? File.ReadAllText(NamePath) : null; } catch { return null; } } }
 
-        private static string Url(string path) { return "https://licencas.example".TrimEnd('/') + path; }
+        private static string Url(string path) { return Online.Server.TrimEnd('/') + path; }
 
         private static string Post(string path, System.Collections.Generic.Dictionary<string, string> fields, bool auth)
         {

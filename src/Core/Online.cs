@@ -19,15 +19,24 @@ namespace Cylelix.Core {
         static Online() { try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { } }
 
         /// <summary>
-        /// Always true because the base address is a fixed non-blank string. Every network entry
-        /// point checks this first.
+        /// Endereço do servidor de licenças. IXSALIO_SERVER (variável de ambiente, nunca exportada
+        /// num backup de configurações) aponta para outro servidor, como um desta máquina.
         /// </summary>
-        public static bool Configured { get { return !string.IsNullOrWhiteSpace("https://licencas.example"); } }
+        public static string Server
+        {
+            get { string s = Environment.GetEnvironmentVariable("IXSALIO_SERVER"); return string.IsNullOrWhiteSpace(s) ? Brand.LicenseServer : s.Trim(); }
+        }
+
+        /// <summary>
+        /// Always true because the base address falls back to a fixed non-blank string. Every
+        /// network entry point checks this first.
+        /// </summary>
+        public static bool Configured { get { return !string.IsNullOrWhiteSpace(Server); } }
 
         /// <summary>
         /// TrimEnd avoids a double slash, since every path starts with '/'.
         /// </summary>
-        private static string Url(string path) { return "https://licencas.example".TrimEnd('/') + path; }
+        private static string Url(string path) { return Server.TrimEnd('/') + path; }
 
         // ----- HTTP -----
         private static string Request(string method, string url, string jsonBody, int timeoutMs = 15000) {

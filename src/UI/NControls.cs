@@ -5,7 +5,6 @@ using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using System.ComponentModel;
 using Cylelix.Core;
-using Cylelix.Services;
 
 namespace Cylelix.UI
 {

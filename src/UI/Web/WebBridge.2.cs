@@ -310,7 +310,7 @@ namespace Cylelix.UI.Web
 
         private async System.Threading.Tasks.Task<object> ImportLines(string[] lines, bool confirmed)
         {
-            if (!lines.Any(l => l.StartsWith("# Backup do Cylelix"))) throw new InvalidOperationException("Este arquivo não é um backup do Cylelix.");
+            if (!lines.Any(l => l.StartsWith("# Backup do " + Brand.AppName))) throw new InvalidOperationException("Este arquivo não é um backup do Cylelix.");
             // 7 is the length of "ajuste=". The set collapses duplicate lines.
             var ids = lines.Where(l => l.StartsWith("ajuste=")).Select(l => l.Substring(7).Trim()).ToHashSet();
             // Tweaks that are already on, or whose ids are not in the catalog, are left out.

@@ -315,12 +315,9 @@ namespace Cylelix.UI.Web
                         using (var dlg = new OpenFileDialog { Title = "Escolha sua foto", Filter = "Imagens|*.jpg;*.jpeg;*.png;*.bmp;*.gif;*.webp" })
                             if (dlg.ShowDialog(_main) == DialogResult.OK) file = dlg.FileName;
                         if (file == null) throw new OperationCanceledException();
-                        string jpg = await Task.Run(() =>
-                        {
-                            // The source image is disposed right after conversion, so the chosen
-                            // file is not held open.
-                            using (var src = System.Drawing.Image.FromFile(file)) return Account.ToJpeg(src);
-                        });
+                        // The source image is disposed right after conversion, so the chosen file is
+                        // not held open.
+                        string jpg = await Task.Run(() => Account.MakeAvatar(file));
                         return await SaveProfile(null, jpg, false, "Foto atualizada.");
                     }
                 case "removePhoto":

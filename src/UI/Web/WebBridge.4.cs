@@ -117,7 +117,7 @@ namespace Cylelix.UI.Web
                 case "profilePlan":
                     Profile pf = Profiles.All.FirstOrDefault(x => x.Id == Str(a, "id"))
                         ?? throw new InvalidOperationException("Perfil não encontrado.");
-                    var plan = await Ui.Work("Conferindo o que muda...", () => Profiles.Split(pf));
+                    var plan = await Ui.Work("Conferindo o que muda...", () => Profiles.Plan(pf));
                     // When applying the profile would change nothing, it is marked active right
                     // away, without going through profileRun.
                     if (plan.Item1.Count == 0 && plan.Item2.Count == 0) Profiles.ActiveId = pf.Id;
@@ -127,7 +127,7 @@ namespace Cylelix.UI.Web
                     Profile p2 = Profiles.All.FirstOrDefault(x => x.Id == Str(a, "id"))
                         ?? throw new InvalidOperationException("Perfil não encontrado.");
                     if (!await Ui.EnsureSafetyAsync()) throw new OperationCanceledException();
-                    int n = await Ui.Work("Ativando " + p2.Name + "...", () => Profiles.Apply(p2));
+                    int n = await Ui.Work("Ativando " + p2.Name + "...", () => Profiles.Run(p2, null));
                     return D("n", n);
 
                 case "game":
@@ -212,9 +212,8 @@ namespace Cylelix.UI.Web
                     _diskCancel?.Cancel();
                     var cts = _diskCancel = new System.Threading.CancellationTokenSource();
                     _diskProgress = root; _diskBytes = 0;
-                    var result = await Task.Run(() => DiskAnalyzer.Analyze(root,
-                        pth => { _diskProgress = pth; _diskBytes = 0; },
-                        (pth, size) => { if (pth == _diskProgress) _diskBytes = size; },
+                    var result = await Task.Run(() => DiskAnalyzer.Scan(root,
+                        (pth, size) => { _diskProgress = pth; _diskBytes = size; },
                         cts.Token));
                     // A scan cancelled or replaced meanwhile throws here, so it never replaces
                     // _disk.
@@ -253,7 +252,7 @@ namespace Cylelix.UI.Web
                         // path.
                         var f = _disk?.BigFiles.FirstOrDefault(x => x.Path == p) ?? throw new InvalidOperationException("Arquivo não encontrado.");
                         if (DiskAnalyzer.IsProtected(f.Path)) throw new InvalidOperationException("Este arquivo é do Windows ou de um programa e fica protegido.");
-                        bool ok = await Task.Run(() => DiskAnalyzer.DeleteFile(f.Path));
+                        bool ok = await Task.Run(() => DiskAnalyzer.ToRecycleBin(f.Path));
                         // A file is removed from the list only when the delete worked, so a failed
                         // one stays visible.
                         if (ok) _disk.BigFiles.Remove(f);
@@ -312,7 +311,7 @@ namespace Cylelix.UI.Web
                         // The index refers to the list from the last "updates" call.
                         if (i < 0 || i >= _upd.Count) throw new InvalidOperationException("Programa não encontrado. Procure de novo.");
                         var u = _upd[i];
-                        bool ok = await Ui.Work("Atualizando " + u.Name + "...", () => AppUpdater.Upgrade(u));
+                        bool ok = await Ui.Work("Atualizando " + u.Name + "...", () => AppUpdater.Upgrade(u, null));
                         return D("ok", ok);
                     }
 
@@ -368,7 +367,7 @@ namespace Cylelix.UI.Web
                     {
                         ToolLog("> " + exe + " " + targs);
                         var res = await Ui.Work("Executando " + exe + " (pode demorar, não feche o app)...",
-                            () => Shell.System(exe, targs));
+                            () => Shell.Run(Shell.Exe(exe), targs, ToolLog, 2 * 60 * 60 * 1000, t == "sfc" ? System.Text.Encoding.Unicode : null));
                         ToolLog(res.Ok ? "Concluído com sucesso." : "Terminou com código " + res.ExitCode + ". Veja as mensagens acima.");
                         return D("ok", res.Ok);
                     }
@@ -383,8 +382,13 @@ namespace Cylelix.UI.Web
                     _main.BeginInvoke(new Action(async () =>
                     {
                         if (!await Ui.EnsureSafetyAsync()) return;
-                        bool ok = await Ui.Work("Instalando o IxsaLio no PC...", () => Installer.InstallAndRun(false));
+                        bool ok = await Ui.Work("Instalando o IxsaLio no PC...", () =>
+                        {
+                            try { Installer.Install(true, true, null); return true; }
+                            catch (Exception e) { Log.Error("Falha ao instalar", e); return false; }
+                        });
                         if (!ok) Ui.Error("Não foi possível instalar. Confira se há espaço em disco e tente de novo.");
+                        else { Installer.LaunchInstalledAfterExit(); Application.Exit(); }
                     }));
                     return null;
 

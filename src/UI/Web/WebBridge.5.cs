@@ -106,7 +106,7 @@ namespace Cylelix.UI.Web
             // and the "Sem informação" badge.
             var list = data.OrderBy(x => x.State == Cylelix.Core.SecState.Bad ? 0 : x.State == Cylelix.Core.SecState.Warn ? 1 : x.State == Cylelix.Core.SecState.Unknown ? 2 : 3)
                 .Select(c => (object)D("key", c.Id, "title", c.Title, "sub", c.Detail, "detail", c.Fix,
-                    "icon", WinFluent(c.Id),
+                    "icon", SecurityIcon(c.Id),
                     "status", c.State == Cylelix.Core.SecState.Ok ? "ok" : c.State == Cylelix.Core.SecState.Warn ? "warn" : c.State == Cylelix.Core.SecState.Bad ? "bad" : "info",
                     "badge", c.State == Cylelix.Core.SecState.Ok ? "Protegido" : c.State == Cylelix.Core.SecState.Warn ? "Atenção" : c.State == Cylelix.Core.SecState.Bad ? "Desprotegido" : "Sem informação",
                     "link", string.IsNullOrEmpty(c.OpenTarget) ? (object)null : c.OpenLabel, "url", c.OpenTarget))
@@ -242,7 +242,7 @@ namespace Cylelix.UI.Web
                     // Saying no ends the command with a cancellation instead of a message.
                     if (!Ui.Confirm("Fechar " + prettyR, "Fechar todas as janelas de " + prettyR + "? O que não estiver salvo nele pode ser perdido.", "Fechar", false)) throw new OperationCanceledException();
                     var beforeR = Cylelix.Core.SysInfo.Memory().AvailMb;
-                    int killed = await Task.Run(() => Cylelix.Core.ProcSnapshot.CloseByName(nameR));
+                    int killed = await Task.Run(() => CloseAll(nameR));
                     await Task.Delay(800);
                     // Freed memory is the rise in available RAM after an 800 ms wait, e.g. 3000 MB
                     // before and 3450 MB after gives 450; a drop caused by other programs is shown

@@ -209,7 +209,7 @@ namespace Cylelix.UI.Web
             "applicationframehost","dllhost","taskhostw","conhost","spoolsv","wudfhost",
             "msmpeng","mpdefendercoreservice","nissrv","securityhealthservice","securityhealthsystray","smartscreen",
             "vgc","vgtray","easyanticheat","easyanticheat_eos","beservice","battleye","faceit","faceitservice",
-            "gameguard","xigncode","nprotect",
+            "gameguard","xigncode","nprotect","ixsalio","msedgewebview2",
             "vmmem","vmmemwsl","searchindexer","wmiprvse","lsm","secure system","dashost","igfxem","nvdisplay.container",
         };
 
@@ -286,7 +286,7 @@ namespace Cylelix.UI.Web
                     int ns = Int(a, "score"); string nc = Str(a, "comment") ?? "";
                     // A send failure comes back as ok=false with the message instead of
                     // propagating to the bridge.
-                    try { await Task.Run(delegate { Online.SendFeedback("nps", nc, "", ns); }); return D("ok", true); }
+                    try { await Task.Run(delegate { Online.SendNps(ns, nc); }); return D("ok", true); }
                     catch (Exception ex) { return D("ok", false, "error", ex.Message); }
 
                 case "serverNotice":    // aviso enviado pelo painel

@@ -8,6 +8,12 @@ namespace Cylelix.UI.Web
     /// <summary>Ponte entre a interface web (web/*.html) e a lógica do otimizador.</summary>
     public partial class WebBridge
     {
+        /// <summary>
+        /// Dispatcher assíncrono. Com "dialog.open" o OpenFileDialog roda AQUI, no UI thread,
+        /// e não dentro do await. Dentro de um async, a continuação pode voltar numa
+        /// thread sem apartment STA e o diálogo levava segundos para aparecer, e às vezes nem
+        /// aparecia. As demais funções já passam por await e recuperam o UI thread corretamente.
+        /// </summary>
         public async Task<object> Run(string cmd, Dictionary<string, object> a)
         {
             // Stamped before any branch, so a ping also counts as a message.
@@ -19,6 +25,14 @@ namespace Cylelix.UI.Web
             {
                 _shell.Answer(Convert.ToInt32(a["id"]), Bool(a, "ok"));
                 return null;
+            }
+            if (cmd == "dialog.open")
+            {
+                return Ui.Pick(Str(a, "tag"), Str(a, "filter") ?? "Todos os arquivos (*.*)|*.*");
+            }
+            if (cmd == "dialog.folder")
+            {
+                return Ui.PickFolder(Str(a, "title") ?? "Escolha uma pasta");
             }
             if (cmd == "ping") return null;
             // Non-changing commands skip the busy flag and trigger no refresh.

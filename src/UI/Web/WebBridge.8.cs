@@ -18,13 +18,13 @@ namespace Cylelix.UI.Web
         /// Routes the page commands handled here; any other command falls through to RunPages5 at
         /// the end.
         /// </summary>
-        public async Task<object> RunPages6(string cmd, Dictionary<string, object> a)
+        private async Task<object> RunPages4(string cmd, Dictionary<string, object> a)
         {
             switch (cmd) {
             case "games2": return await Task.Run(() => (object)GamesData());
             case "fpsArm": FpsTest.Armed = Bool(a, "on"); return GamesData();
             case "fpsDelete": FpsTest.Delete(Str(a, "when")); return GamesData();
-            case "sampleSet": Cylelix.Overlay.Overlay.Sampling = Bool(a, "on"); return GamesData();
+            case "sampleSet": Overlay.Sampling = Bool(a, "on"); return GamesData();
             case "session": { string id = Str(a, "id"); var sp = await Task.Run(() => SessionLog.Load(id));
                 // Each point is a positional array (Fps, CpuT, GpuT, Cpu, Gpu), so the page must
                 // read it by index.
@@ -70,7 +70,7 @@ namespace Cylelix.UI.Web
                 Settings.Set("indique.n", r.Item2.ToString(System.Globalization.CultureInfo.InvariantCulture));
                 return D("logged", true, "code", r.Item1, "invites", r.Item2, "days", r.Item3, "by", r.Item4); }
             case "referralRedeem": {
-                var msg = await Ui.Work("Aplicando o código...", () => Account.RedeemCode((Str(a, "code") ?? "").Trim(), Cylelix.Overlay.Advisor.Brief()));
+                var msg = await Ui.Work("Aplicando o código...", () => Account.RedeemReferral((Str(a, "code") ?? "").Trim()));
                 return D("msg", msg); }
             // Clipboard.SetText throws on empty text or a busy clipboard; the catch swallows that,
             // so this always reports ok.

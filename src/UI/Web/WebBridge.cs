@@ -62,25 +62,6 @@ namespace Cylelix.UI.Web
                 || page == "Drivers de vídeo" || page == "Painel" || TweakPages.ContainsKey(page);
         }
 
-        /// <summary>
-        /// Dispatcher assíncrono. Com "dialog.open" o OpenFileDialog roda AQUI, no UI thread,
-        /// e não dentro do await. Dentro de um async, a continuação pode voltar numa
-        /// thread sem apartment STA e o diálogo levava segundos para aparecer, e às vezes nem
-        /// aparecia. As demais funções já passam por await e recuperam o UI thread corretamente.
-        /// </summary>
-        public async System.Threading.Tasks.Task<object> Run(string cmd, System.Collections.Generic.Dictionary<string, object> a)
-        {
-            if (cmd == "dialog.open")
-            {
-                return Ui.Pick(Str(a, "tag"), Str(a, "filter") ?? "Todos os arquivos (*.*)|*.*");
-            }
-            if (cmd == "dialog.folder")
-            {
-                return Ui.PickFolder(Str(a, "title") ?? "Escolha uma pasta");
-            }
-            return await RunCore(cmd, a);
-        }
-
         private static string Str(Dictionary<string, object> a, string k)
         {
             // Returns null when the key is missing or when the value is not a string, such as a

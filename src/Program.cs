@@ -1,8 +1,11 @@
 using System;
+using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Cylelix.Core;
+using Cylelix.UI;
 
 namespace Cylelix
 {
@@ -14,13 +17,62 @@ namespace Cylelix
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
-            Application.ThreadException += (s, e) => Log.Error("Erro na interface: " + e.Exception);
-            AppDomain.CurrentDomain.UnhandledException += (s, e) => Log.Error("Erro fatal: " + e.ExceptionObject);
-            TaskScheduler.UnobservedTaskException += (s, e) => { Log.Error("Erro em tarefa: " + e.Exception); e.SetObserved(); };
+            Application.ThreadException += (s, e) => Log.Error("Erro na interface", e.Exception);
+            AppDomain.CurrentDomain.UnhandledException += (s, e) => Log.Error("Erro fatal", e.ExceptionObject as Exception);
+            TaskScheduler.UnobservedTaskException += (s, e) => { Log.Error("Erro em tarefa", e.Exception); e.SetObserved(); };
             Log.Info("Iniciando " + Brand.AppName + " " + Brand.Version + " (" + string.Join(" ", args) + ")");
+            Func<string, bool> has = f => args.Any(a => string.Equals(a, f, StringComparison.OrdinalIgnoreCase));
             MachineId.Migrate();
             Security.HardenDataDir();
+            // The weekly task: no window, no hand-over; nothing is cleaned without a licence.
+            if (has("--auto-clean")) return Gate(false).Valid ? AutoClean.RunHeadless() : 2;
+            Themes.LoadSaved();
+            // Uninstalling is the one start that needs no licence.
+            if (has("--uninstall")) return Installer.UninstallInteractive() ? 0 : 1;
+            if (has("--aguardar")) WaitForOldCopy();
+            else if (MainForm.SignalShowExisting()) return 0;
+
+            var lic = Gate(true);
+            if (!lic.Valid)
+            {
+                Log.Warn("Licença: " + lic.Error);
+                using (var f = new LicenseForm(lic)) { f.ShowDialog(); lic = f.Result; }
+                if (lic == null) return 1;
+            }
+            if (!has("--bandeja") && Installer.ShouldOffer)
+                using (var f = new InstallForm())
+                {
+                    f.ShowDialog();
+                    if (f.Installed) { Installer.LaunchInstalledAfterExit(); return 0; }
+                    Installer.Decline();
+                }
+            Application.Run(new MainForm(lic, has("--bandeja")));
             return 0;
+        }
+
+        /// <summary>A passagem para a janela principal: chave salva, renovação, bloqueio e relógio.</summary>
+        internal static LicenseInfo Gate(bool online)
+        {
+            var lic = MachineId.CheckSaved();
+            if (online)
+            {
+                lic = Online.TryRenew(lic);
+                // Only a ping lifts a block, and MainForm is where pings run: ask once here.
+                if (Online.Blocked) Online.Ping(!lic.Valid ? "sem" : (lic.IsTrial ? "teste" : "pago"));
+            }
+            return Security.CheckClock(Online.ApplyBlock(lic));
+        }
+
+        /// <summary>
+        /// A new copy taking over (after logout, install or update): the old one is asked to
+        /// close, and this one waits for it instead of handing over to it.
+        /// </summary>
+        static void WaitForOldCopy()
+        {
+            try { using (var ev = EventWaitHandle.OpenExisting(MainForm.ExitEventName)) ev.Set(); } catch { }
+            using (var me = Process.GetCurrentProcess())
+                foreach (var p in Process.GetProcessesByName(me.ProcessName))
+                    using (p) try { if (p.Id != me.Id) p.WaitForExit(30000); } catch { }
         }
     }
 }

@@ -112,5 +112,36 @@ namespace Cylelix.Core
         {
             get { lock (Lock) return Data.Keys.ToList(); }
         }
+
+        /// <summary>
+        /// Os originais que sabem voltar sozinhos, na ordem do arquivo: cada valor de registro
+        /// ("reg:") e o plano de energia ("power:plan") são um grupo; o DNS de todas as placas
+        /// ("dns4:") é um grupo só. Outras chaves (como "profile:active") não são originais.
+        /// </summary>
+        public static string[] Groups()
+        {
+            lock (Lock)
+                return Data.Keys.Where(k => k.StartsWith("reg:", StringComparison.OrdinalIgnoreCase) || k.Equals(PowerPlan.BackupKey, StringComparison.OrdinalIgnoreCase)
+                                            || k.StartsWith("dns4:", StringComparison.OrdinalIgnoreCase))
+                                .Select(k => k.StartsWith("dns4:", StringComparison.OrdinalIgnoreCase) ? "dns4:" : k)
+                                .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        }
+
+        /// <summary>Põe de volta o original de um grupo de Groups() e apaga o backup dele.</summary>
+        public static void Restore(string group)
+        {
+            if (group.Equals("dns4:", StringComparison.OrdinalIgnoreCase)) { NetTools.RestoreOriginalDns(); return; }
+            string v;
+            if (!TryGet(group, out v)) return;
+            if (group.StartsWith("reg:", StringComparison.OrdinalIgnoreCase))
+            {
+                // "reg:HKLM\Software\X|Y" → hive HKLM, path "Software\X", name "Y" (see RegOp.BackupKey).
+                string rest = group.Substring(4);
+                int slash = rest.IndexOf('\\'), bar = rest.IndexOf('|', slash + 1);
+                Reg.Restore((Hive)Enum.Parse(typeof(Hive), rest.Substring(0, slash)), rest.Substring(slash + 1, bar - slash - 1), rest.Substring(bar + 1), v);
+            }
+            else if (group.Equals(PowerPlan.BackupKey, StringComparison.OrdinalIgnoreCase)) PowerPlan.SetActive(v);
+            Remove(group);
+        }
     }
 }

@@ -14,9 +14,9 @@ namespace Cylelix.Core {
   // mede o ping em repouso e o ping com a internet cheia (download + upload),
   // e diz o quanto a conexão "engasga" quando alguém mais está usando a rede.
   public static class Bufferbloat {
-    private const string PingHost = "1.1.1.1";
-    private const string DownUrl = "https://speed.cloudflare.com/__down?bytes=50000000";
-    private const string UpUrl = "https://speed.cloudflare.com/__up";
+    private static string PingHost { get { return Online.Probe("1.1.1.1"); } }
+    private static string DownUrl { get { return Online.Probe("https://speed.cloudflare.com/__down?bytes=50000000"); } }
+    private static string UpUrl { get { return Online.Probe("https://speed.cloudflare.com/__up"); } }
     private const int PhaseMs = 9000;
     private const int Streams = 4;
 

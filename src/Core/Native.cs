@@ -43,7 +43,8 @@ namespace Cylelix.Core
         public static void BroadcastSettingChange()
         {
             UIntPtr r;
-            SendMessageTimeout(new IntPtr(0xFFFF), 0x001A, UIntPtr.Zero, "Environment", 0x0002, 1000, out r);
+            try { SendMessageTimeout(new IntPtr(0xFFFF), 0x001A, UIntPtr.Zero, "Environment", 0x0002, 1000, out r); }
+            catch { }
         }
 
         [DllImport("psapi.dll")]

@@ -28,6 +28,18 @@ namespace Cylelix.Core {
         }
 
         /// <summary>
+        /// Endereço fixo da internet que um teste de rede mede. IXSALIO_PROBE (variável de ambiente,
+        /// ex.: 127.0.0.1) troca cada um por esta máquina, e uma URL (o teste de velocidade) pelo
+        /// mesmo caminho no <see cref="Server"/>.
+        /// </summary>
+        public static string Probe(string target)
+        {
+            string p = Environment.GetEnvironmentVariable("IXSALIO_PROBE");
+            if (string.IsNullOrWhiteSpace(p)) return target;
+            return target.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? Server.TrimEnd('/') + new Uri(target).PathAndQuery : p.Trim();
+        }
+
+        /// <summary>
         /// Always true because the base address falls back to a fixed non-blank string. Every
         /// network entry point checks this first.
         /// </summary>

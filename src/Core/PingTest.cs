@@ -35,7 +35,7 @@ namespace Cylelix.Core
             IPAddress ip;
             // DNS timeout and "no IPv4 address" both throw inside Resolve and end up here,
             // reported as every sample lost.
-            try { ip = Resolve(t.Host); }
+            try { ip = Resolve(Online.Probe(t.Host)); }
             catch { r.Sent = Samples; r.Lost = Samples; r.Method = "endereço não encontrado"; return r; }
 
             var fora = new List<double>();

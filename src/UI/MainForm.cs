@@ -46,6 +46,11 @@ namespace Cylelix.UI
             }
         }
 
+        /// <summary>Visual novo: tour de novo, termos e, depois de sair da conta, a tela de licença de uma cópia nova (como em OpenSettings).</summary>
+        public void RunTour() { TourForm.Show(this, true); }
+        public void ShowLegalPopup() { LegalForm.ShowDoc(this, false); }
+        public void ShowLicenseScreen() { Process.Start(Application.ExecutablePath, "--aguardar"); ExitApp(); }
+
         public TrayIcon Tray { get { return _tray; } }
 
         public MainForm(LicenseInfo license, bool startHidden = false)

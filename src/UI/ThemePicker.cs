@@ -5,21 +5,6 @@ using System.Windows.Forms;
 
 namespace Cylelix.UI
 {
-    public sealed class AccentPreset
-    {
-        public string Id;
-        public string Name;
-        public Color A;
-        public Color B;
-    }
-
-    public sealed class BasePreset
-    {
-        public string Id;
-        public string Name;
-        public string Desc;
-    }
-
     /// <summary>Theme designer: accent swatches (one click changes everything) + base/background presets with a live preview grid.</summary>
     public class ThemePicker : NControl, IThemed
     {

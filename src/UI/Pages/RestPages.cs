@@ -250,7 +250,7 @@ namespace Cylelix.UI.Pages {
 
     public class LicensePage : Page {
         public LicensePage(LicenseInfo lic)
-            : base("Licença", "IxsaLio " + Cylelix.App.Version) {
+            : base("Licença", "IxsaLio " + Brand.Version) {
             var info = new InfoTable();
             info.ColWeights = new float[] { 1F, 2F };
             info.SetRows(new List<string[]> {
@@ -258,7 +258,7 @@ namespace Cylelix.UI.Pages {
                 new string[] { "Licenciado para", (lic != null ? lic.Customer : null) ?? "—" },
                 new string[] { "Tipo", lic != null && lic.Technician ? "Técnico / loja (qualquer PC)" : "Este computador" },
                 new string[] { "Validade", (lic != null && lic.Expires != null) ? lic.Expires.Value.ToLocalTime().ToString("dd/MM/yyyy") : "Vitalícia" },
-                new string[] { "Versão do app", Cylelix.App.Version },
+                new string[] { "Versão do app", Brand.Version },
                 new string[] { "ID deste PC", MachineId.Current }
             });
             // Only the first row (status) gets the highlight colour.

@@ -68,7 +68,7 @@ namespace Cylelix.UI.Web
                     // and restarts the counters. Loss is then figured over the remaining 45 pings
                     // only.
                     if (i == 5 && times.Count == 0) { backup = true; lost = 0; sent = 0; }
-                    string target = backup ? "8.8.8.8" : "1.1.1.1";
+                    string target = Online.Probe(backup ? "8.8.8.8" : "1.1.1.1");
                     sent++;
                     // Each ping waits at most 1000 ms. A failed status and an exception both count
                     // as lost.

@@ -264,8 +264,7 @@ namespace Cylelix.UI.Web
                     // message.
                     if (RankingOn && Cylelix.Core.Account.Enabled && Cylelix.Core.Account.LoggedIn)
                     {
-                        // Any negative GPU or network score is sent as -1.
-                        try { await Task.Run(() => Cylelix.Core.Account.SendScore(r.Total, r.RawComputadores, r.ProcScore, r.Gpu >= 0 ? r.Gpu : -1, r.Rede >= 0 ? r.Rede : -1, r.Team, r.Cidade, null)); foi = "ok"; }
+                        try { await Task.Run(() => SubmitScore(r)); foi = "ok"; }
                         catch (Exception e) { foi = e.Message; }
                     }
                     return ScoreData(foi);
@@ -284,7 +283,7 @@ namespace Cylelix.UI.Web
                     // Joining needs a saved score; without one only the setting changes.
                     if (on && s != null)
                     {
-                        try { await Task.Run(() => Cylelix.Core.Account.JoinRanking(s.Total, s.RawComputadores, s.ProcScore, s.Gpu >= 0 ? s.Gpu : -1, s.Rede >= 0 ? s.Rede : -1, s.Team, s.Cidade, null)); foi = "ok"; }
+                        try { await Task.Run(() => SubmitScore(s)); foi = "ok"; }
                         catch (Exception e) { foi = e.Message; }
                     }
                     return ScoreData(foi);
@@ -340,6 +339,13 @@ namespace Cylelix.UI.Web
         }
 
         /// <summary>O que pode ser fechado: nunca o Windows nem quem fala com o Cylelix.</summary>
+        // Any negative GPU score is sent as -1.
+        static string SubmitScore(Cylelix.Core.ScoreResult r)
+        {
+            return Cylelix.Core.Account.SubmitScore(r.Total, r.CpuName, r.GpuName,
+                string.Join(",", r.Single, r.Multi, r.Ram, r.Disk, r.Gpu >= 0 ? r.Gpu : -1, r.Opt));
+        }
+
         private static bool CanClose(string name)
         {
             if (string.IsNullOrEmpty(name)) return false;

@@ -1,0 +1,84 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Cylelix;
+using Cylelix.Core;
+using Cylelix.UI;
+using Xunit;
+
+namespace IxsaLio.Tests
+{
+    // The saved key lives in the shared Brand.DataDir: each test puts back what it found.
+    // The screen's server routes (e-mail, trial, coupon, account) are tested with the stand-in server.
+    public class StartTests
+    {
+        // Well formed and made for this PC, but not signed by the vendor.
+        static string Forged()
+        {
+            var payload = new byte[14];
+            payload[0] = 1;
+            Array.Copy(License.MachineIdBytes(MachineId.Current), 0, payload, 1, 10);
+            return "NVX" + License.ToBase32(payload.Concat(new byte[64]).ToArray());
+        }
+
+        static void WithSavedKey(string key, Action test)
+        {
+            string old = MachineId.SavedKey;
+            try { if (key == null) MachineId.ClearKey(); else MachineId.SaveKey(key); test(); }
+            finally { if (old == null) MachineId.ClearKey(); else MachineId.SaveKey(old); }
+        }
+
+        [Fact]
+        public void AutoCleanWithoutAValidLicenceReturns2AndDeletesNothing()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "start-" + Guid.NewGuid().ToString("N")), tmp = Path.Combine(dir, "tmp");
+            Directory.CreateDirectory(tmp);
+            string junk = Path.Combine(tmp, "velho.tmp");
+            File.WriteAllText(junk, "lixo");
+            File.SetLastWriteTimeUtc(junk, DateTime.UtcNow.AddDays(-3));
+            try
+            {
+                WithSavedKey(Forged(), () =>
+                {
+                    var psi = new ProcessStartInfo("mono", "\"" + typeof(AutoClean).Assembly.Location + "\" --auto-clean") { UseShellExecute = false, WorkingDirectory = dir };
+                    psi.EnvironmentVariables["TMPDIR"] = tmp;
+                    using (var p = Process.Start(psi))
+                    {
+                        Assert.True(p.WaitForExit(120000));
+                        Assert.Equal(2, p.ExitCode);
+                    }
+                    Assert.True(File.Exists(junk));
+                });
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        [Fact]
+        public void GateSendsAnInvalidSavedKeyToTheLicenceScreenWithItsReason()
+        {
+            WithSavedKey(Forged(), () =>
+            {
+                var lic = Program.Gate(true);
+                Assert.False(lic.Valid);
+                Assert.Equal("Chave inválida.", lic.Error);
+                using (var f = new LicenseForm(lic)) Assert.Equal("Chave inválida.", f.Message);
+            });
+        }
+
+        [Fact]
+        public void LicenceScreenKeepsNoKeyThatVerifyRefuses()
+        {
+            WithSavedKey(null, () =>
+            {
+                using (var f = new LicenseForm(MachineId.CheckSaved()))
+                {
+                    f.UseKey(Forged()).Wait();
+                    Assert.Equal("Chave inválida.", f.Message);
+                    Assert.Null(f.Result);
+                    Assert.Null(MachineId.SavedKey);
+                }
+            });
+        }
+    }
+}

@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using Cylelix;
 using Cylelix.Core;
 using Cylelix.UI;
@@ -79,6 +82,40 @@ namespace IxsaLio.Tests
                     Assert.Null(MachineId.SavedKey);
                 }
             });
+        }
+
+        [Fact]
+        public void EachServerRouteOfTheScreenShowsTheRefusalAndSavesNothing()
+        {
+            string email = "t" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@exemplo.com";
+            // The account is created before it is signed into.
+            var routes = new Func<LicenseForm, Task>[] { f => f.UseKey(email), f => f.Trial(), f => f.UseKey("PROMO-10"),
+                f => f.SignIn(email, "segredo1", "Ana", ""), f => f.SignIn(email, "segredo1", null, null) };
+            var prev = SynchronizationContext.Current;
+            // As under Application.Run, the answers come back to this thread while DoEvents runs.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try
+            {
+                using (StandIn.Start())
+                    WithSavedKey(null, () =>
+                    {
+                        try
+                        {
+                            foreach (var route in routes)
+                                using (var f = new LicenseForm(MachineId.CheckSaved()))
+                                {
+                                    var t = route(f);
+                                    var sw = Stopwatch.StartNew();
+                                    while (!t.IsCompleted && sw.ElapsedMilliseconds < 20000) { Application.DoEvents(); Thread.Sleep(5); }
+                                    Assert.Equal("Este servidor de testes não emite licenças.", f.Message);
+                                    Assert.Null(f.Result);
+                                    Assert.Null(MachineId.SavedKey);
+                                }
+                        }
+                        finally { Account.Logout(); File.Delete(Path.Combine(Brand.DataDir, "licenca.email")); }
+                    });
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(prev); }
         }
     }
 }

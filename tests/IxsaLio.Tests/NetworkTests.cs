@@ -16,31 +16,25 @@ namespace IxsaLio.Tests
 {
     public class NetworkTests
     {
-        // netsh.exe and ipconfig.exe stand-ins in a folder put first on PATH: each writes
-        // "tool args" to tools.log and exits with the given code.
-        static string Tools(int exit)
+        // The netsh.exe and ipconfig.exe stand-ins of stubs/bin (first on PATH) log each call as
+        // "tool args" to calls.log in the folder IXSALIO_STUBS names.
+        static string Tools()
         {
             string dir = Path.Combine(Path.GetTempPath(), "net-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            foreach (var tool in new[] { "netsh.exe", "ipconfig.exe" })
-            {
-                string f = Path.Combine(dir, tool);
-                File.WriteAllText(f, "#!/bin/sh\necho \"" + tool + " $*\" >> \"" + dir + "/tools.log\"\nexit " + exit + "\n");
-                Process.Start("chmod", "+x \"" + f + "\"").WaitForExit();
-            }
-            Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("IXSALIO_STUBS", dir);
             return dir;
         }
 
         static void Untools(string dir)
         {
-            Environment.SetEnvironmentVariable("PATH", string.Join(Path.PathSeparator.ToString(),
-                Environment.GetEnvironmentVariable("PATH").Split(Path.PathSeparator).Where(p => p != dir)));
+            Environment.SetEnvironmentVariable("IXSALIO_STUBS", null);
+            Directory.Delete(dir, true);
         }
 
         static string[] Logged(string dir)
         {
-            string f = Path.Combine(dir, "tools.log");
+            string f = Path.Combine(dir, "calls.log");
             return File.Exists(f) ? File.ReadAllLines(f) : new string[0];
         }
 
@@ -83,7 +77,7 @@ namespace IxsaLio.Tests
         [Fact]
         public void SetDnsRecordsItsHistoryEntryAndRestoreOriginalDnsPutsItBack()
         {
-            string dir = Tools(0);
+            string dir = Tools();
             try
             {
                 Backup.Remove("dns4:lo");
@@ -110,12 +104,13 @@ namespace IxsaLio.Tests
         [Fact]
         public void WhenWindowsRefusesTheDnsChangeSetDnsThrowsAndRecordsNothing()
         {
-            string dir = Tools(1);
+            // netsh refuses an address that is not IPv4.
+            string dir = Tools();
             try
             {
                 var start = DateTime.Now;
-                Assert.Throws<InvalidOperationException>(() => NetTools.SetDns("lo", new[] { "9.9.9.9", "149.112.112.112" }));
-                Assert.DoesNotContain(History.Read(50), e => e.Kind == "dns" && e.Ref == "9.9.9.9,149.112.112.112" && e.When >= start);
+                Assert.Throws<InvalidOperationException>(() => NetTools.SetDns("lo", new[] { "9.9.9.999", "149.112.112.112" }));
+                Assert.DoesNotContain(History.Read(50), e => e.Kind == "dns" && e.Ref == "9.9.9.999,149.112.112.112" && e.When >= start);
                 Assert.Single(Logged(dir));
             }
             finally { Untools(dir); Backup.Remove("dns4:lo"); }
@@ -124,7 +119,7 @@ namespace IxsaLio.Tests
         [Fact]
         public void ResetNetworkResetsWinsockAndTcpIpAndFlushesTheDnsCache()
         {
-            string dir = Tools(0);
+            string dir = Tools();
             try
             {
                 var log = new System.Collections.Generic.List<string>();
@@ -139,7 +134,7 @@ namespace IxsaLio.Tests
         public void ChoosingADnsOnTheNetworkPageSetsItOnTheActiveConnections()
         {
             // Needs a connection that is up with a gateway (the test command makes one inside its namespace).
-            string dir = Tools(0);
+            string dir = Tools();
             try
             {
                 var start = DateTime.Now;

@@ -24,15 +24,15 @@ namespace Cylelix
             Func<string, bool> has = f => args.Any(a => string.Equals(a, f, StringComparison.OrdinalIgnoreCase));
             MachineId.Migrate();
             Security.HardenDataDir();
-            // The weekly task: no window, no hand-over; nothing is cleaned without a licence.
-            if (has("--auto-clean")) return Gate(false).Valid ? AutoClean.RunHeadless() : 2;
+            // The weekly task: no window, no hand-over; RunHeadless cleans nothing without a licence.
+            if (has("--auto-clean")) return AutoClean.RunHeadless();
             Themes.LoadSaved();
             // Uninstalling is the one start that needs no licence.
             if (has("--uninstall")) return Installer.UninstallInteractive() ? 0 : 1;
             if (has("--aguardar")) WaitForOldCopy();
             else if (MainForm.SignalShowExisting()) return 0;
 
-            var lic = Gate(true);
+            var lic = Gate();
             if (!lic.Valid)
             {
                 Log.Warn("Licença: " + lic.Error);
@@ -51,16 +51,9 @@ namespace Cylelix
         }
 
         /// <summary>A passagem para a janela principal: chave salva, renovação, bloqueio e relógio.</summary>
-        internal static LicenseInfo Gate(bool online)
+        internal static LicenseInfo Gate()
         {
-            var lic = MachineId.CheckSaved();
-            if (online)
-            {
-                lic = Online.TryRenew(lic);
-                // Only a ping lifts a block, and MainForm is where pings run: ask once here.
-                if (Online.Blocked) Online.Ping(!lic.Valid ? "sem" : (lic.IsTrial ? "teste" : "pago"));
-            }
-            return Security.CheckClock(Online.ApplyBlock(lic));
+            return Security.CheckClock(Online.ApplyBlock(Online.TryRenew(MachineId.CheckSaved())));
         }
 
         /// <summary>

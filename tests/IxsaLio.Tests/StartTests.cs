@@ -62,7 +62,7 @@ namespace IxsaLio.Tests
         {
             WithSavedKey(Forged(), () =>
             {
-                var lic = Program.Gate(true);
+                var lic = Program.Gate();
                 Assert.False(lic.Valid);
                 Assert.Equal("Chave inválida.", lic.Error);
                 using (var f = new LicenseForm(lic)) Assert.Equal("Chave inválida.", f.Message);

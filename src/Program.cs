@@ -32,7 +32,7 @@ namespace Cylelix
             if (has("--aguardar")) WaitForOldCopy();
             else if (MainForm.SignalShowExisting()) return 0;
 
-            var lic = Gate();
+            var lic = GateBehindSplash();
             if (!lic.Valid)
             {
                 Log.Warn("Licença: " + lic.Error);
@@ -54,6 +54,20 @@ namespace Cylelix
         internal static LicenseInfo Gate()
         {
             return Security.CheckClock(Online.ApplyBlock(Online.TryRenew(MachineId.CheckSaved())));
+        }
+
+        /// <summary>A abertura da marca (IntroPanel) fica na tela enquanto a licença é conferida.</summary>
+        internal static LicenseInfo GateBehindSplash()
+        {
+            using (var splash = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.CenterScreen, ShowInTaskbar = false, BackColor = Theme.Bg, ClientSize = new System.Drawing.Size(Theme.S(560), Theme.S(360)) })
+            {
+                splash.Controls.Add(new IntroPanel { Dock = DockStyle.Fill, Status = "Conferindo a licença..." });
+                // WMI and the licence server can take seconds, so the gate runs off the UI thread.
+                var gate = Task.Run(() => Gate());
+                splash.Shown += async (s, e) => { try { await gate; } catch { } splash.Close(); };
+                splash.ShowDialog();
+                return gate.Result;
+            }
         }
 
         /// <summary>

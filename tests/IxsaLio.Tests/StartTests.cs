@@ -62,7 +62,7 @@ namespace IxsaLio.Tests
         {
             WithSavedKey(Forged(), () =>
             {
-                var lic = Program.Gate();
+                var lic = Program.GateBehindSplash();
                 Assert.False(lic.Valid);
                 Assert.Equal("Chave inválida.", lic.Error);
                 using (var f = new LicenseForm(lic)) Assert.Equal("Chave inválida.", f.Message);

@@ -8,7 +8,7 @@ namespace Cylelix.Core
     public static class PowerPlan
     {
         const string Ultimate = "e9a42b02-d5df-448d-aa00-03f14749eb61";
-        const string Balanced = "381b4222-f694-41f0-9685-ff5bb260df2e";
+        internal const string Balanced = "381b4222-f694-41f0-9685-ff5bb260df2e";
         /// <summary>Backup key holding the plan that was active before the tweak.</summary>
         public const string BackupKey = "power:plan";
 
@@ -32,6 +32,14 @@ namespace Cylelix.Core
 
         static Match Active() { return Scheme.Match(Powercfg("/getactivescheme").Output); }
 
+        /// <summary>GUID of the active plan; throws when powercfg fails or can't be read.</summary>
+        internal static string ActiveGuid()
+        {
+            var m = Active();
+            if (!m.Success) throw new InvalidOperationException("Não foi possível ler o plano de energia atual.");
+            return m.Groups[1].Value;
+        }
+
         internal static void SetActive(string guid) { Powercfg("/setactive " + guid); }
 
         public static Tweak CreateTweak()
@@ -41,9 +49,7 @@ namespace Cylelix.Core
                 Check = () => IsUltimate(Active()),
                 OnApply = () =>
                 {
-                    var cur = Active();
-                    if (!cur.Success) throw new InvalidOperationException("Não foi possível ler o plano de energia atual.");
-                    Backup.StoreIfAbsent(BackupKey, cur.Groups[1].Value);
+                    Backup.StoreIfAbsent(BackupKey, ActiveGuid());
                     // An earlier copy is reused; only the first apply duplicates the hidden plan.
                     var plan = Scheme.Matches(Powercfg("/list").Output).Cast<Match>().FirstOrDefault(IsUltimate)
                                ?? Scheme.Match(Powercfg("/duplicatescheme " + Ultimate).Output);

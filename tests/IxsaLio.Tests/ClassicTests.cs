@@ -12,6 +12,7 @@ using Cylelix.UI;
 using Cylelix.UI.Pages;
 using Microsoft.Win32;
 using Xunit;
+using static IxsaLio.Tests.Gui;
 
 namespace IxsaLio.Tests
 {
@@ -65,24 +66,6 @@ namespace IxsaLio.Tests
         {
             _form.Navigate(menu);
             return (T)All(_form).OfType<Page>().First();
-        }
-
-        static IEnumerable<Control> All(Control c)
-        {
-            foreach (Control k in c.Controls.Cast<Control>().ToList()) { yield return k; foreach (var d in All(k)) yield return d; }
-        }
-
-        static void Pump(Func<bool> done, int seconds = 30)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done() && sw.Elapsed.TotalSeconds < seconds) { Application.DoEvents(); Thread.Sleep(5); }
-            Assert.True(done());
-        }
-
-        // A user click, as the control gets it from the mouse.
-        static void Click(Control c)
-        {
-            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty });
         }
 
         static NButton Button(Control c, string text) { return All(c).OfType<NButton>().First(b => b.Text == text); }

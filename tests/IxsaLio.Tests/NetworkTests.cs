@@ -11,6 +11,7 @@ using System.Windows.Forms;
 using Cylelix.Core;
 using Cylelix.UI.Pages;
 using Xunit;
+using static IxsaLio.Tests.Gui;
 
 namespace IxsaLio.Tests
 {
@@ -141,7 +142,7 @@ namespace IxsaLio.Tests
                 using (var page = new NetworkPage())
                 {
                     var row = All(page).OfType<ListRow>().First(r => r.Title == "Google");
-                    typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(row.Button, new object[] { EventArgs.Empty });
+                    Click(row.Button);
                     // The page awaits the change on this thread's message loop.
                     var until = DateTime.Now.AddSeconds(15);
                     while (DateTime.Now < until && !History.Read(50).Any(e => e.Kind == "dns" && e.Ref == "8.8.8.8,8.8.4.4" && e.When >= start))
@@ -151,11 +152,6 @@ namespace IxsaLio.Tests
                 Assert.Contains(Logged(dir), l => l.Contains("source=static address=8.8.8.8"));
             }
             finally { NetTools.RestoreOriginalDns(); Untools(dir); }
-        }
-
-        static System.Collections.Generic.IEnumerable<Control> All(Control c)
-        {
-            foreach (Control k in c.Controls) { yield return k; foreach (var d in All(k)) yield return d; }
         }
     }
 }

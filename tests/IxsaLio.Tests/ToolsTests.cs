@@ -11,6 +11,7 @@ using Cylelix.UI;
 using Cylelix.UI.Pages;
 using Microsoft.Win32;
 using Xunit;
+using static IxsaLio.Tests.Gui;
 
 namespace IxsaLio.Tests
 {
@@ -122,11 +123,11 @@ namespace IxsaLio.Tests
                 page.CreateControl();
                 var box = All(page).OfType<LogBox>().Single().Box;
                 Click(All(page).OfType<NButton>().Single(b => b.Text == "Executar SFC"));
-                Pump(() => box.Text.Contains("Concluído com sucesso."));
+                Pump(() => box.Text.Contains("Concluído com sucesso."), 20);
                 // sfc writes UTF-16, which the page reads as such.
                 Assert.Contains("Verificação 100% concluída.", box.Text);
                 Click(All(page).OfType<NButton>().Single(b => b.Text == "Executar DISM"));
-                Pump(() => box.Lines.Count(l => l == "Concluído com sucesso.") == 2);
+                Pump(() => box.Lines.Count(l => l == "Concluído com sucesso.") == 2, 20);
                 Assert.Contains("[=========================100.0%]", box.Lines);
             }
             Assert.Equal(new[] { "sfc.exe /scannow", "dism.exe /Online /Cleanup-Image /RestoreHealth" }, Calls());
@@ -187,23 +188,6 @@ namespace IxsaLio.Tests
                 Assert.Equal("on", Get("hibernate.txt").Single());
             }
             finally { Reg.Restore(Hive.HKLM, path, "HibernateEnabled", before); }
-        }
-
-        static void Pump(Func<bool> done)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done() && sw.ElapsedMilliseconds < 20000) { Application.DoEvents(); Thread.Sleep(5); }
-            Assert.True(done());
-        }
-
-        static void Click(Control c)
-        {
-            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty });
-        }
-
-        static IEnumerable<Control> All(Control c)
-        {
-            foreach (Control k in c.Controls) { yield return k; foreach (var d in All(k)) yield return d; }
         }
     }
 }

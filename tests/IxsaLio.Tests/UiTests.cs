@@ -9,6 +9,7 @@ using Cylelix.Core;
 using Cylelix.UI;
 using Cylelix.UI.Pages;
 using Xunit;
+using static IxsaLio.Tests.Gui;
 
 namespace IxsaLio.Tests
 {
@@ -22,19 +23,6 @@ namespace IxsaLio.Tests
 
         public UiTests() { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); }
         public void Dispose() { SynchronizationContext.SetSynchronizationContext(_prev); }
-
-        static void Pump(Func<bool> done)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done() && sw.ElapsedMilliseconds < 20000) { Application.DoEvents(); Thread.Sleep(5); }
-            Assert.True(done());
-        }
-
-        // A user click, as the switch or button gets it from the mouse.
-        static void Click(Control c)
-        {
-            typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { EventArgs.Empty });
-        }
 
         static TweakRow Row(Func<bool> check, Action revert)
         {
@@ -52,7 +40,7 @@ namespace IxsaLio.Tests
             var asked = new List<bool>();
             row.Requested += (r, on) => asked.Add(on);
             Ui.LoadStates(new List<TweakRow> { row });
-            Pump(() => !row.Switch.Busy);
+            Pump(() => !row.Switch.Busy, 20);
             Assert.True(row.Switch.Checked);
             Assert.Empty(asked);
             // The user's click asks for the opposite state; only the listener may change the tweak.
@@ -68,7 +56,7 @@ namespace IxsaLio.Tests
             var row = Row(() => true, () => throw new InvalidOperationException("registro bloqueado"));
             Ui.BindTweakRow(row);
             Ui.LoadStates(new List<TweakRow> { row });
-            Pump(() => !row.Switch.Busy);
+            Pump(() => !row.Switch.Busy, 20);
             // The worker's exception must come back out of Ui.Work to the row's handler, which
             // reports it in a dialog: this timer answers the dialog from inside its modal loop.
             string dialog = null;
@@ -80,7 +68,7 @@ namespace IxsaLio.Tests
                 };
                 closer.Start();
                 Click(row.Switch);
-                Pump(() => dialog != null && !row.Switch.Busy);
+                Pump(() => dialog != null && !row.Switch.Busy, 20);
             }
             Assert.Equal("Não foi possível desfazer", dialog);
             Assert.True(row.Switch.Checked);
@@ -91,12 +79,12 @@ namespace IxsaLio.Tests
         {
             var page = new ProgramsPage();
             page.Shown();
-            Pump(() => page.Body.Controls.Count >= 2);
+            Pump(() => page.Body.Controls.Count >= 2, 20);
             Control search = page.Body.Controls[0], count = page.Body.Controls[1];
             var old = new Label();
             page.Body.Add(old);
             Click(page.Header.Controls.OfType<NButton>().Single(b => b.Text == "Atualizar"));
-            Pump(() => old.IsDisposed);
+            Pump(() => old.IsDisposed, 20);
             Assert.False(search.IsDisposed || count.IsDisposed);
             Assert.Same(search, page.Body.Controls[0]);
             Assert.Same(count, page.Body.Controls[1]);

@@ -14,6 +14,7 @@ using Cylelix.UI;
 using Cylelix.UI.Web;
 using Microsoft.Win32;
 using Xunit;
+using static IxsaLio.Tests.Gui;
 
 namespace IxsaLio.Tests
 {
@@ -65,13 +66,6 @@ namespace IxsaLio.Tests
             return new Kept { Back = () => { foreach (var kv in old) if (kv.Value != null) File.WriteAllBytes(kv.Key, kv.Value); else File.Delete(kv.Key); } };
         }
 
-        static void Pump(Func<bool> done)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done() && sw.ElapsedMilliseconds < 120000) { Application.DoEvents(); Thread.Sleep(5); }
-            Assert.True(done());
-        }
-
         /// <summary>Sends one command as the page does and gives back what the page would receive.</summary>
         object Run(string cmd, object args = null, bool answer = false)
         {
@@ -88,7 +82,7 @@ namespace IxsaLio.Tests
                 };
                 closer.Start();
                 var t = _bridge.Run(cmd, Args(args));
-                Pump(() => t.IsCompleted);
+                Pump(() => t.IsCompleted, 120);
                 return Json.DeserializeObject(Json.Serialize(t.GetAwaiter().GetResult()));
             }
         }
@@ -130,7 +124,7 @@ namespace IxsaLio.Tests
                 };
                 t.Start();
                 first = _bridge.Run("historyClear", Args(null));
-                Pump(() => first.IsCompleted && read != null && read.IsCompleted);
+                Pump(() => first.IsCompleted && read != null && read.IsCompleted, 120);
             }
             Assert.ThrowsAny<OperationCanceledException>(() => first.GetAwaiter().GetResult());
             Assert.Equal("Aguarde: ainda estou terminando a ação anterior.", Assert.Throws<InvalidOperationException>(() => second.GetAwaiter().GetResult()).Message);

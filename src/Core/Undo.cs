@@ -10,12 +10,15 @@ namespace Cylelix.Core
     public static class Undo
     {
         /// <summary>
-        /// Same order as the web look's "undoAll": groups in reverse, then WindowsOptimizer.Reset.
-        /// A group that fails is logged and the rest still run; only restored groups are counted.
+        /// Serves the Tools page, the uninstaller and the web look's "undoAll". A group that fails
+        /// is logged and the rest still run; only restored groups are counted.
         /// </summary>
         public static int All(Action<string> log)
         {
             int count = 0;
+            // Groups are restored in reverse of the order Groups() lists them. When
+            // two groups saved the same setting, the group listed first is applied
+            // last and its value remains.
             foreach (var g in Backup.Groups().Reverse())
             {
                 string what = g.StartsWith("reg:") ? g.Substring(4) : g == "dns4:" ? "DNS original" : "plano de energia";
@@ -31,6 +34,7 @@ namespace Cylelix.Core
                     log?.Invoke("Falhou: " + what + " — " + e.Message);
                 }
             }
+            // The reset runs only after every group has been restored.
             WindowsOptimizer.Reset();
             Log.Info("Desfazer tudo: " + count + " itens restaurados");
             return count;

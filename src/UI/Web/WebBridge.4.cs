@@ -338,17 +338,7 @@ namespace Cylelix.UI.Web
                     // "none" tells the page there is nothing to undo.
                     if (Backup.Count == 0) return D("msg", "O Cylelix ainda não alterou nada neste PC.", "none", true);
                     ToolLog("> Desfazendo todas as otimizações...");
-                    int restored = await Ui.Work("Desfazendo alterações...", () =>
-                    {
-                        int count = 0;
-                        // Groups are restored in reverse of the order Groups() lists them. When
-                        // two groups saved the same setting, the group listed first is applied
-                        // last and its value remains.
-                        foreach (var g in Backup.Groups().Reverse()) { Backup.Restore(g); count++; }
-                        // The reset runs only after every group has been restored.
-                        WindowsOptimizer.Reset();
-                        return count;
-                    });
+                    int restored = await Ui.Work("Desfazendo alterações...", () => Undo.All(ToolLog));
                     ToolLog("Concluído: " + restored + " itens restaurados.");
                     return D("msg", restored + " itens restaurados. Reinicie o PC para concluir.");
 

@@ -206,17 +206,19 @@ R.compare = async P => {
     c.games.length && card('FPS dos seus jogos', null, tbl(['Jogo', 'Primeira partida', 'Última', 'Partidas'], c.games.map(g => [g.game, g.first, g.last, g.n]))),
     card('O que o Cylelix já fez', 'Desde ' + m.since, kv([['Espaço liberado', B(m.freed)], ['Tempo de jogo', m.gameMin + ' min'], ['Partidas', m.sessions], ['Dias', m.days]])));
 };
-function shot(c, m, F, v) {
+// Imagem para compartilhar: título, uma linha por item (texto e valor) e um rodapé.
+function pic(title, rows, foot) {
   const k = h('canvas'), g = k.getContext('2d');
-  k.width = 640; k.height = 80 + F.length * 34 + 40;
+  k.width = 640; k.height = 80 + rows.length * 34 + 40;
   g.fillStyle = '#0b0d12'; g.fillRect(0, 0, k.width, k.height);
   g.fillStyle = getComputedStyle(document.body).getPropertyValue('--ac'); g.font = 'bold 24px Segoe UI';
-  g.fillText('Meu PC com o Cylelix', 24, 44);
+  g.fillText(title, 24, 44);
   g.font = '17px Segoe UI';
-  F.forEach((f, i) => { g.fillStyle = '#e9ecf2'; g.fillText(f[1], 24, 96 + i * 34); g.fillText(v(c.before, f) + '  →  ' + v(c.after, f), 320, 96 + i * 34); });
-  g.fillStyle = '#8d96a8'; g.fillText(B(m.freed) + ' liberados em ' + m.days + ' dia(s)', 24, k.height - 20);
+  rows.forEach((r, i) => { g.fillStyle = '#e9ecf2'; g.fillText(r[0], 24, 96 + i * 34); g.fillText(r[1], 320, 96 + i * 34); });
+  g.fillStyle = '#8d96a8'; g.fillText(foot, 24, k.height - 20);
   return act('saveImage', { data: k.toDataURL('image/png') });
 }
+const shot = (c, m, F, v) => pic('Meu PC com o Cylelix', F.map(f => [f[1], v(c.before, f) + '  →  ' + v(c.after, f)]), B(m.freed) + ' liberados em ' + m.days + ' dia(s)');
 
 R.tweaks = async (P, it) => {
   const cats = await call('tweaks', { page: it.name });
@@ -482,7 +484,29 @@ function profiles(P, d) {
       K.map(([k, t]) => item(null, t, sw(p[k], v => set(k, v)))), item(null, 'DNS durante o jogo', sel(dn, p.d, v => set('d', +v))));
   }) : 'Jogue uma partida com o Modo Jogo ou adicione o jogo em Modo Jogo para ele aparecer aqui.'));
 }
-R.turbo = async P => profiles(P, await call('games2'));
+// Turbo por jogo: prepara o jogo escolhido de uma vez, um passo depois do outro, cada resposta na tela.
+R.turbo = async (P, it, st) => {
+  const [d, c] = await Promise.all([call('games2'), call('gameCfg')]), o = res(st, 't');
+  const names = [...new Set(d.profiles.map(p => p.game).concat(c.games.map(g => g.game)))];
+  if (!names.includes(st.g)) st.g = names[0];
+  P.append(names.length && card('Preparar um jogo', 'Ajustes recomendados de Desempenho e Jogos, a configuração recomendada do jogo, limpeza rápida e memória.',
+    row(sel(names.map(n => [n, n]), st.g, v => { st.g = v; }), btn('Preparar tudo', () => turbo(st, c.games.find(g => g.game === st.g), o), 'pri')), o));
+  profiles(P, d);
+};
+async function turbo(st, g, o) {
+  const log = [], say = t => o.set(log.concat(t).join('\n'));
+  const step = async (t, cmd, args) => {
+    say(t + '…');
+    let r;
+    try { const x = await call(cmd, args); r = x && x.cancelled ? 'cancelado.' : (x && x.msg) || 'feito.'; } catch (e) { r = 'não deu: ' + e.message; }
+    log.push(t + ': ' + r); say([]);
+  };
+  await step('Ajustes', 'applyRec', { page: 'Desempenho e Jogos' });
+  if (g) await step('Configuração do jogo', 'gameCfgApply', { id: g.id });
+  else log.push('Configuração do jogo: pulada, o Cylelix não conhece a configuração do ' + st.g + '.');
+  await step('Limpeza', 'clean');
+  await step('Memória', 'freeRam');
+}
 
 R.games2 = async (P, it, st) => {
   const d = await call('games2'), x = d.exclusive;
@@ -513,7 +537,8 @@ R.gamecfg = async P => {
 
 R.achievements = async P => {
   const d = await call('achievements');
-  P.append(card(`${d.got} de ${d.total} conquistas`, null, h('div', 'grid', d.list.map(a => h('div', 'ach' + (a.got ? ' got' : ''), h('i', 'ic', ic(a.icon)), h('b', null, a.title), pill('ok', a.new && 'Nova'), h('small', 'mut', ' ' + a.tier),
+  const cnt = `${d.got} de ${d.total} conquistas`;
+  P.append(card(cnt, null, row(btn('Salvar imagem', () => pic('Minhas conquistas no Cylelix', d.list.filter(a => a.got).map(a => [a.title, a.when]), cnt), 'pri')), h('div', 'grid', d.list.map(a => h('div', 'ach' + (a.got ? ' got' : ''), h('i', 'ic', ic(a.icon)), h('b', null, a.title), pill('ok', a.new && 'Nova'), h('small', 'mut', ' ' + a.tier),
     h('p', 'mut', a.desc), a.got ? h('small', null, 'Conquistada em ' + a.when) : [bar(a.cur * 100 / a.goal), h('small', 'mut', a.cur + ' de ' + a.goal)])))));
 };
 

@@ -494,12 +494,12 @@ R.turbo = async (P, it, st) => {
   profiles(P, d);
 };
 async function turbo(st, g, o) {
-  const log = [], say = t => o.set(log.concat(t).join('\n'));
+  const log = [], say = (...t) => o.set(log.concat(t).join('\n'));
   const step = async (t, cmd, args) => {
     say(t + '…');
     let r;
     try { const x = await call(cmd, args); r = x && x.cancelled ? 'cancelado.' : (x && x.msg) || 'feito.'; } catch (e) { r = 'não deu: ' + e.message; }
-    log.push(t + ': ' + r); say([]);
+    log.push(t + ': ' + r); say();
   };
   await step('Ajustes', 'applyRec', { page: 'Desempenho e Jogos' });
   if (g) await step('Configuração do jogo', 'gameCfgApply', { id: g.id });

@@ -183,7 +183,7 @@ R.dash = async P => {
       row(btn('Otimizar em 1 clique', async () => { const r = await act('optimize'); if (r && r.restart) toast('Reinicie o PC para concluir.'); }, 'pri'),
         btn('Limpar agora', () => act('clean')), btn('Liberar memória', () => act('freeRam')), btn('Criar ponto de restauração', () => act('restore')))),
     card('Atalhos', null, s.map(x => item(x.tag + ' · ' + x.title, x.desc, sw(x.on, v => act('setSwitch', { id: x.id, on: v }))))),
-    d.pending.length && card('Recomendados ainda desligados', null, d.pending.map(t => item(ic(t.icon) + ' ' + t.title, t.desc, pill('info', t.restart && 'Reiniciar'), btn('Ligar', () => act('apply', { id: t.id }))))),
+    d.pending.length > 0 && card('Recomendados ainda desligados', null, d.pending.map(t => item(ic(t.icon) + ' ' + t.title, t.desc, pill('info', t.restart && 'Reiniciar'), btn('Ligar', () => act('apply', { id: t.id }))))),
     card('Seu PC', null, kv(I.sys)));
   if (n.ask && !I.nps) {
     const c = inp('', 'Conte o que podemos melhorar (opcional)');
@@ -203,7 +203,7 @@ R.compare = async P => {
     c.before && tbl(['', 'Antes (' + c.before.date + ')', c.after ? 'Agora (' + c.after.date + ')' : 'Agora'], F.map(f => [f[1], v(c.before, f), v(c.after, f)])),
     !c.bootSince && h('p', 'mut', 'O tempo de inicialização aparece depois de reiniciar o PC.'),
     row(btn('Medir agora', () => act('measure'), 'pri'), c.before && btn('Salvar imagem', () => shot(c, m, F, v)))),
-    c.games.length && card('FPS dos seus jogos', null, tbl(['Jogo', 'Primeira partida', 'Última', 'Partidas'], c.games.map(g => [g.game, g.first, g.last, g.n]))),
+    c.games.length > 0 && card('FPS dos seus jogos', null, tbl(['Jogo', 'Primeira partida', 'Última', 'Partidas'], c.games.map(g => [g.game, g.first, g.last, g.n]))),
     card('O que o Cylelix já fez', 'Desde ' + m.since, kv([['Espaço liberado', B(m.freed)], ['Tempo de jogo', m.gameMin + ' min'], ['Partidas', m.sessions], ['Dias', m.days]])));
 };
 // Imagem para compartilhar: título, uma linha por item (texto e valor) e um rodapé.
@@ -334,7 +334,7 @@ R.game = async P => {
         o.set(!r ? '' : r.intercepted ? 'A rede respondeu no lugar do servidor: sem medida real.' : r.avg == null ? 'Sem resposta.' : `${Math.round(r.avg)} ms · variação ${Math.round(r.jitter)} ms · perda ${r.loss}% · ${r.q}` + (r.prev != null ? ` (antes ${Math.round(r.prev)} ms)` : ''));
       }));
     })),
-    g.history.length && card('Últimas partidas', null, tbl(['Jogo', 'Quando', 'Min', 'FPS', 'Travadas', 'RAM liberada'], g.history.map(x => [x.game, x.when, x.min, x.fps ? `${x.fps} (mín ${x.low}, máx ${x.max})` : '—', x.drops, x.ram + ' MB']))));
+    g.history.length > 0 && card('Últimas partidas', null, tbl(['Jogo', 'Quando', 'Min', 'FPS', 'Travadas', 'RAM liberada'], g.history.map(x => [x.game, x.when, x.min, x.fps ? `${x.fps} (mín ${x.low}, máx ${x.max})` : '—', x.drops, x.ram + ' MB']))));
 };
 
 R.gpu = async (P, it, st) => {
@@ -408,7 +408,7 @@ R.report = async P => {
   P.append(card(`De ${d.from} a ${d.to}`, 'Minutos de jogo por dia', h('div', 'chart', d.days.map(x => { const c = h('div', null, h('i'), h('small', 'mut', x.d)); c.firstChild.style.height = x.min * 90 / mx + '%'; c.title = x.min + ' min'; return c; })),
     kv([['Partidas', d.sessions], ['Tempo de jogo', d.gameMin + ' min'], ['Mais jogado', d.topGame], ['Melhor FPS', d.bestFps || null], ['Travadas', d.drops], ['Liberado na semana', B(d.freed)], ['Lixo agora', B(d.junk)],
       ['Disco livre', B(d.diskFree) + ' de ' + B(d.diskTotal)], ['Mudanças feitas', d.changes], ['Recomendados desligados', d.pending], ['Memória em uso', d.ram + '%'], ['Ligado há', d.uptime + ' dia(s)']])),
-    d.tips.length && card('O que vale fazer agora', null, d.tips.map(t => item(t.title, t.text, t.act && btn('Abrir', () => show(find(t.act)))))),
+    d.tips.length > 0 && card('O que vale fazer agora', null, d.tips.map(t => item(t.title, t.text, t.act && btn('Abrir', () => show(find(t.act)))))),
     card('Resumo perto do relógio', 'Um aviso com este resumo toda semana.', sw(d.on, v => act('reportSet', { on: v }, 1))));
 };
 
@@ -489,7 +489,7 @@ R.turbo = async (P, it, st) => {
   const [d, c] = await Promise.all([call('games2'), call('gameCfg')]), o = res(st, 't');
   const names = [...new Set(d.profiles.map(p => p.game).concat(c.games.map(g => g.game)))];
   if (!names.includes(st.g)) st.g = names[0];
-  P.append(names.length && card('Preparar um jogo', 'Ajustes recomendados de Desempenho e Jogos, a configuração recomendada do jogo, limpeza rápida e memória.',
+  P.append(names.length > 0 && card('Preparar um jogo', 'Ajustes recomendados de Desempenho e Jogos, a configuração recomendada do jogo, limpeza rápida e memória.',
     row(sel(names.map(n => [n, n]), st.g, v => { st.g = v; }), btn('Preparar tudo', () => turbo(st, c.games.find(g => g.game === st.g), o), 'pri')), o));
   profiles(P, d);
 };
@@ -531,7 +531,7 @@ R.gamecfg = async P => {
   const d = await call('gameCfg');
   P.append(card('Seu PC: ' + d.tierText, null), d.games.length ? d.games.map(g => card(g.game, g.where + (g.running ? '\nFeche o jogo para mudar.' : '') + (g.backup ? '\nBackup de ' + g.backup : ''),
     g.changes.length ? tbl(['Opção', 'Agora', 'Recomendado', 'Ganho'], g.changes.map(c => [h('div', null, c.label, h('p', 'mut', c.why)), c.cur, c.rec, c.impact])) : h('p', 'mut', 'Já está na configuração recomendada.'),
-    row(g.changes.length && btn('Aplicar o recomendado', () => act('gameCfgApply', { id: g.id }), 'pri'), g.backup && btn('Desfazer', () => act('gameCfgUndo', { id: g.id })))))
+    row(g.changes.length > 0 && btn('Aplicar o recomendado', () => act('gameCfgApply', { id: g.id }), 'pri'), g.backup && btn('Desfazer', () => act('gameCfgUndo', { id: g.id })))))
     : card(null, 'Nenhum jogo com configuração conhecida neste PC.'));
 };
 

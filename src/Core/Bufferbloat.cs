@@ -144,7 +144,9 @@ namespace Cylelix.Core {
         // Example: 50,000,000 bytes over 9 s is 400 Mbit / 9 ≈ 44.4 Mbps. The floor of 1 s guards
         // against dividing by zero.
         double mbps = (total * 8.0 / 1e6) / Math.Max(1, secs);
-        return Tuple.Create(Median(pings), mbps);
+        // No loaded sample means every probe outlasted its 1200 ms timeout, so the loaded ping is
+        // at least that, not the 0 of an empty median.
+        return Tuple.Create(pings.Count == 0 ? 1200 : Median(pings), mbps);
       }
     }
 

@@ -413,6 +413,12 @@ namespace IxsaLio.Tests
                     Assert.Equal(true, b["ok"]);
                     Assert.True(Convert.ToDouble(b["downMbps"]) > 0.5);
                     Assert.False(string.IsNullOrEmpty((string)b["grade"]));
+                    // Once the idle phase is over the probe goes to an address of the test's veth
+                    // link that no host answers: a loaded ping that always times out is the worst
+                    // lag, not none.
+                    using (new System.Threading.Timer(_ => Environment.SetEnvironmentVariable("IXSALIO_PROBE", "10.0.9.3"), null, 4000, Timeout.Infinite))
+                        b = D(Run("bloat"));
+                    Assert.Equal(new object[] { 1200.0, 1200.0, "F" }, new[] { Convert.ToDouble(b["down"]), Convert.ToDouble(b["up"]), b["grade"] });
                 }
             }
             finally { Environment.SetEnvironmentVariable("IXSALIO_PROBE", null); }

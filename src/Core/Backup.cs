@@ -20,7 +20,8 @@ namespace Cylelix.Core
 
         /// <summary>
         /// Loaded once and cached. Lines with no tab or an empty key are skipped. A bad Base64
-        /// value is logged and ends reading, keeping only the lines before it. Callers hold Lock.
+        /// value or a failed read is logged and ends reading, keeping only the lines before it;
+        /// such a map is not cached, so the next access reads the file again. Callers hold Lock.
         /// </summary>
         private static Dictionary<string, string> Data
         {
@@ -28,7 +29,7 @@ namespace Cylelix.Core
             {
                 if (_data != null) return _data;
                 // Keys are case-insensitive, so keys that differ only in case share one entry.
-                _data = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                var data = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 try
                 {
                     if (File.Exists(FilePath))
@@ -39,21 +40,24 @@ namespace Cylelix.Core
                             if (tab <= 0) continue;
                             string key = line.Substring(0, tab);
                             string value = Encoding.UTF8.GetString(Convert.FromBase64String(line.Substring(tab + 1)));
-                            _data[key] = value;
+                            data[key] = value;
                         }
                     }
+                    _data = data;
                 }
                 catch (Exception e) { Log.Error("Falha ao ler backup", e); }
-                return _data;
+                return data;
             }
         }
 
         /// <summary>
         /// The whole map goes to a .tmp file first and then replaces the real file, so a failed
-        /// write leaves the old backup in place. The caller must hold Lock.
+        /// write leaves the old backup in place. A file that could not be read whole is not
+        /// written over, or the originals it still holds would be lost. The caller must hold Lock.
         /// </summary>
         private static void Save()
         {
+            if (_data == null) throw new IOException("Não foi possível ler o backup.dat.");
             var sb = new StringBuilder();
             foreach (var kv in Data)
                 sb.Append(kv.Key).Append('\t').Append(Convert.ToBase64String(Encoding.UTF8.GetBytes(kv.Value))).Append("\r\n");

@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using Cylelix.Core;
 using Microsoft.Win32;
 using Xunit;
@@ -46,6 +48,30 @@ namespace IxsaLio.Tests
                 Assert.Null(Reg.Get(Hive.HKCU, path, "Novo"));
             }
             finally { try { Registry.CurrentUser.DeleteSubKeyTree(path); } catch { } }
+        }
+
+        [Fact]
+        public void ABackupFileThatCannotBeReadWholeIsNotWrittenOverAndTheChangeIsRefused()
+        {
+            string file = Path.Combine(Brand.DataDir, "backup.dat"), path = @"Software\IxsaLioTests\" + Guid.NewGuid().ToString("N");
+            var cache = typeof(Backup).GetField("_data", BindingFlags.NonPublic | BindingFlags.Static);
+            byte[] before = File.Exists(file) ? File.ReadAllBytes(file) : null;
+            // A malformed line in the middle: the originals after it must survive the next change.
+            string text = "reg:a\t" + Convert.ToBase64String(new byte[] { 49 }) + "\r\nmal\t%%%\r\nreg:b\t" + Convert.ToBase64String(new byte[] { 50 }) + "\r\n";
+            try
+            {
+                File.WriteAllText(file, text);
+                cache.SetValue(null, null);   // read afresh, as on a new start
+                Assert.Throws<IOException>(() => Reg.Apply(RegOp.Dword(Hive.HKCU, path, "Mode", 0)));
+                Assert.Null(Reg.Get(Hive.HKCU, path, "Mode"));
+                Assert.Equal(text, File.ReadAllText(file));
+            }
+            finally
+            {
+                if (before != null) File.WriteAllBytes(file, before); else File.Delete(file);
+                cache.SetValue(null, null);
+                try { Registry.CurrentUser.DeleteSubKeyTree(path); } catch { }
+            }
         }
     }
 }

@@ -177,9 +177,12 @@ namespace Cylelix.Core
                 // key keeps its last value.
                 if (c > 0) kv[ln.Substring(0, c).Trim()] = ln.Substring(c + 1).Trim();
             }
-            // The id must come out the same on every Scan, because Apply and Undo find the game by
-            // id and name the backup after it.
-            GameCfg g = new GameCfg { Id = "mc:" + ((uint)path.ToLowerInvariant().GetHashCode()).ToString("x8"), Game = "Minecraft (Java)", Where = where, Path = path };
+            // The id must come out the same on every Scan and in every run, because Apply and Undo
+            // find the game by id and name the backup after it. string.GetHashCode may change from
+            // run to run, so the path is hashed here with FNV-1a.
+            uint h = 2166136261;
+            foreach (char ch in path.ToLowerInvariant()) h = unchecked((h ^ ch) * 16777619);
+            GameCfg g = new GameCfg { Id = "mc:" + h.ToString("x8"), Game = "Minecraft (Java)", Where = where, Path = path };
             bool fraco = tier == "fraco", forte = tier == "forte";
             System.Func<int, string> dist = n => n + " chunks";
             // Settings are only ever lowered, never raised. For example, renderDistance 20 on

@@ -69,13 +69,14 @@ namespace Cylelix.Core
                         if (m.Length > bestLen) { best = g; bestLen = m.Length; }
                 }
                 // Fallback only while nothing has matched yet. The table name minus its size must
-                // equal the input. "gtx1060" ties between the 6GB and 3GB entries, and the
+                // equal the input. The size is cut before normalizing, while a space still parts it
+                // from the model number. "gtx1060" ties between the 6GB and 3GB entries, and the
                 // higher-scored one seen first is kept.
                 if (best == null)
                     foreach (var g in All)
                     {
                         string m = Norm(g.Name);
-                        if (System.Text.RegularExpressions.Regex.Replace(m, @"\d+gb$", "") == w && m.Length > bestLen)
+                        if (Norm(System.Text.RegularExpressions.Regex.Replace(g.Name, @" \d+GB$", "")) == w && m.Length > bestLen)
                         { best = g; bestLen = m.Length; }
                     }
             }

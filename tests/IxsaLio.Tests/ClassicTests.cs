@@ -297,6 +297,8 @@ namespace IxsaLio.Tests
 
                 var gpu = All(Go<GpuPage>("Comparar placas")).OfType<GpuRanking>().Single();
                 Assert.Equal(new[] { "GeForce RTX 4060", "GeForce RTX 4070 Super" }, new[] { gpu.A.Name, gpu.B.Name });
+                // Windows may name a card without the memory size that its table entry carries.
+                Assert.Equal("GeForce GTX 1060 6GB", GpuData.Match("NVIDIA GeForce GTX 1060").Name);
 
                 var programs = Go<ProgramsPage>("Programas instalados");
                 Pump(() => All(programs).OfType<ListRow>().Any(r => r.Title == "Programa de Teste"));

@@ -163,13 +163,13 @@ namespace Cylelix.Core
             File.Copy(CurrentExe, tmp, true);
             if (File.Exists(target))
             {
-                // The old exe may still be locked by a closing instance. Up to 10 retries 400 ms
-                // apart (about 4 s), then the 11th IOException propagates; other exceptions
-                // propagate at once.
+                // The old exe may still be locked by a closing instance, and deleting a running
+                // exe is refused as access denied. Up to 10 retries 400 ms apart (about 4 s), then
+                // the 11th IOException or refusal propagates; other exceptions propagate at once.
                 for (int i = 0; ; i++)
                 {
                     try { File.Delete(target); break; }
-                    catch (IOException) when (i < 10) { Thread.Sleep(400); }
+                    catch (Exception e) when ((e is IOException || e is UnauthorizedAccessException) && i < 10) { Thread.Sleep(400); }
                 }
             }
             // File.Move fails if the target exists, which is why the old file is deleted first.

@@ -42,8 +42,8 @@ namespace Cylelix.UI
         public IntroPanel()
         {
             // Every segment in OnPaint ends by 2.0, so any start value of 2.0 or more shows the
-            // settled frame; a lower value replays the phases that begin after it.
-            _t = Anim.Mode == AnimMode.Off ? 3.0f : 2.05f; // Off: skip straight to the final state
+            // settled frame; Full and Light start at 0 and play every phase.
+            _t = Anim.Mode == AnimMode.Off ? 3.0f : 0f; // Off: skip straight to the final state
             Kick();
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -67,6 +68,25 @@ namespace IxsaLio.Tests
                 Assert.Equal("Chave inválida.", lic.Error);
                 using (var f = new LicenseForm(lic)) Assert.Equal("Chave inválida.", f.Message);
             });
+        }
+
+        [Fact]
+        public void TheBrandIntroPlaysFromItsFirstPhase()
+        {
+            // The name types in from 1 s on, so a splash that has just been made has not drawn it.
+            using (var intro = new IntroPanel { Size = new Size(Theme.S(560), Theme.S(360)) })
+            using (var bmp = new Bitmap(intro.Width, intro.Height))
+            {
+                intro.DrawToBitmap(bmp, new Rectangle(Point.Empty, bmp.Size));
+                int cx = bmp.Width / 2, ny = (int)(bmp.Height * 0.37f) + Theme.S(132) / 2 + Theme.S(34), lit = 0;
+                for (int x = cx - Theme.S(150); x < cx + Theme.S(150); x++)
+                    for (int y = ny; y < ny + Theme.S(44); y++)
+                    {
+                        var c = bmp.GetPixel(x, y);
+                        if (c.R > 200 && c.G > 200 && c.B > 200) lit++;
+                    }
+                Assert.Equal(0, lit);
+            }
         }
 
         [Fact]

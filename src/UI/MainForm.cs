@@ -546,8 +546,10 @@ namespace Cylelix.UI
         public void WebFailed()
         {
             // Errors while disposing are ignored. _web is cleared regardless, so later navigation
-            // uses the classic pages.
+            // uses the classic pages; a classic page shown beside the web rail fills the window
+            // again first.
             if (_web == null) return;
+            HideClassic();
             try { Controls.Remove(_web); _web.Dispose(); } catch { }
             _web = null;
         }

@@ -185,10 +185,10 @@ namespace Cylelix.UI
                     GameMode.Current.Exclusive = true;
                     Log.Info("Overlay: jogo em tela cheia exclusiva");
                 }
-                // Edit mode or an active game session shows the panel even when the overlay is
-                // disabled. Otherwise it must be enabled and either forced, in "sempre" mode, or
-                // over a fullscreen foreground window.
-                bool mostrar = Moving || ((Enabled && (_forced || Mode == "sempre" || ForegroundIsFullscreen())) || sessao);
+                // Edit mode shows the panel even when the overlay is disabled. Otherwise it must be
+                // enabled and either forced, in "sempre" mode, over a fullscreen foreground window
+                // or over the game session's own process.
+                bool mostrar = Moving || (Enabled && (_forced || Mode == "sempre" || ForegroundIsFullscreen() || sessao));
                 if (mostrar)
                 {
                     if (_win == null || _win.IsDisposed) _win = new OverlayWindow();

@@ -186,7 +186,7 @@ namespace Cylelix.UI.Pages
 
             string mine = AIsMine ? ("que a sua " + A.Short) : ("que a " + A.Short);
             // Under 3% either way counts as a tie. When B is slower, the sentence prints how much
-            // faster A is than B: diff -20 prints 25, since 20 / 80 = 25%.
+            // slower B is, the big number's own figure: diff -20 prints 20.
             string txt;
             if (Math.Abs(diff) < 3)
                 txt = "A " + B.Short + " e a " + A.Short + " ficam praticamente empatadas em jogos.";
@@ -195,7 +195,7 @@ namespace Cylelix.UI.Pages
                     B.Short, Math.Round(diff), mine);
             else
                 txt = string.Format("A {0} roda em média {1:0}% mais devagar {2}.",
-                    B.Short, Math.Round(-diff * 100.0 / (100.0 + diff)), mine);
+                    B.Short, Math.Round(-diff), mine);
             int textX = vx + bigW + Theme.S(20);
             Theme.Text(g, txt, Theme.Body, Theme.Fore,
                 new Rectangle(textX, Theme.S(40), Width - textX - pad, Height - Theme.S(80)),

@@ -146,6 +146,7 @@ namespace Cylelix.Core
             Check(Post("/account/profile", f, true));
             if (name != null) try { File.WriteAllText(NamePath, name); } catch { }
             if (avatarDataUrl != null) try { File.WriteAllText(AvatarPath, avatarDataUrl); } catch { }
+            Changed();
         }
 
         /// <summary>Troca a senha e atualiza a sessão deste PC.</summary>

@@ -383,12 +383,15 @@ namespace Cylelix.Core
             {
                 long total = 0;
                 // The interface list is refreshed at most every 15 seconds. Interfaces that come
-                // up in between are not counted until the refresh.
+                // up in between are not counted until the refresh. When the refresh changes the
+                // list, the totals no longer compare, so that call only stores a new baseline.
                 if (_nics == null || (DateTime.UtcNow - _nicsAt).TotalSeconds > 15)
                 {
-                    _nics = NetworkInterface.GetAllNetworkInterfaces()
+                    var nics = NetworkInterface.GetAllNetworkInterfaces()
                         .Where(n => n.OperationalStatus == OperationalStatus.Up
                                  && n.NetworkInterfaceType != NetworkInterfaceType.Loopback).ToArray();
+                    if (_nics != null && !nics.Select(n => n.Id).SequenceEqual(_nics.Select(n => n.Id))) _lastNetBytes = -1;
+                    _nics = nics;
                     _nicsAt = DateTime.UtcNow;
                 }
                 foreach (var ni in _nics)

@@ -466,10 +466,11 @@ namespace Cylelix.Core
         {
             get
             {
-                // Loaded once and cached; a missing or unreadable file gives an empty set. Callers
-                // go through Lock.
+                // Loaded once and cached; a missing file gives an empty set. An unreadable one gives
+                // what was read before the failure, uncached, so the next call reads it again.
+                // Callers go through Lock.
                 if (_data != null) return _data;
-                _data = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                var data = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 try
                 {
                     if (System.IO.File.Exists(FilePath))
@@ -479,11 +480,12 @@ namespace Cylelix.Core
                             // Lines without '=' or starting with it are skipped; keys are
                             // case-insensitive, a repeated key keeps its last value, and keys and
                             // values are trimmed.
-                            if (eq > 0) _data[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+                            if (eq > 0) data[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
                         }
+                    _data = data;
                 }
                 catch { }
-                return _data;
+                return data;
             }
         }
 
@@ -503,8 +505,9 @@ namespace Cylelix.Core
             lock (Lock)
             {
                 // Null is stored as an empty string, and the whole file is rewritten on every
-                // call.
+                // call, but never from a file that could not be read.
                 Data[key] = value ?? "";
+                if (_data == null) return;
                 try
                 { System.IO.File.WriteAllLines(FilePath, Data.Select(kv => kv.Key + "=" + kv.Value), Encoding.UTF8); }
                 catch (Exception ex) { Log.Error("Salvar configurações", ex); }

@@ -243,7 +243,8 @@ namespace Cylelix.Core
             // Each WMI enumeration is limited to 3 seconds.
             var opt = new EnumerationOptions { Timeout = TimeSpan.FromSeconds(3) };
             using (var s = new ManagementObjectSearcher("root\\" + ns, "SELECT Identifier, Name, HardwareType FROM Hardware", opt))
-            foreach (ManagementObject mo in s.Get())
+            using (var all = s.Get())
+            foreach (ManagementObject mo in all)
             using (mo)
             {
                 string type = ((mo["HardwareType"] ?? "") + "").ToLowerInvariant();
@@ -259,7 +260,8 @@ namespace Cylelix.Core
             if (hw.Count == 0) return null;
 
             using (var s = new ManagementObjectSearcher("root\\" + ns, "SELECT Name, Value, Min, Max, SensorType, Parent FROM Sensor", opt))
-            foreach (ManagementObject mo in s.Get())
+            using (var all = s.Get())
+            foreach (ManagementObject mo in all)
             using (mo)
             {
                 Group g;

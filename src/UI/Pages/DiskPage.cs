@@ -108,6 +108,8 @@ namespace Cylelix.UI.Pages
             }
             catch (OperationCanceledException)
             {
+                // A scan cancelled because a newer one started leaves the newer one's card alone.
+                if (cts != _cancel) return;
                 _scan.Visible = false; Body.PerformLayout(); Ui.Status("Análise cancelada.", false);
             }
             catch (Exception ex) { _scan.Visible = false; Ui.Status("Pronto", false); Ui.Error("Analisador de disco", ex.Message); }

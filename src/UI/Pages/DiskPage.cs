@@ -92,8 +92,9 @@ namespace Cylelix.UI.Pages
                 {
                     System.Threading.Thread.CurrentThread.Priority = ThreadPriority.BelowNormal;  // não crava o sistema
                     // Progress arrives on the worker thread, so it goes through Ui.Post instead of
-                    // touching _scan directly.
-                    return DiskAnalyzer.Scan(root, (p, b) => Ui.Post(() => _scan.Progress(p, b)), cts.Token, 40);
+                    // touching _scan directly. The pool thread gets its priority back afterwards.
+                    try { return DiskAnalyzer.Scan(root, (p, b) => Ui.Post(() => _scan.Progress(p, b)), cts.Token, 40); }
+                    finally { System.Threading.Thread.CurrentThread.Priority = ThreadPriority.Normal; }
                 });
                 // The scan can finish after being cancelled or replaced. Its result is then
                 // dropped and neither _result nor the view changes.

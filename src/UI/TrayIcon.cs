@@ -332,8 +332,9 @@ namespace Cylelix.UI
             if (!_impactChecked && _minutes >= 3)
             {
                 _impactChecked = true;
-                // This runs at lowest thread priority so the measurement weighs little on the PC.
-                System.Threading.Tasks.Task.Run(() => { try { System.Threading.Thread.CurrentThread.Priority = System.Threading.ThreadPriority.Lowest; Core.StartupImpact.AutoMeasure(); } catch (Exception ex) { Core.Log.Warn("Impacto da inicialização: " + ex.Message); } });
+                // This runs at lowest thread priority so the measurement weighs little on the PC;
+                // the pool thread gets its priority back afterwards.
+                System.Threading.Tasks.Task.Run(() => { try { System.Threading.Thread.CurrentThread.Priority = System.Threading.ThreadPriority.Lowest; Core.StartupImpact.AutoMeasure(); } catch (Exception ex) { Core.Log.Warn("Impacto da inicialização: " + ex.Message); } finally { System.Threading.Thread.CurrentThread.Priority = System.Threading.ThreadPriority.Normal; } });
             }
 
             // 2b) Backup automático na conta — no máximo 1x por semana e só com a conta ligada e logada.
@@ -447,7 +448,7 @@ namespace Cylelix.UI
         async Task CheckJunk()
         {
             long junk = 0;
-            try { junk = await Task.Run(() => { Thread.CurrentThread.Priority = ThreadPriority.Lowest; return AutoClean.QuickJunk(); }); }
+            try { junk = await Task.Run(() => { Thread.CurrentThread.Priority = ThreadPriority.Lowest; try { return AutoClean.QuickJunk(); } finally { Thread.CurrentThread.Priority = ThreadPriority.Normal; } }); }
             catch { return; }
             // 1L << 30 = 1 GiB. The game is checked again because the scan may finish after a game
             // started.
@@ -489,7 +490,7 @@ namespace Cylelix.UI
         async Task CheckUpdates()
         {
             List<AppUpdate> list;
-            try { list = await Task.Run(() => { Thread.CurrentThread.Priority = ThreadPriority.Lowest; return AppUpdater.List(null); }); } catch { return; }
+            try { list = await Task.Run(() => { Thread.CurrentThread.Priority = ThreadPriority.Lowest; try { return AppUpdater.List(null); } finally { Thread.CurrentThread.Priority = ThreadPriority.Normal; } }); } catch { return; }
             if (list == null || list.Count == 0 || GameMode.Current != null) return;
             string names = string.Join(", ", list.Take(3).Select(u => u.Name));
             Balloon(list.Count + (list.Count > 1 ? " programas desatualizados" : " programa desatualizado"),
@@ -517,7 +518,7 @@ namespace Cylelix.UI
         async Task ShowWeekly()
         {
             WeeklyReport.Data d;
-            try { d = await Task.Run(() => { Thread.CurrentThread.Priority = ThreadPriority.Lowest; return WeeklyReport.Build(); }); }
+            try { d = await Task.Run(() => { Thread.CurrentThread.Priority = ThreadPriority.Lowest; try { return WeeklyReport.Build(); } finally { Thread.CurrentThread.Priority = ThreadPriority.Normal; } }); }
             catch (Exception ex) { Log.Error("Relatório semanal", ex); return; }
             // MarkShown only runs once the balloon is actually going to be shown.
             if (GameMode.Current != null) { _reportChecked = false; return; }  // entrou um jogo na hora: avisa outra vez

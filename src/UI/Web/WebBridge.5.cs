@@ -273,10 +273,10 @@ namespace Cylelix.UI.Web
                 {
                     bool on = Bool(a, "on");
                     if (on && (!Cylelix.Core.Account.Enabled || !Cylelix.Core.Account.LoggedIn)) throw new InvalidOperationException("Entre na sua conta Cylelix para participar do ranking.");
-                    // A failure while leaving the ranking is ignored, and the setting below is
-                    // saved either way.
+                    // A failure while leaving the ranking reaches the page and the setting below stays
+                    // as it was, since the score is still on the server's ranking.
                     if (!on && Cylelix.Core.Account.Enabled && Cylelix.Core.Account.LoggedIn)
-                        await Task.Run(() => { try { Cylelix.Core.Account.LeaveRanking(); } catch { } });
+                        await Task.Run(() => Cylelix.Core.Account.LeaveRanking());
                     Cylelix.Core.Settings.Set("ranking.on", on ? "1" : "0");
                     string foi = null;
                     var s = Cylelix.Core.CylelixScore.Last;

@@ -342,18 +342,18 @@ namespace Cylelix.UI
                 Theme.Glow(g, new PointF(b.Right - Theme.S(40), b.Y + b.Height / 2), Theme.S(70), BadgeColor, (int)(55 * a));
                 using (var path = Theme.Round(b, Theme.S(14)))
                 {
-                    using (var bg = new LinearGradientBrush(RectangleF.Inflate(b, 1, 1), Theme.A(Theme.Mix(Theme.Card2, BadgeColor, 0.18), 240), Theme.A(Theme.Card, 240), 0f))
+                    using (var bg = new LinearGradientBrush(RectangleF.Inflate(b, 1, 1), Theme.A(Theme.Mix(Theme.Card2, BadgeColor, 0.18), (int)(240 * a)), Theme.A(Theme.Card, (int)(240 * a)), 0f))
                         g.FillPath(bg, path);
                     using (var border = new Pen(Theme.A(BadgeColor, (int)(150 * a)), 1.3f)) g.DrawPath(border, path);
                 }
                 var iconSq = new RectangleF(b.Right - Theme.S(52), b.Y + Theme.S(16), Theme.S(36), Theme.S(36));
-                using (var ring = new Pen(BadgeColor, Theme.Sf(2))) g.DrawEllipse(ring, iconSq);
+                using (var ring = new Pen(Theme.A(BadgeColor, (int)(255 * a)), Theme.Sf(2))) g.DrawEllipse(ring, iconSq);
                 // The check icon is used only when BadgeColor is exactly Theme.Good. Any other
                 // colour shows the warning icon.
-                Icons.Draw(g, BadgeColor == Theme.Good ? "check" : "warning", RectangleF.Inflate(iconSq, -iconSq.Width * 0.24f, -iconSq.Height * 0.24f), BadgeColor, 1f);
+                Icons.Draw(g, BadgeColor == Theme.Good ? "check" : "warning", RectangleF.Inflate(iconSq, -iconSq.Width * 0.24f, -iconSq.Height * 0.24f), Theme.A(BadgeColor, (int)(255 * a)), 1f);
                 // BadgeTitle is non-null here because geo.Badge requires it.
-                Theme.Text(g, BadgeTitle.ToUpperInvariant(), Theme.Tiny, BadgeColor, new Rectangle((int)b.X + Theme.S(16), (int)b.Y + Theme.S(13), Theme.S(160), Theme.S(18)), TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
-                Theme.Text(g, BadgeText, Theme.Small, Theme.Fore, new Rectangle((int)b.X + Theme.S(16), (int)b.Y + Theme.S(31), Theme.S(160), Theme.S(32)), TextFormatFlags.WordBreak);
+                Theme.Text(g, BadgeTitle.ToUpperInvariant(), Theme.Tiny, Theme.A(BadgeColor, (int)(255 * a)), new Rectangle((int)b.X + Theme.S(16), (int)b.Y + Theme.S(13), Theme.S(160), Theme.S(18)), TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+                Theme.Text(g, BadgeText, Theme.Small, Theme.A(Theme.Fore, (int)(255 * a)), new Rectangle((int)b.X + Theme.S(16), (int)b.Y + Theme.S(31), Theme.S(160), Theme.S(32)), TextFormatFlags.WordBreak);
             }
         }
 

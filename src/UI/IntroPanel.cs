@@ -355,6 +355,8 @@ namespace Cylelix.UI
                         sx += ws[i] + ls;
                     }
             }
+            // GenericTypographic hands out a new copy on every call, so each frame frees its own.
+            fmt.Dispose();
 
             // 8) LOADING BAR + status
             float barPh = Seg(t, 1.5f, 2.0f);

@@ -136,13 +136,17 @@ namespace Cylelix.UI.Pages
                     // The safety step runs only when switching on. Reverting goes ahead without
                     // it.
                     if (on && !await Ui.EnsureSafetyAsync()) return;
+                    // A tweak that fails is logged and the others still run; the user is told
+                    // instead of hearing that the feature was switched.
+                    string erro = null;
                     await Ui.Work((on ? "Ligando: " : "Desligando: ") + title, () =>
                     {
                         foreach (var t in list())
                             try { if (on) t.Apply(); else t.Revert(); }
-                            catch (System.Exception e) { Log.Error(t.Title, e); }
+                            catch (System.Exception e) { Log.Error(t.Title, e); erro = t.Title + ": " + e.Message; }
                     });
-                    Ui.Status(title + (on ? " ligado." : " desligado."));
+                    if (erro != null) Ui.Error("Não foi possível alterar", erro);
+                    else Ui.Status(title + (on ? " ligado." : " desligado."));
                     RefreshCards();
                 });
         }

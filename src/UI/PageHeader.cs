@@ -347,12 +347,13 @@ namespace Cylelix.UI
                     using (var border = new Pen(Theme.A(BadgeColor, (int)(150 * a)), 1.3f)) g.DrawPath(border, path);
                 }
                 var iconSq = new RectangleF(b.Right - Theme.S(52), b.Y + Theme.S(16), Theme.S(36), Theme.S(36));
-                using (var ring = new Pen(Theme.A(BadgeColor, (int)(255 * a)), Theme.Sf(2))) g.DrawEllipse(ring, iconSq);
+                Color badge = Theme.A(BadgeColor, (int)(255 * a));
+                using (var ring = new Pen(badge, Theme.Sf(2))) g.DrawEllipse(ring, iconSq);
                 // The check icon is used only when BadgeColor is exactly Theme.Good. Any other
                 // colour shows the warning icon.
-                Icons.Draw(g, BadgeColor == Theme.Good ? "check" : "warning", RectangleF.Inflate(iconSq, -iconSq.Width * 0.24f, -iconSq.Height * 0.24f), Theme.A(BadgeColor, (int)(255 * a)), 1f);
+                Icons.Draw(g, BadgeColor == Theme.Good ? "check" : "warning", RectangleF.Inflate(iconSq, -iconSq.Width * 0.24f, -iconSq.Height * 0.24f), badge, 1f);
                 // BadgeTitle is non-null here because geo.Badge requires it.
-                Theme.Text(g, BadgeTitle.ToUpperInvariant(), Theme.Tiny, Theme.A(BadgeColor, (int)(255 * a)), new Rectangle((int)b.X + Theme.S(16), (int)b.Y + Theme.S(13), Theme.S(160), Theme.S(18)), TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+                Theme.Text(g, BadgeTitle.ToUpperInvariant(), Theme.Tiny, badge, new Rectangle((int)b.X + Theme.S(16), (int)b.Y + Theme.S(13), Theme.S(160), Theme.S(18)), TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
                 Theme.Text(g, BadgeText, Theme.Small, Theme.A(Theme.Fore, (int)(255 * a)), new Rectangle((int)b.X + Theme.S(16), (int)b.Y + Theme.S(31), Theme.S(160), Theme.S(32)), TextFormatFlags.WordBreak);
             }
         }

@@ -139,7 +139,8 @@ namespace IxsaLio.Tests
         [Fact]
         public void EveryLinkOfTheDispatchAnswersAndAnUnknownCommandIsRefused()
         {
-            // One command of each link: RunCore, RunPages, RunPages2 … RunPages7.
+            // One command of each link: RunCore, RunPages, RunCheckupAndToolPages, RunHistoryReportAndSearch,
+            // RunGamesCloudAndReferral, RunOverlayGameCfgRamAndScore, RunBootBuyAndTelemetry, RunSensors.
             Assert.True(D(Run("overlayCfg")).ContainsKey("pos"));
             Assert.Equal("Teste", D(Run("license"))["customer"]);
             Assert.IsAssignableFrom<IEnumerable>(Run("drivers"));

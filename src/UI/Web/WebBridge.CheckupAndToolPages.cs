@@ -14,9 +14,9 @@ namespace Cylelix.UI.Web
     {
         /// <summary>
         /// Handles this group of page commands. Any command not matched here falls through to
-        /// RunPages3, and a null return means there is no payload.
+        /// RunHistoryReportAndSearch, and a null return means there is no payload.
         /// </summary>
-        async Task<object> RunPages2(string cmd, Dictionary<string, object> a)
+        async Task<object> RunCheckupAndToolPages(string cmd, Dictionary<string, object> a)
         {
             switch (cmd)
             {
@@ -388,7 +388,7 @@ namespace Cylelix.UI.Web
                     try { Process.Start("explorer.exe", "\"" + Brand.DataDir + "\""); } catch { }
                     return null;
             }
-            return await RunPages3(cmd, a);
+            return await RunHistoryReportAndSearch(cmd, a);
         }
 
         static string Vendor(string name)

@@ -15,10 +15,10 @@ namespace Cylelix.UI.Web
     public partial class WebBridge
     {
         /// <summary>
-        /// Routes the page commands handled here; any other command falls through to RunPages5 at
-        /// the end.
+        /// Routes the page commands handled here; any other command falls through to
+        /// RunOverlayGameCfgRamAndScore at the end.
         /// </summary>
-        private async Task<object> RunPages4(string cmd, Dictionary<string, object> a)
+        private async Task<object> RunGamesCloudAndReferral(string cmd, Dictionary<string, object> a)
         {
             switch (cmd) {
             case "games2": return await Task.Run(() => (object)GamesData());
@@ -76,7 +76,7 @@ namespace Cylelix.UI.Web
             // so this always reports ok.
             case "copyText": try { Clipboard.SetText((Str(a, "text") ?? "")); } catch { } return D("ok", true);
             }
-            return await RunPages5(cmd, a);
+            return await RunOverlayGameCfgRamAndScore(cmd, a);
         }
     }
 }

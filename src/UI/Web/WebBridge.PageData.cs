@@ -196,7 +196,7 @@ namespace Cylelix.UI.Web
             return D("level", entry.Level, "cpu", entry.CpuMs, "io", entry.IoBytes);
         }
 
-        private async Task<object> RunPages5(string cmd, Dictionary<string, object> a)
+        private async Task<object> RunOverlayGameCfgRamAndScore(string cmd, Dictionary<string, object> a)
         {
             switch (cmd)
             {
@@ -301,7 +301,7 @@ namespace Cylelix.UI.Web
                 }
                 default:
                     // Commands not handled here go on to the next page group.
-                    return await RunPages6(cmd, a);
+                    return await RunBootBuyAndTelemetry(cmd, a);
             }
         }
 

@@ -360,7 +360,7 @@ namespace Cylelix.UI.Web
                     _main.BeginInvoke(new Action(() => _main.ShowLegalPopup()));
                     return null;
                 default:
-                    return await RunPages2(cmd, a);
+                    return await RunCheckupAndToolPages(cmd, a);
             }
         }
 

@@ -236,7 +236,7 @@ namespace Cylelix.UI.Web
                 "sent", sent);
         }
 
-        private async Task<object> RunPages6(string cmd, Dictionary<string, object> a)
+        private async Task<object> RunBootBuyAndTelemetry(string cmd, Dictionary<string, object> a)
         {
             switch (cmd)
             {
@@ -297,9 +297,9 @@ namespace Cylelix.UI.Web
                     return D("on", true, "id", Online.JsonField(nj, "id") ?? "", "text", Online.JsonField(nj, "text") ?? "",
                         "link", Online.JsonField(nj, "link") ?? "", "kind", Online.JsonField(nj, "kind") ?? "info");
 
-                // Unhandled commands pass down the chain, which ends at RunPages7 returning
+                // Unhandled commands pass down the chain, which ends at RunSensors returning
                 // NotMine.
-                default: return await RunPages7(cmd, a);
+                default: return await RunSensors(cmd, a);
             }
         }
         static bool HasBuyUrl { get { return Online.HasBuyUrl; } }
@@ -333,7 +333,7 @@ namespace Cylelix.UI.Web
                 "id", MachineId.Current, "version", "3.3.2");
         }
 
-        private async Task<object> RunPages7(string cmd, Dictionary<string, object> a)
+        private async Task<object> RunSensors(string cmd, Dictionary<string, object> a)
         {
             switch (cmd)
             {

@@ -127,7 +127,7 @@ namespace Cylelix.UI.Web
         }
 
         /// <summary>Cozinha do histórico e do relatório semanal.</summary>
-        private async System.Threading.Tasks.Task<object> RunPages3(string cmd, Dictionary<string, object> a)
+        private async System.Threading.Tasks.Task<object> RunHistoryReportAndSearch(string cmd, Dictionary<string, object> a)
         {
             switch (cmd)
             {
@@ -153,7 +153,7 @@ namespace Cylelix.UI.Web
                     }
                 case "reportSet": WeeklyReport.Enabled = Bool(a, "on"); return D("on", WeeklyReport.Enabled);
                 case "searchIndex": return await System.Threading.Tasks.Task.Run(SearchIndex);
-                default: return await RunPages4(cmd, a);
+                default: return await RunGamesCloudAndReferral(cmd, a);
             }
         }
 

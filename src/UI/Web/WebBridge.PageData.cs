@@ -147,9 +147,9 @@ namespace Cylelix.UI.Web
                 // by zero) or when the "before" test is itself the newest.
                 int gain = ts.Count > 1 && before.Avg > 0 && !ReferenceEquals(before, after)
                     ? (int)Math.Round((after.Avg - before.Avg) * 100.0 / before.Avg) : 0;
-                return D("game", g.Key, "n", ts.Count, "gain", gain, "first", T(before),
-                    "last", ReferenceEquals(before, after) ? (object)null : T(after),
-                    "all", ts.AsEnumerable().Reverse().Select(T).ToList());
+                return D("game", g.Key, "n", ts.Count, "gain", gain, "first", FpsTestData(before),
+                    "last", ReferenceEquals(before, after) ? (object)null : FpsTestData(after),
+                    "all", ts.AsEnumerable().Reverse().Select(FpsTestData).ToList());
             }).ToList();
             var sessions = Cylelix.Core.GameMode.History(30);
             var sess = sessions.Select(s => (object)D("id", Cylelix.Core.SessionLog.Id(s.Start), "game", s.Game, "exe", s.Exe, "when", DayLabel(s.Start) + " · " + s.Start.ToString("HH:mm"),
@@ -181,7 +181,7 @@ namespace Cylelix.UI.Web
         /// <summary>
         /// "when" is ISO round-trip text for sorting; "date" is for display.
         /// </summary>
-        private static object T(Cylelix.Core.FpsTestResult t)
+        private static object FpsTestData(Cylelix.Core.FpsTestResult t)
         {
             return D("avg", t.Avg, "low", t.Low, "max", t.Max, "label", t.Label,
                 "when", t.When.ToString("o"), "date", t.When.ToString("dd/MM/yyyy HH:mm"));

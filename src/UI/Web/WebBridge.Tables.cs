@@ -213,7 +213,7 @@ namespace Cylelix.UI.Web
             "vmmem","vmmemwsl","searchindexer","wmiprvse","lsm","secure system","dashost","igfxem","nvdisplay.container",
         };
 
-        static object R(ScoreResult r)
+        static object ScoreResultData(ScoreResult r)
         {
             // A missing result serializes as null, not as an object full of defaults.
             return r == null ? null : (object)D(
@@ -228,8 +228,8 @@ namespace Cylelix.UI.Web
             // even with a stored login.
             bool online = Account.Enabled && Account.LoggedIn;
             return D(
-                "last", R(CylelixScore.Last),
-                "best", R(ScoreResult.Load(Settings.Get("score.melhor"))),
+                "last", ScoreResultData(CylelixScore.Last),
+                "best", ScoreResultData(ScoreResult.Load(Settings.Get("score.melhor"))),
                 "ranking", RankingOn && online,
                 "logged", online,
                 "publicName", CylelixScore.PublicName(Account.DisplayName(_main.License)),

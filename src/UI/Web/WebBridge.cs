@@ -113,7 +113,7 @@ namespace Cylelix.UI.Web
                 if (entry.Item1 != null) nav.Add(new Dictionary<string, object> { { "section", entry.Item1 } });
                 string n = entry.Item2.Text;
                 string ico;
-                object kindMap;
+                object kind;
                 var item = new Dictionary<string, object>
                 {
                     { "name", n }, { "icon", IconMap.TryGetValue(entry.Item2.GlyphChar ?? "", out ico) ? ico : "info" },
@@ -131,7 +131,7 @@ namespace Cylelix.UI.Web
                         { "desc", "Compare o seu PC de antes do Cylelix com o de agora: inicialização, memória, programas abertos e FPS dos seus jogos." } });
                 // These entries are added after every entry whose kind is "game". More than one
                 // such entry would repeat them.
-                if (item.TryGetValue("kind", out kindMap) && (kindMap as string) == "game")
+                if (item.TryGetValue("kind", out kind) && (kind as string) == "game")
                 {
                     nav.Add(new Dictionary<string, object> { { "name", "Turbo por jogo" }, { "icon", "rocket" }, { "web", true }, { "kind", "turbo" }, { "badge", "novo" },
                         { "desc", "Escolha o jogo e o Cylelix prepara tudo de uma vez: ajustes, configuração do jogo, limpeza e memória." } });

@@ -124,10 +124,10 @@ namespace Cylelix.UI.Web
                     return D("on", plan.Item1.Select(tw => tw.Title).ToList(), "off", plan.Item2.Select(tw => tw.Title).ToList());
 
                 case "profileRun":
-                    Profile p2 = Profiles.All.FirstOrDefault(x => x.Id == Str(a, "id"))
+                    Profile profile = Profiles.All.FirstOrDefault(x => x.Id == Str(a, "id"))
                         ?? throw new InvalidOperationException("Perfil não encontrado.");
                     if (!await Ui.EnsureSafetyAsync()) throw new OperationCanceledException();
-                    int n = await Ui.Work("Ativando " + p2.Name + "...", () => Profiles.Run(p2, null));
+                    int n = await Ui.Work("Ativando " + profile.Name + "...", () => Profiles.Run(profile, null));
                     return D("n", n);
 
                 case "game":

@@ -218,12 +218,12 @@ namespace Cylelix.UI.Web
                     var msg = await Ui.Work("Aplicando a configuração recomendada...", () => Cylelix.Core.GameConfigs.Apply(Str(a, "id")));
                     // The configs are scanned again after applying, so the page gets the new
                     // current values and backup state.
-                    var d0 = (Dictionary<string, object>)CfgData(); d0["msg"] = msg; return d0;
+                    var data = (Dictionary<string, object>)CfgData(); data["msg"] = msg; return data;
                 }
                 case "gameCfgUndo":
                 {
                     var msg = await Ui.Work("Voltando a configuração de antes...", () => Cylelix.Core.GameConfigs.Undo(Str(a, "id")));
-                    var d0 = (Dictionary<string, object>)CfgData(); d0["msg"] = msg; return d0;
+                    var data = (Dictionary<string, object>)CfgData(); data["msg"] = msg; return data;
                 }
                 case "exclusiveDismiss":
                     // Clearing the stored list makes ExclusiveInfo return null, which hides the
@@ -251,7 +251,7 @@ namespace Cylelix.UI.Web
                     // When nothing was closed the message says so instead of reporting freed RAM.
                     var msgR = killed == 0 ? prettyR + " não pôde ser fechado (talvez precise fechar pelo próprio programa)."
                         : string.Format("{0} fechado. {1} MB de RAM liberados.", prettyR, freedR);
-                    var d0 = (Dictionary<string, object>)RamData(); d0["msg"] = msgR; return d0;
+                    var data = (Dictionary<string, object>)RamData(); data["msg"] = msgR; return data;
                 }
                 case "scoreGet":
                     return ScoreData(null);

@@ -21,7 +21,7 @@ namespace Cylelix.UI.Web
         private async Task<object> RunGamesCloudAndReferral(string cmd, Dictionary<string, object> a)
         {
             switch (cmd) {
-            case "games2": return await Task.Run(() => (object)GamesData());
+            case "games2": return await Task.Run(() => GamesData());
             case "fpsArm": FpsTest.Armed = Bool(a, "on"); return GamesData();
             case "fpsDelete": FpsTest.Delete(Str(a, "when")); return GamesData();
             case "sampleSet": Overlay.Sampling = Bool(a, "on"); return GamesData();

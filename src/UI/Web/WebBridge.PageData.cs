@@ -212,7 +212,7 @@ namespace Cylelix.UI.Web
                     Overlay.Move(Bool(a, "on"));
                     return OverlayData();
                 case "gameCfg":
-                    return await Task.Run(() => (object)CfgData());
+                    return await Task.Run(() => CfgData());
                 case "gameCfgApply":
                 {
                     var msg = await Ui.Work("Aplicando a configuração recomendada...", () => Cylelix.Core.GameConfigs.Apply(Str(a, "id")));

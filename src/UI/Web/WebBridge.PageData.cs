@@ -109,7 +109,7 @@ namespace Cylelix.UI.Web
                     "icon", SecurityIcon(c.Id),
                     "status", c.State == Cylelix.Core.SecState.Ok ? "ok" : c.State == Cylelix.Core.SecState.Warn ? "warn" : c.State == Cylelix.Core.SecState.Bad ? "bad" : "info",
                     "badge", c.State == Cylelix.Core.SecState.Ok ? "Protegido" : c.State == Cylelix.Core.SecState.Warn ? "Atenção" : c.State == Cylelix.Core.SecState.Bad ? "Desprotegido" : "Sem informação",
-                    "link", string.IsNullOrEmpty(c.OpenTarget) ? (object)null : c.OpenLabel, "url", c.OpenTarget))
+                    "link", string.IsNullOrEmpty(c.OpenTarget) ? null : c.OpenLabel, "url", c.OpenTarget))
                 .ToList();
             // Only Ok counts here, so Unknown lowers the score. Nothing is fixable from this
             // board.
@@ -148,7 +148,7 @@ namespace Cylelix.UI.Web
                 int gain = ts.Count > 1 && before.Avg > 0 && !ReferenceEquals(before, after)
                     ? (int)Math.Round((after.Avg - before.Avg) * 100.0 / before.Avg) : 0;
                 return D("game", g.Key, "n", ts.Count, "gain", gain, "first", FpsTestData(before),
-                    "last", ReferenceEquals(before, after) ? (object)null : FpsTestData(after),
+                    "last", ReferenceEquals(before, after) ? null : FpsTestData(after),
                     "all", ts.AsEnumerable().Reverse().Select(FpsTestData).ToList());
             }).ToList();
             var sessions = Cylelix.Core.GameMode.History(30);

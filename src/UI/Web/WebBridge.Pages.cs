@@ -293,7 +293,7 @@ namespace Cylelix.UI.Web
                     try { Clipboard.SetText(MachineId.Current); } catch { }
                     return D("msg", "ID do PC copiado.");
                 case "whatsapp":
-                    Cylelix.UI.Pages.LicensePage.OpenUrl("https://wa.me/5500000000000?text=" + Uri.EscapeDataString("Olá! Preciso de ajuda com o IxsaLio. Meu ID: " + MachineId.Current));
+                    Cylelix.UI.Pages.LicensePage.OpenUrl("https://wa.me/" + SupportWhats + "?text=" + Uri.EscapeDataString("Olá! Preciso de ajuda com o IxsaLio. Meu ID: " + MachineId.Current));
                     return null;
                 case "checkUpdates":
                     await _main.CheckForUpdates(true);

@@ -285,7 +285,7 @@ namespace Cylelix.UI.Web
         internal static string BackupText(out int n)
         {
             var sb = new System.Text.StringBuilder();
-            sb.AppendLine("# Backup do IxsaLio 3.3.2 - " + DateTime.Now.ToString("dd/MM/yyyy HH:mm"));
+            sb.AppendLine("# Backup do IxsaLio " + Brand.Version + " - " + DateTime.Now.ToString("dd/MM/yyyy HH:mm"));
             sb.AppendLine("# Guarda os ajustes ligados e as suas preferências. Não guarda licença, senha nem dados da conta.");
             n = 0;
             foreach (var t in TweakCatalog.All)

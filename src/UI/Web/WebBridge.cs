@@ -170,7 +170,7 @@ namespace Cylelix.UI.Web
             return new Dictionary<string, object> {
                 { "look", Look() },
                 { "name", name }, { "first", name.Split(' ')[0] }, { "license", licText },
-                { "version", "3.3.2" }, { "avatar", Cylelix.Core.Account.CachedAvatar }, { "gpu", gpu },
+                { "version", Cylelix.Core.Brand.Version }, { "avatar", Cylelix.Core.Account.CachedAvatar }, { "gpu", gpu },
                 { "ram", string.Format("{0:0.#} GB no total", mem.TotalMb / 1024d) },
                 { "sys", new List<object> { new[]{"Sistema", tOs.Result}, new[]{"Processador", cpu}, new[]{"Placa de vídeo", gpu}, new[]{"Memória", string.Format("{0:0.#} GB", mem.TotalMb / 1024d)}, new[]{"Placa-mãe", tBoard.Result}, new[]{"Disco C:", tDrive.Result}, new[]{"Ligado há", Cylelix.Core.Format.Duration(Cylelix.Core.SysInfo.Uptime)} } },
                 { "nav", nav },

@@ -28,7 +28,7 @@ namespace Cylelix.UI.Pages
             _status.Toggled += delegate(bool on)
             {
                 GameMode.AutoEnabled = on;
-                _status.Refresh2();
+                _status.RefreshState();
                 Ui.Status(on ? "Modo Jogo automático ligado." : "Modo Jogo automático desligado.", false);
             };
             Body.Add(_status);
@@ -91,7 +91,7 @@ namespace Cylelix.UI.Pages
             Ui.Post(delegate
             {
                 if (IsDisposed) return;
-                _status.Refresh2();
+                _status.RefreshState();
                 RenderHistory();
             });
         }
@@ -103,7 +103,7 @@ namespace Cylelix.UI.Pages
 
         void SyncToggles()
         {
-            _status.Refresh2();
+            _status.RefreshState();
             _trayRow.Switch.Checked = TrayIcon.CloseToTray;
             _alertsRow.Switch.Checked = TrayIcon.Alerts;
             // AutoStartOn counts as on only when it is exactly true, so an unknown state shows as
@@ -314,7 +314,7 @@ namespace Cylelix.UI.Pages
 
         public int HeightFor(int width) { return Theme.S(150); }
 
-        public void Refresh2()
+        public void RefreshState()
         {
             _switch.Checked = GameMode.AutoEnabled;
             Anim.Request(this);

@@ -498,7 +498,7 @@ namespace Cylelix.UI.Pages
         /// U+2212, which CompareColor checks. Example: 32.4 s before and 28.1 s after gives "−4.3
         /// s".
         /// </summary>
-        private string D(double before, double after, string unit, string fmt)
+        private string Diff(double before, double after, string unit, string fmt)
         {
             if (!_hasCompare) return "meça de novo";
             double d = after - before;
@@ -510,7 +510,7 @@ namespace Cylelix.UI.Pages
         {
             var all = Measurements.Load();
             var rows = new System.Collections.Generic.List<string[]>();
-            // This must be set before the rows are built, because D and CompareColor both read it.
+            // This must be set before the rows are built, because Diff and CompareColor both read it.
             // With a single measurement every difference reads "meça de novo".
             _hasCompare = all.Count > 1;
 
@@ -533,15 +533,15 @@ namespace Cylelix.UI.Pages
             rows.Add(new[] { "Tempo de boot",
                 a.BootMs > 0 ? Format.Seconds(a.BootMs) : "—",
                 b.BootMs > 0 ? Format.Seconds(b.BootMs) : "—",
-                a.BootMs > 0 && b.BootMs > 0 ? D(a.BootMs / 1000.0, b.BootMs / 1000.0, " s", "0.0") : "—" });
-            rows.Add(new[] { "RAM em uso", a.RamUsedMb + " MB", b.RamUsedMb + " MB", D(a.RamUsedMb, b.RamUsedMb, " MB", "0") });
-            rows.Add(new[] { "Processos abertos", a.Processes.ToString(), b.Processes.ToString(), D(a.Processes, b.Processes, "", "0") });
-            rows.Add(new[] { "Serviços rodando", a.Services.ToString(), b.Services.ToString(), D(a.Services, b.Services, "", "0") });
-            rows.Add(new[] { "Apps na inicialização", a.StartupApps.ToString(), b.StartupApps.ToString(), D(a.StartupApps, b.StartupApps, "", "0") });
+                a.BootMs > 0 && b.BootMs > 0 ? Diff(a.BootMs / 1000.0, b.BootMs / 1000.0, " s", "0.0") : "—" });
+            rows.Add(new[] { "RAM em uso", a.RamUsedMb + " MB", b.RamUsedMb + " MB", Diff(a.RamUsedMb, b.RamUsedMb, " MB", "0") });
+            rows.Add(new[] { "Processos abertos", a.Processes.ToString(), b.Processes.ToString(), Diff(a.Processes, b.Processes, "", "0") });
+            rows.Add(new[] { "Serviços rodando", a.Services.ToString(), b.Services.ToString(), Diff(a.Services, b.Services, "", "0") });
+            rows.Add(new[] { "Apps na inicialização", a.StartupApps.ToString(), b.StartupApps.ToString(), Diff(a.StartupApps, b.StartupApps, "", "0") });
             // Multiplying by 1024L keeps the byte count in long arithmetic. The difference uses
             // GB, so 51200 MB becomes 50.0 GB.
             rows.Add(new[] { "Espaço livre no C:", Format.Bytes(a.FreeDiskMb * 1024L * 1024L),
-                Format.Bytes(b.FreeDiskMb * 1024L * 1024L), D(a.FreeDiskMb / 1024.0, b.FreeDiskMb / 1024.0, " GB", "0.0") });
+                Format.Bytes(b.FreeDiskMb * 1024L * 1024L), Diff(a.FreeDiskMb / 1024.0, b.FreeDiskMb / 1024.0, " GB", "0.0") });
 
             _compare.Header = new[] { "Métrica", "Antes · " + a.Date.ToString("dd/MM HH:mm"), "Agora · " + b.Date.ToString("dd/MM HH:mm"), "Diferença" };
             _compare.SetRows(rows);
@@ -550,7 +550,7 @@ namespace Cylelix.UI.Pages
 
         private System.Drawing.Color CompareColor(int row, int col)
         {
-            // Column 3 holds the text built by D, which starts with the true minus sign (U+2212),
+            // Column 3 holds the text built by Diff, which starts with the true minus sign (U+2212),
             // not a hyphen. The row index selects the entry in _lowerBetter, so rows past that
             // array or past the table keep the default colour.
             if (col != 3 || !_hasCompare || row >= _lowerBetter.Length || row >= _compare.Rows.Count) return Theme.Fore;

@@ -38,9 +38,9 @@ namespace Cylelix.UI.Pages
         /// a and b must be non-null, because their Short names are written into the picker labels
         /// straight away.
         /// </summary>
-        public void SetPair(Gpu a, Gpu b, bool putFirst = false) {
-            A = a; B = b; AIsMine = putFirst;
-            _pickA.Text = a.Short + (putFirst ? "  (a sua)" : "");
+        public void SetPair(Gpu a, Gpu b, bool aIsMine = false) {
+            A = a; B = b; AIsMine = aIsMine;
+            _pickA.Text = a.Short + (aIsMine ? "  (a sua)" : "");
             _pickB.Text = b.Short;
             // Restarts the animation from zero. StepMore brings _t back to 1, and bars and the
             // verdict number grow with it.

@@ -36,7 +36,7 @@ namespace Cylelix.UI.Pages
                 var upgrade = GpuData.All.LastOrDefault(g => g.Brand == mine.Brand && g.Score >= mine.Score * 1.4)
                            ?? GpuData.All.LastOrDefault(g => g.Score >= mine.Score * 1.4)
                            ?? GpuData.All.First();
-                _cmp.SetPair(mine, upgrade, putFirst: true);
+                _cmp.SetPair(mine, upgrade, aIsMine: true);
             }
         }
     }

@@ -402,11 +402,11 @@ namespace Cylelix.UI.Pages {
             // dropped. The rest of the category follows without the pinned ones, so nothing
             // appears twice.
             string[] pinned = { "game.mouse", "input.usbsuspend", "input.keydelay", "game.stickykeys", "input.sens11" };
-            var ids = pinned.Select(delegate (string id) { return TweakCatalog.All.FirstOrDefault(delegate (Tweak t) { return t.Id == id; }); }).Where(delegate (Tweak t) { return t != null; })
+            var tweaks = pinned.Select(delegate (string id) { return TweakCatalog.All.FirstOrDefault(delegate (Tweak t) { return t.Id == id; }); }).Where(delegate (Tweak t) { return t != null; })
                 .Concat(TweakCatalog.ByCategory("Mouse e teclado").Where(delegate (Tweak t) { return !pinned.Contains(t.Id); }));
 
             Body.Add(new SectionHeader("Ajustes") { Sub = "Cada um pode ser desfeito quando quiser. Nenhum precisa reiniciar o PC." });
-            foreach (var t in ids) {
+            foreach (var t in tweaks) {
                 var row = new TweakRow(t);
                 Ui.BindTweakRow(row);
                 _rows.Add(row);

@@ -105,8 +105,8 @@ namespace Cylelix.UI.Pages
             int tx = Pad + Theme.S(48), tw = Width - tx - Pad - Switch.Width - Theme.S(16);
             Theme.Text(g, _item.DisplayName, Theme.H2, _item.Enabled ? Theme.Fore : Theme.Dim, new Rectangle(tx, Theme.S(10), tw, Theme.S(22)), TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
             // The publisher and separator are dropped when no publisher is known.
-            string meta2 = (string.IsNullOrEmpty(_item.Publisher) ? "" : _item.Publisher + " · ") + _item.Location;
-            Theme.Text(g, meta2, Theme.Small, Theme.Dim, new Rectangle(tx, Theme.S(32), tw, Theme.S(18)), TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+            string meta = (string.IsNullOrEmpty(_item.Publisher) ? "" : _item.Publisher + " · ") + _item.Location;
+            Theme.Text(g, meta, Theme.Small, Theme.Dim, new Rectangle(tx, Theme.S(32), tw, Theme.S(18)), TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
             // PathEllipsis shortens the command in the middle, so both ends stay visible.
             Theme.Text(g, _item.Command, Theme.Small, Theme.Faint, new Rectangle(tx, Theme.S(50), tw, Theme.S(18)), TextFormatFlags.PathEllipsis | TextFormatFlags.VerticalCenter);
         }

@@ -40,11 +40,11 @@ namespace Cylelix.UI.Pages
             Header.Hero = true;
 
             _restore = new StatCard("Pontos de restauração", "shield", Theme.Good, "Criar ponto",
-                                    new System.Action(CreateRestore));
+                                    CreateRestore);
             _junk = new StatCard("Arquivos para limpar", "sparkles", Theme.Warn, "Limpar",
-                                 new System.Action(QuickClean));
+                                 QuickClean);
             _ram = new StatCard("Memória RAM", "memory", Theme.Violet, "Liberar memória",
-                                new System.Action(FreeRam));
+                                FreeRam);
 
             _cockpit.Go.Click += (s, e) => OneClick();
             Body.Add(_cockpit);
@@ -215,7 +215,7 @@ namespace Cylelix.UI.Pages
                 bool hasGpu = _iGpu >= 0;
                 // The main gauge follows the graphics card when a GPU series exists and the
                 // processor otherwise.
-                float gauge = hasGpu ? (float)_perf.GpuPercent() : cpu;
+                float gauge = hasGpu ? _perf.GpuPercent() : cpu;
                 // The two memory figures are used and free, for example 16384 MB total with 6144
                 // MB used gives "6.0 GB" and "10.0 GB".
                 _cockpit.SetLive(

@@ -65,10 +65,9 @@ namespace Cylelix.UI.Pages
             foreach (var brand in new[] { "NVIDIA", "AMD", "Intel" }) {
                 var group = new ToolStripMenuItem(brand) { ForeColor = Theme.Fore };
                 foreach (var g in GpuData.All.Where(x => x.Brand == brand)) {
-                    var gg = g;
                     // Both cards currently in the duel show a check mark.
                     var it = new ToolStripMenuItem(g.Short) { ForeColor = Theme.Fore, Checked = g == A || g == B };
-                    it.Click += (s, e) => chosen(gg);
+                    it.Click += (s, e) => chosen(g);
                     group.DropDownItems.Add(it);
                 }
                 if (group.DropDown is ToolStripDropDownMenu dd) {

@@ -62,7 +62,6 @@ namespace Cylelix.UI.Pages {
             Body.Add(_searchCard);
             Body.Add(_count);
             foreach (var p in progs) {
-                var prog = p;
                 // Null or empty parts are dropped before joining so no stray " · " separators
                 // appear. With no publisher, only the version and date are joined.
                 string pub = string.Join(" · ", new[] { p.Publisher, string.IsNullOrEmpty(p.Version) ? null : "v" + p.Version, FormatDate(p.InstallDate) }.Where(delegate (string x) { return !string.IsNullOrEmpty(x); }));
@@ -71,7 +70,7 @@ namespace Cylelix.UI.Pages {
                 ListRow row = null;
                 // SizeKb is in kilobytes and is converted to bytes for display. A size of 0 or
                 // less shows a dash instead of "0 B".
-                row = new ListRow("grid", p.Name, pub, p.SizeKb > 0 ? Format.Bytes(p.SizeKb * 1024) : "—", "Desinstalar", delegate { Uninstall(prog, row); });
+                row = new ListRow("grid", p.Name, pub, p.SizeKb > 0 ? Format.Bytes(p.SizeKb * 1024) : "—", "Desinstalar", delegate { Uninstall(p, row); });
                 _rows.Add(Tuple.Create(p, row));
                 Body.Add(row);
             }

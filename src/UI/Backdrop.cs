@@ -72,17 +72,17 @@ namespace Cylelix.UI
                     float step = Theme.Sf(22);
                     // A fixed grid offset by half a step, so every render places the stars in the
                     // same spots.
-                    for (float sy2 = step / 2; sy2 < h; sy2 += step)
-                        for (float sx2 = step / 2; sx2 < w; sx2 += step)
+                    for (float sy = step / 2; sy < h; sy += step)
+                        for (float sx = step / 2; sx < w; sx += step)
                         {
                             // The distance to the main glow at (0.92w, 0.02h) is scaled per axis:
                             // at 0 the alpha is 24, from 0.83 on it is 6, halved in the sober
                             // look.
-                            float dist = (float)Math.Sqrt(Math.Pow((sx2 - w * 0.92f) / w, 2) + Math.Pow((sy2 - h * 0.02f) / h, 2));
+                            float dist = (float)Math.Sqrt(Math.Pow((sx - w * 0.92f) / w, 2) + Math.Pow((sy - h * 0.02f) / h, 2));
                             float a = 1f - Math.Min(1f, dist * 1.2f);
                             int al = (int)((6 + 18 * a) * (Theme.Sober ? 0.5f : 1f));
                             using (var b = new SolidBrush(Theme.A(Theme.Ice, al)))
-                                g.FillRectangle(b, sx2, sy2, Theme.Sf(1.2f), Theme.Sf(1.2f));
+                                g.FillRectangle(b, sx, sy, Theme.Sf(1.2f), Theme.Sf(1.2f));
                         }
                     // Drawn after the stars, so they fade out toward the bottom too.
                     FadeBottom(g, w, h); // no hard junction with the bottom bar

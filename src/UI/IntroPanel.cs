@@ -81,9 +81,9 @@ namespace Cylelix.UI
             // normalized distance of about 0.53 (1/1.9), and dots at alpha 2 or less are skipped.
             // Distance is taken in fractions of width and height, so the falloff is elliptical on
             // non-square panels.
-            float a1 = Theme.Sf(20);
-            for (float yy = a1 / 2f; yy < Height; yy += a1)
-                for (float xx = a1 / 2f; xx < Width; xx += a1)
+            float step = Theme.Sf(20);
+            for (float yy = step / 2f; yy < Height; yy += step)
+                for (float xx = step / 2f; xx < Width; xx += step)
                 {
                     float d = (float)Math.Sqrt(Math.Pow((xx - Width / 2f) / Width, 2) + Math.Pow((yy - Cy) / Height, 2));
                     int al = (int)(36 * Math.Max(0, 1 - d * 1.9));

@@ -23,11 +23,11 @@ namespace Cylelix.UI
         /// Star positions are fractions of the panel size, so the field rescales on resize without
         /// being regenerated.
         /// </summary>
-        private readonly PointF[] _p = Enumerable.Range(0, 40).Select(_ => new PointF((float)Rng.NextDouble(), (float)Rng.NextDouble())).ToArray();
+        private readonly PointF[] _starPos = Enumerable.Range(0, 40).Select(_ => new PointF((float)Rng.NextDouble(), (float)Rng.NextDouble())).ToArray();
         /// <summary>
         /// Drift speeds run from 0.015 to 0.055 panel heights per unit of _time.
         /// </summary>
-        private readonly float[] _s = Enumerable.Range(0, 40).Select(_ => 0.015f + (float)Rng.NextDouble() * 0.04f).ToArray();
+        private readonly float[] _starSpeed = Enumerable.Range(0, 40).Select(_ => 0.015f + (float)Rng.NextDouble() * 0.04f).ToArray();
 
         private float _appear;
         private float _time;
@@ -118,13 +118,13 @@ namespace Cylelix.UI
             // Stars (Full only)
             if (full)
             {
-                for (int i = 0; i < _p.Length; i++)
+                for (int i = 0; i < _starPos.Length; i++)
                 {
                     // C# % keeps the sign of the dividend, so a negative result is shifted back
                     // into [0,1); e.g. 0.2 - 0.5 = -0.3 wraps to 0.7.
-                    float yy = (_p[i].Y - t * _s[i]) % 1f;
+                    float yy = (_starPos[i].Y - t * _starSpeed[i]) % 1f;
                     if (yy < 0) yy += 1f;
-                    var pt = new PointF(_p[i].X * Width + (float)Math.Sin(t + i) * Theme.Sf(6), yy * Height);
+                    var pt = new PointF(_starPos[i].X * Width + (float)Math.Sin(t + i) * Theme.Sf(6), yy * Height);
                     float tw = 0.5f + 0.5f * (float)Math.Sin(t * 2.2 + i * 1.3);
                     // Twinkle tw is 0..1, giving alpha 50..160 before the fade-in factor; every
                     // third star uses Accent2.

@@ -24,11 +24,11 @@ namespace Cylelix.UI
         private static readonly Random Rng = new Random(11);
         private readonly Layer _layer = new Layer();
 
-        private readonly PointF[] _p = Enumerable.Range(0, 46).Select(_ => new PointF((float)Rng.NextDouble(), (float)Rng.NextDouble())).ToArray();
+        private readonly PointF[] _dustPos = Enumerable.Range(0, 46).Select(_ => new PointF((float)Rng.NextDouble(), (float)Rng.NextDouble())).ToArray();
         /// <summary>
         /// Drift speeds run from 0.02 to 0.07 panel heights per second of timeline.
         /// </summary>
-        private readonly float[] _ps = Enumerable.Range(0, 46).Select(_ => 0.02f + (float)Rng.NextDouble() * 0.05f).ToArray();
+        private readonly float[] _dustSpeed = Enumerable.Range(0, 46).Select(_ => 0.02f + (float)Rng.NextDouble() * 0.05f).ToArray();
 
         // Ray sparks: per-index angle with a little jitter
         private readonly float[] _spark = Enumerable.Range(0, 18)
@@ -219,13 +219,13 @@ namespace Cylelix.UI
             if (full && t > 0.6f)
             {
                 float a = Seg(t, 0.6f, 1.4f);
-                for (int i = 0; i < _p.Length; i++)
+                for (int i = 0; i < _dustPos.Length; i++)
                 {
                     // Same wrap as the splash stars: a negative remainder is shifted back into
                     // [0,1).
-                    float yy = (_p[i].Y - t * _ps[i]) % 1f;
+                    float yy = (_dustPos[i].Y - t * _dustSpeed[i]) % 1f;
                     if (yy < 0) yy += 1f;
-                    var pt = new PointF(_p[i].X * Width, yy * Height);
+                    var pt = new PointF(_dustPos[i].X * Width, yy * Height);
                     float tw = 0.5f + 0.5f * (float)Math.Sin(t * 2.4 + i);
                     Theme.Glow(g, pt, Theme.S(5), i % 4 == 0 ? Theme.Gold : Theme.Ice, (int)((40 + 110 * tw) * a));
                 }

@@ -34,7 +34,7 @@ namespace Cylelix.UI
         private readonly float[] _spark = Enumerable.Range(0, 18)
             .Select(i => i * 20f + (float)Rng.NextDouble() * 12f).ToArray();
 
-        private float _t;
+        private float _time;
         public string Status = "";
         private static readonly Font NameFont = BrandFonts.Get("Cylelix Archivo", 40, FontStyle.Regular);
         private static readonly Font SubFont = BrandFonts.Get("Cylelix Inter SB", 11.5f, FontStyle.Regular);
@@ -43,7 +43,7 @@ namespace Cylelix.UI
         {
             // Every segment in OnPaint ends by 2.0, so any start value of 2.0 or more shows the
             // settled frame; Full and Light start at 0 and play every phase.
-            _t = Anim.Mode == AnimMode.Off ? 3.0f : 0f; // Off: skip straight to the final state
+            _time = Anim.Mode == AnimMode.Off ? 3.0f : 0f; // Off: skip straight to the final state
             Kick();
         }
 
@@ -53,7 +53,7 @@ namespace Cylelix.UI
             if (!Anim.OnScreen(this)) return true;
 
             // Light plays the same timeline faster.
-            _t += Anim.Mode == AnimMode.Light ? dt * 2.2f : dt;
+            _time += Anim.Mode == AnimMode.Light ? dt * 2.2f : dt;
             // Always true, because the bar sweep, the rotations and the float never settle, so
             // stepping never stops.
             return true;
@@ -144,7 +144,7 @@ namespace Cylelix.UI
             Theme.Smooth(g);
             _layer.Draw(g, Width, Height, "intro", PaintStatic);
 
-            float t = _t, cx = Width / 2f, cy = Cy;
+            float t = _time, cx = Width / 2f, cy = Cy;
             bool full = Anim.Mode == AnimMode.Full;
 
             // 1) BEAM OF LIGHT: grows from the node > stays as a line > disappears

@@ -23,10 +23,10 @@ namespace Cylelix.UI
         /// </summary>
         int _score = -1, _applied, _total, _pending;
         /// <summary>
-        /// _t starts past 3.2, the end of the needle timeline, so nothing animates before the first
+        /// _needleTime starts past 3.2, the end of the needle timeline, so nothing animates before the first
         /// score.
         /// </summary>
-        float _shown, _t = 10f, _from = -120f, _pulse;
+        float _shown, _needleTime = 10f, _from = -120f, _pulse;
         float _left, _right;
         string _leftTitle = "PLACA DE VÍDEO", _leftSub = "";
         string _rightTitle = "MEMÓRIA", _rightSub = "";
@@ -58,7 +58,7 @@ namespace Cylelix.UI
             if (score == _score) { Invalidate(); return; }
             _from = first ? -120f : CurrentAngle();
             _score = score;
-            _t = first ? 0f : 1f;
+            _needleTime = first ? 0f : 1f;
             Kick(); Invalidate();
         }
 
@@ -68,7 +68,7 @@ namespace Cylelix.UI
             // Does nothing before the first score or when animation is off.
             if (_score < 0 || Anim.Mode == AnimMode.Off) return;
             _from = -120f;
-            _t = 0f;
+            _needleTime = 0f;
             Kick();
         }
 
@@ -91,7 +91,7 @@ namespace Cylelix.UI
         {
             // Math.Max keeps the unset score of -1 at 0, which is -120 degrees.
             float target = AngleFor(Math.Max(0, _score));
-            float t = _t;
+            float t = _needleTime;
             if (t < 1.0f) return _from + (120f - _from) * Ease(t / 1.0f);            // sweep to max
             // Example: score 50 gives target 0 degrees; at t = 1.3, Ease(0.5) = 0.875, so the
             // angle is 120 - 120 * 0.875 = 15.
@@ -105,8 +105,8 @@ namespace Cylelix.UI
         {
             // 3.2 must match the last phase boundary in CurrentAngle, or the needle stops early or
             // keeps requesting frames.
-            bool animating = _t < 3.2f;
-            if (animating) _t += dt;
+            bool animating = _needleTime < 3.2f;
+            if (animating) _needleTime += dt;
             if (_pending > 0 && Anim.Mode == AnimMode.Full) _pulse += dt;
             // The pending pulse keeps frames coming only in Full mode and only while visible.
             return animating || (_pending > 0 && Anim.Mode == AnimMode.Full && Visible);
@@ -200,7 +200,7 @@ namespace Cylelix.UI
             _shown = v;
 
             // Big score readout.
-            string val = _score < 0 ? "—" : (_t < 1.6f ? Math.Round(v) : (double)_score).ToString("0");
+            string val = _score < 0 ? "—" : (_needleTime < 1.6f ? Math.Round(v) : (double)_score).ToString("0");
             Theme.Text(g, "DESEMPENHO DO PC", Theme.Tiny, Theme.Accent2,
                 new Rectangle((int)(cx - r), (int)(cy - r * 0.44f), (int)(r * 2f), Theme.S(16)), TextFormatFlags.HorizontalCenter);
             Theme.Text(g, val, BigFont, Color.White,

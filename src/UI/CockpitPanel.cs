@@ -396,7 +396,7 @@ namespace Cylelix.UI
         /// </summary>
         bool? _on;
         bool _busy;
-        float _k;
+        float _knobPos;
         readonly string _tag;
         public string Info = "";
 
@@ -417,16 +417,16 @@ namespace Cylelix.UI
             try { _on = await System.Threading.Tasks.Task.Run(_read); }
             catch { _on = null; }
             // Snaps the knob without animation on load.
-            _k = _on == true ? 1 : 0;
+            _knobPos = _on == true ? 1 : 0;
             Invalidate();
         }
 
         protected override bool StepMore(float dt)
         {
             float target = _on == true ? 1 : 0;
-            _k = Anim.Approach(_k, target, dt, 9f);
+            _knobPos = Anim.Approach(_knobPos, target, dt, 9f);
             // Keeps animating until the knob is within 0.01 of its target.
-            return Math.Abs(_k - target) > 0.01f;
+            return Math.Abs(_knobPos - target) > 0.01f;
         }
 
         protected override async void OnClick(EventArgs e)
@@ -469,7 +469,7 @@ namespace Cylelix.UI
             // Technical sweep toggle: recessed bay, rounded corners, sliding knob.
             var track = new RectangleF(Width - pad - Theme.S(58), Height - pad - Theme.S(28),
                                        Theme.S(58), Theme.S(28));
-            float k = Anim.EaseOutCubic(_k);
+            float k = Anim.EaseOutCubic(_knobPos);
             using (var path = Theme.Round(track, Theme.S(7)))
             {
                 var trackCol = Theme.Mix(Theme.Hex("#2A3656"), Theme.Cyan, k);

@@ -200,7 +200,7 @@ namespace Cylelix.UI
             _shown = v;
 
             // Big score readout.
-            string val = _score < 0 ? "—" : (_needleTime < 1.6f ? Math.Round(v) : (double)_score).ToString("0");
+            string val = _score < 0 ? "—" : (_needleTime < 1.6f ? Math.Round(v) : _score).ToString("0");
             Theme.Text(g, "DESEMPENHO DO PC", Theme.Tiny, Theme.Accent2,
                 new Rectangle((int)(cx - r), (int)(cy - r * 0.44f), (int)(r * 2f), Theme.S(16)), TextFormatFlags.HorizontalCenter);
             Theme.Text(g, val, BigFont, Color.White,

@@ -16,12 +16,12 @@ namespace Cylelix.UI
     public static class BrandFonts
     {
         /// <summary>
-        /// Sora and SoraSB name the same family.
+        /// Ui and InterSemiBold name the same family.
         /// </summary>
-        public const string Sora = "Cylelix Inter SB"; // UI
-        public const string SoraSB = "Cylelix Inter SB";
-        public const string SoraXB = "Cylelix Archivo";  // display
-        public const string Manrope = "Cylelix Inter";
+        public const string Ui = "Cylelix Inter SB"; // UI
+        public const string InterSemiBold = "Cylelix Inter SB";
+        public const string Archivo = "Cylelix Archivo";  // display
+        public const string Inter = "Cylelix Inter";
 
         [DllImport("gdi32.dll")] private static extern IntPtr AddFontMemResourceEx(IntPtr pbFont, uint cbFont, IntPtr pdv, ref uint pcFonts);
         private static readonly PrivateFontCollection Pfc = new PrivateFontCollection();
@@ -97,9 +97,9 @@ namespace Cylelix.UI
                 }
             }
             catch { }
-            // Also reached after any exception; Manrope maps to Segoe UI, every other name to
+            // Also reached after any exception; Inter maps to Segoe UI, every other name to
             // Segoe UI Semibold.
-            return new Font(family == Manrope ? "Segoe UI" : "Segoe UI Semibold", size, style);
+            return new Font(family == Inter ? "Segoe UI" : "Segoe UI Semibold", size, style);
         }
     }
 }

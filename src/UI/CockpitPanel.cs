@@ -14,8 +14,8 @@ namespace Cylelix.UI
     /// </summary>
     public class CockpitPanel : NControl, IAutoHeight
     {
-        static readonly Font BigFont = BrandFonts.Get("Cylelix Archivo", 52f, FontStyle.Regular);
-        static readonly Font MidFont = BrandFonts.Get("Cylelix Archivo", 22f, FontStyle.Regular);
+        static readonly Font BigFont = BrandFonts.Get(BrandFonts.Archivo, 52f, FontStyle.Regular);
+        static readonly Font MidFont = BrandFonts.Get(BrandFonts.Archivo, 22f, FontStyle.Regular);
         public readonly GoldButton Go = new GoldButton("OTIMIZAR AGORA");
         /// <summary>
         /// _score of -1 means no score has arrived yet; painting shows "—" and hides the needle

@@ -36,8 +36,8 @@ namespace Cylelix.UI
 
         private float _time;
         public string Status = "";
-        private static readonly Font NameFont = BrandFonts.Get("Cylelix Archivo", 40, FontStyle.Regular);
-        private static readonly Font SubFont = BrandFonts.Get("Cylelix Inter SB", 11.5f, FontStyle.Regular);
+        private static readonly Font NameFont = BrandFonts.Get(BrandFonts.Archivo, 40, FontStyle.Regular);
+        private static readonly Font SubFont = BrandFonts.Get(BrandFonts.InterSemiBold, 11.5f, FontStyle.Regular);
 
         public IntroPanel()
         {

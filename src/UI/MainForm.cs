@@ -712,7 +712,7 @@ namespace Cylelix.UI
                 // A named event is shared by name: a second process opening the same name gets
                 // this handle. AutoReset means each Set wakes one waiting thread once.
                 _showSignal = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, ShowEventName);
-                var t = new System.Threading.Thread(() =>
+                var showThread = new System.Threading.Thread(() =>
                 {
                     while (true)
                     {
@@ -723,12 +723,12 @@ namespace Cylelix.UI
                         Ui.Post(new Action(ShowFromTray));
                     }
                 });
-                t.IsBackground = true;
-                t.Name = "Mostrar janela";
-                t.Start();
+                showThread.IsBackground = true;
+                showThread.Name = "Mostrar janela";
+                showThread.Start();
 
                 _exitSignal = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, ExitEventName);
-                var t2 = new System.Threading.Thread(() =>
+                var exitThread = new System.Threading.Thread(() =>
                 {
                     // This thread waits once; a single exit request is enough.
                     try { _exitSignal.WaitOne(); } catch { return; }
@@ -738,9 +738,9 @@ namespace Cylelix.UI
                     Log.Info("Versão nova abrindo: fechando esta");
                     Ui.Post(new Action(ExitApp));
                 });
-                t2.IsBackground = true;
-                t2.Name = "Sair";
-                t2.Start();
+                exitThread.IsBackground = true;
+                exitThread.Name = "Sair";
+                exitThread.Start();
             }
             catch (Exception ex) { Log.Warn("Sinal de janela: " + ex.Message); }
         }

@@ -192,7 +192,7 @@ namespace Cylelix.UI
                 if (mostrar)
                 {
                     if (_win == null || _win.IsDisposed) _win = new OverlayWindow();
-                    _win.Update1();
+                    _win.Sample();
                     // Mostra SEM ativar o overlay.
                     if (!_win.Visible) { _win.Place(); _win.ShowNoActivate(); if (Moving) _win.SetMovable(true); }
                     _win.KeepOnTop();
@@ -208,7 +208,7 @@ namespace Cylelix.UI
                         // During a session with sampling on, the window is still created and
                         // updated while hidden.
                         if (_win == null || _win.IsDisposed) _win = new OverlayWindow();
-                        _win.Update1();
+                        _win.Sample();
                         FpsMeter.Start();
                     }
                     else if (FpsMeter.Running) FpsMeter.Stop();

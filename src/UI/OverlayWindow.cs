@@ -177,7 +177,7 @@ namespace Cylelix.UI
         }
 
         // ------------------------------------------------
-        public void Update1()
+        public void Sample()
         {
             try
             {

@@ -293,8 +293,8 @@ namespace Cylelix.UI
             if (Overlay.Has("mb") && _mbT != null) cells.Add(Tuple.Create("PLACA", Math.Round(_mbT.Value) + "°", (double?)null, -1, TempColor(_mbT.Value)));
             if (Overlay.Has("hora")) cells.Add(Tuple.Create("HORA", DateTime.Now.ToString("HH:mm"), (double?)null, -1, Color.White));
 
-            int W = Px(48, ref c), pd = Px(14, ref c), sep = Px(18, ref c), icon = Px(22, ref c);
-            float pill = PxF(5f, ref c), gap6 = PxF(6f, ref c);
+            int height = Px(48, ref c), pd = Px(14, ref c), sep = Px(18, ref c), icon = Px(22, ref c);
+            float pill = PxF(5f, ref c), tempGap = PxF(6f, ref c);
             // rótulos como HWiNFO: caixa somente para a temperatura; cápsulas conforme a própria informação.
             var tw = new List<int>();
             using (var img = new Bitmap(1, 1))
@@ -308,28 +308,28 @@ namespace Cylelix.UI
                     float vw = g.MeasureString(cl.Item1 == "FPS" ? "999" : (cl.Item1 == "TESTE" ? "✓ 999" : (cl.Item1 == "PING" ? "999ms" : (cl.Item1 == "HORA" ? "00:00" : "100%"))), FValue, PointF.Empty, StringFormat.GenericTypographic).Width;
                     // Cells with a temperature reserve room for a "100°" capsule plus its gap and
                     // padding.
-                    if (cl.Item3 != null) vw += gap6 + pill * 2 + g.MeasureString("100°", FTemp, PointF.Empty, StringFormat.GenericTypographic).Width;
+                    if (cl.Item3 != null) vw += tempGap + pill * 2 + g.MeasureString("100°", FTemp, PointF.Empty, StringFormat.GenericTypographic).Width;
                     vw = Math.Max(vw, g.MeasureString(cl.Item1, FLabel, PointF.Empty, StringFormat.GenericTypographic).Width);
                     tw.Add((int)Math.Ceiling(vw));
                 }
             }
             // Width = 2·pd + icon + Σw + n·sep. With pd 14, icon 22, sep 18 and cells 40 and 50
             // this gives 176.
-            int N = pd + icon + sep;
-            foreach (int w in tw) N += w + sep;
-            N += pd - sep;
-            if (cells.Count == 0) N = pd * 2 + icon;
-            _size = new Size(N, W);
-            var bmp2 = new Bitmap(N, W, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            int width = pd + icon + sep;
+            foreach (int w in tw) width += w + sep;
+            width += pd - sep;
+            if (cells.Count == 0) width = pd * 2 + icon;
+            _size = new Size(width, height);
+            var bmp = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             {
-                using (var g = Graphics.FromImage(bmp2))
+                using (var g = Graphics.FromImage(bmp))
                 {
                     g.SmoothingMode = SmoothingMode.AntiAlias;
                     g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
                     g.Clear(Color.Transparent);
                     // The half-pixel offset puts the 1px outline on pixel centres so it is not
                     // blurred across two rows.
-                    var rect = new RectangleF(0.5f, 0.5f, N - 1, W - 1);
+                    var rect = new RectangleF(0.5f, 0.5f, width - 1, height - 1);
                     float rr = PxF(14f, ref c);
                     using (var path = Theme.Round(rect, rr))
                     {
@@ -342,21 +342,21 @@ namespace Cylelix.UI
                         }
                     }
                     using (var brite = new Pen(Color.FromArgb(28, 255, 255, 255), 1f))
-                        g.DrawLine(brite, rr, 1.5f, N - rr, 1.5f);
+                        g.DrawLine(brite, rr, 1.5f, width - rr, 1.5f);
                     float cx = pd;
                     // The logo is cached statically; while Assets.Mark is null it is requested
                     // again each frame.
                     var mk = _mark ?? (_mark = Assets.Mark);
-                    if (mk != null) g.DrawImage(mk, new RectangleF(cx, (W - icon) / 2f, icon, icon));
+                    if (mk != null) g.DrawImage(mk, new RectangleF(cx, (height - icon) / 2f, icon, icon));
                     cx += icon + sep;
-                    float lblY = PxF(7f, ref c), valY = PxF(17f, ref c), strip = PxF(3f, ref c), stripY = W - PxF(9f, ref c);
+                    float lblY = PxF(7f, ref c), valY = PxF(17f, ref c), strip = PxF(3f, ref c), stripY = height - PxF(9f, ref c);
                     int ci = 0;
                     foreach (var cl in cells)
                     {
                         float w = tw[ci];
                         // The divider sits in the middle of the gap before each cell, including
                         // the gap after the logo.
-                        using (var pen = new Pen(Color.FromArgb(26, 255, 255, 255), 1f)) g.DrawLine(pen, cx - sep / 2f, Px(12, ref c), cx - sep / 2f, W - Px(12, ref c));
+                        using (var pen = new Pen(Color.FromArgb(26, 255, 255, 255), 1f)) g.DrawLine(pen, cx - sep / 2f, Px(12, ref c), cx - sep / 2f, height - Px(12, ref c));
                         using (var lb = new SolidBrush(Color.FromArgb(150, 176, 188, 220))) g.DrawString(cl.Item1, FLabel, lb, cx - 1, lblY, StringFormat.GenericTypographic);
                         using (var vb = new SolidBrush(cl.Item5)) g.DrawString(cl.Item2, FValue, vb, cx - 1, valY, StringFormat.GenericTypographic);
 
@@ -366,7 +366,7 @@ namespace Cylelix.UI
                             string tv = Math.Round(cl.Item3.Value).ToString() + "\u00B0";
                             var ts = g.MeasureString(tv, FTemp, PointF.Empty, StringFormat.GenericTypographic);
                             Color tcC = TempColor(cl.Item3.Value);
-                            var tb = new RectangleF(cx + vcW + gap6, valY + PxF(1f, ref c), ts.Width + pill * 2, ts.Height + PxF(2f, ref c));
+                            var tb = new RectangleF(cx + vcW + tempGap, valY + PxF(1f, ref c), ts.Width + pill * 2, ts.Height + PxF(2f, ref c));
                             using (var path = Theme.Round(tb, tb.Height / 2f))
                             using (var fill = new SolidBrush(Color.FromArgb(42, tcC))) g.FillPath(fill, path);
                             using (var tbru = new SolidBrush(tcC)) g.DrawString(tv, FTemp, tbru, tb.X + pill, tb.Y + PxF(1f, ref c), StringFormat.GenericTypographic);
@@ -386,7 +386,7 @@ namespace Cylelix.UI
                     }
                 }
             }
-            return bmp2;
+            return bmp;
         }
 
         /// <summary>Preenche valores falsos (calibração) de CPU/GPU/RAM/temperatura como o overlay real.</summary>

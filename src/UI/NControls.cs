@@ -377,7 +377,7 @@ namespace Cylelix.UI
     public class CheckRow : NControl, IAutoHeight
     {
         bool _checked; float _ck;
-        public string Title; public string Desc; public object Tag2;
+        public string Title; public string Desc; public object Item;
         public event Action<CheckRow> CheckedChanged;
         /// <summary>
         /// Raises CheckedChanged on every set, even when the value is unchanged.

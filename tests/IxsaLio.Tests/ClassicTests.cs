@@ -166,14 +166,14 @@ namespace IxsaLio.Tests
             var page = Go<CleanPage>("Limpeza");
             var rows = All(page).OfType<CheckRow>().ToList();
             Assert.Equal(Cleaner.Targets.Select(t => t.Name), rows.Select(r => r.Title));
-            var temp = rows.Single(r => ((CleanTarget)r.Tag2).Id == "temp");
+            var temp = rows.Single(r => ((CleanTarget)r.Item).Id == "temp");
             Pump(() => rows.All(r => r.Enabled && r.RightText != "analisando..."));
-            Assert.True(((CleanTarget)temp.Tag2).LastSize >= 3 << 20);
-            Assert.Equal(Format.Bytes(((CleanTarget)temp.Tag2).LastSize), temp.RightText);
+            Assert.True(((CleanTarget)temp.Item).LastSize >= 3 << 20);
+            Assert.Equal(Format.Bytes(((CleanTarget)temp.Item).LastSize), temp.RightText);
 
             // Done once the page has measured again after cleaning.
             var asked = Answering(DialogResult.OK, 2, () => Click(Button(page.Header, "Limpar selecionados")),
-                () => !File.Exists(old) && temp.Enabled && temp.RightText == Format.Bytes(((CleanTarget)temp.Tag2).LastSize));
+                () => !File.Exists(old) && temp.Enabled && temp.RightText == Format.Bytes(((CleanTarget)temp.Item).LastSize));
             Assert.Equal(new[] { "Limpar arquivos", "Limpeza concluída" }, asked.Select(f => f.Text));
         }
 
@@ -264,7 +264,7 @@ namespace IxsaLio.Tests
             var page = Go<AppsPage>("Apps inúteis");
             Pump(() => All(page).OfType<CheckRow>().Any());
             var rows = All(page).OfType<CheckRow>().ToList();
-            Assert.Equal(new[] { "Microsoft.BingNews", "king.com.CandyCrushSaga" }, rows.Select(r => ((BloatApp)r.Tag2).Package));
+            Assert.Equal(new[] { "Microsoft.BingNews", "king.com.CandyCrushSaga" }, rows.Select(r => ((BloatApp)r.Item).Package));
             Click(rows[0]);
             var asked = Answering(DialogResult.OK, 1, () => Click(Button(page.Header, "Remover selecionados")), () => rows[1].RightText == "Removido");
             Assert.Equal(new[] { "Remover apps" }, asked.Select(f => f.Text));

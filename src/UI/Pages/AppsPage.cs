@@ -40,9 +40,9 @@ namespace Cylelix.UI.Pages
                     "Os marcados são sugestões seguras. Revise antes de remover."));
                 foreach (var a in apps)
                 {
-                    // Falls back to the package name when there is no note. Tag2 carries the
+                    // Falls back to the package name when there is no note. Item carries the
                     // BloatApp that Remove reads back.
-                    var r = new CheckRow(a.Name, a.Note ?? a.Package, a.Suggested) { Tag2 = a };
+                    var r = new CheckRow(a.Name, a.Note ?? a.Package, a.Suggested) { Item = a };
                     r.SetRight("Instalado", Theme.Dim);
                     _rows.Add(r);
                     Body.Add(r);
@@ -58,7 +58,7 @@ namespace Cylelix.UI.Pages
         {
             if (_working) return;
             // Only checked apps still marked as installed are removed.
-            var sel = _rows.Where(r => r.Checked && ((BloatApp)r.Tag2).Installed).ToList();
+            var sel = _rows.Where(r => r.Checked && ((BloatApp)r.Item).Installed).ToList();
             if (sel.Count == 0) { Ui.Info("Nada selecionado", "Marque os apps que deseja remover."); return; }
             if (!Ui.Confirm("Remover apps", "Remover " + sel.Count + " apps?\n\n• " +
                                string.Join("\n• ", sel.Select(r => r.Title)) + "\n\nVocê pode reinstalar qualquer um pela Microsoft Store.", "Remover"))
@@ -72,7 +72,7 @@ namespace Cylelix.UI.Pages
                 // One app per Work call. A failure marks that row and the loop goes on.
                 foreach (var r in sel)
                 {
-                    var app = (BloatApp)r.Tag2;
+                    var app = (BloatApp)r.Item;
                     r.SetRight("removendo...", Theme.Accent2);
                     bool done = await Ui.Work("Removendo: " + app.Name, () => AppxManager.Remove(app, _log.Append));
                     // Removed rows are unchecked and disabled so a second run skips them.

@@ -28,8 +28,8 @@ namespace Cylelix.UI.Pages
             Body.Add(_summary);
             foreach (CleanTarget t in Cleaner.Targets)
             {
-                // Tag2 holds the CleanTarget that analysis, cleaning and the summary read back.
-                var row = new CheckRow(t.Name, t.Description, t.DefaultChecked) { Tag2 = t };
+                // Item holds the CleanTarget that analysis, cleaning and the summary read back.
+                var row = new CheckRow(t.Name, t.Description, t.DefaultChecked) { Item = t };
                 // The summary is recomputed on every toggle from the last measured sizes, without
                 // measuring again.
                 row.CheckedChanged += _ => UpdateSummary();
@@ -99,8 +99,8 @@ namespace Cylelix.UI.Pages
 
         private void UpdateSummary()
         {
-            long sel = _rows.Where(r => r.Checked).Sum(r => ((CleanTarget)r.Tag2).LastSize);
-            long all = _rows.Sum(r => ((CleanTarget)r.Tag2).LastSize);
+            long sel = _rows.Where(r => r.Checked).Sum(r => ((CleanTarget)r.Item).LastSize);
+            long all = _rows.Sum(r => ((CleanTarget)r.Item).LastSize);
             _summary.Text = "Selecionado: " + Format.Bytes(sel);
             _summary.Sub = "Total encontrado em todos os itens: " + Format.Bytes(all);
             _summary.Invalidate();
@@ -127,7 +127,7 @@ namespace Cylelix.UI.Pages
                 foreach (var r in _rows) r.SetRight("analisando...", Theme.Faint);
                 foreach (var r in _rows)
                 {
-                    var t = (CleanTarget)r.Tag2;
+                    var t = (CleanTarget)r.Item;
                     long size = await Ui.Work("Analisando: " + t.Name, () => Cleaner.Analyze(t));
                     // Only the first blocking process is named in the row.
                     var procs = Cleaner.RunningBlockers(t);
@@ -147,7 +147,7 @@ namespace Cylelix.UI.Pages
             if (sel.Count == 0) { Ui.Info("Nada selecionado", "Marque pelo menos um item para limpar."); return; }
 
             // The "recycle" id adds a warning because an emptied Recycle Bin cannot be recovered.
-            bool hasRecycle = sel.Any(r => ((CleanTarget)r.Tag2).Id == "recycle");
+            bool hasRecycle = sel.Any(r => ((CleanTarget)r.Item).Id == "recycle");
             if (!Ui.Confirm("Limpar arquivos",
                 "Serão limpos:\n\n• " + string.Join("\n• ", sel.Select(r => r.Title)) +
                 (hasRecycle ? "\n\nAtenção: o que está na Lixeira não poderá ser recuperado." : ""), "Limpar"))
@@ -160,7 +160,7 @@ namespace Cylelix.UI.Pages
             {
                 foreach (var r in sel)
                 {
-                    var t = (CleanTarget)r.Tag2;
+                    var t = (CleanTarget)r.Item;
                     r.SetRight("limpando...", Theme.Accent2);
                     CleanResult res = await Ui.Work("Limpando: " + t.Name, () => Cleaner.Clean(t));
                     // Bytes freed are added even for targets that report a note and show as

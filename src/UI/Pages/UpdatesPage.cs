@@ -84,7 +84,7 @@ namespace Cylelix.UI.Pages
                         // Both the English and the Portuguese placeholder count as an unknown
                         // installed version.
                         var known = !u.Version.Equals("Unknown", StringComparison.OrdinalIgnoreCase) && !u.Version.Equals("Desconhecido", StringComparison.OrdinalIgnoreCase);
-                        var row = new CheckRow(u.Name, (known ? "Versão " + u.Version : "Versão atual desconhecida") + "  →  " + u.Available, true) { Tag2 = u };
+                        var row = new CheckRow(u.Name, (known ? "Versão " + u.Version : "Versão atual desconhecida") + "  →  " + u.Available, true) { Item = u };
                         row.SetRight(u.Available, Theme.Accent2);
                         _rows.Add(row);
                         Body.Add(row);
@@ -110,7 +110,7 @@ namespace Cylelix.UI.Pages
             // for a scan.
             if (_busy) return;
             // Only rows tagged with an AppUpdate are taken, so the cast in the loop cannot fail.
-            var sel = _rows.Where(r => r.Checked && r.Tag2 is AppUpdate).ToList();
+            var sel = _rows.Where(r => r.Checked && r.Item is AppUpdate).ToList();
             if (sel.Count == 0)
             {
                 Ui.Info("Nada selecionado", "Marque pelo menos um programa na lista.");
@@ -127,7 +127,7 @@ namespace Cylelix.UI.Pages
                 // not stop the others.
                 foreach (var row in sel)
                 {
-                    var u = (AppUpdate)row.Tag2;
+                    var u = (AppUpdate)row.Item;
                     row.SetRight("atualizando...", Theme.Warn);
                     _log.Append("Atualizando " + u.Name + "...");
                     bool done = await Ui.Work("Atualizando " + u.Name + "...", () => AppUpdater.Upgrade(u, line => { }));

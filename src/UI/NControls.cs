@@ -308,7 +308,7 @@ namespace Cylelix.UI
             _on = Anim.Approach(_on, to, dt, 10f);
             return _on != to;
         }
-        public void Refresh2() { Kick(); }
+        public void SyncWithSwitch() { Kick(); }
 
         protected override void OnPaint(PaintEventArgs e)
         {

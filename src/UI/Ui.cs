@@ -148,7 +148,7 @@ namespace Cylelix.UI
                 // The state is read again after the change, so the switch shows the real result.
                 r.Switch.Checked = await Task.Run(() => t.SafeIsApplied());
                 r.Switch.Busy = false;
-                r.Refresh2();
+                r.SyncWithSwitch();
             };
         }
 
@@ -160,7 +160,7 @@ namespace Cylelix.UI
             {
                 rows[i].Switch.Checked = states[i];
                 rows[i].Switch.Busy = false;
-                rows[i].Refresh2();
+                rows[i].SyncWithSwitch();
             }
         }
 
@@ -181,7 +181,7 @@ namespace Cylelix.UI
                     await Work("Aplicando: " + t.Title, () => { try { t.Apply(); } catch (Exception ex) { Log.Error(t.Title, ex); } });
                     r.Switch.Checked = await Task.Run(() => t.SafeIsApplied());
                     r.Switch.Busy = false;
-                    r.Refresh2();
+                    r.SyncWithSwitch();
                     if (r.Switch.Checked) ok++;
                 }
                 Status(string.Format("{0} ajuste(s) recomendados aplicados.", ok));

@@ -71,7 +71,7 @@ namespace Cylelix.UI
             }
 
             // ---------------- aba Minha conta
-            _avatar = new AvatarView { Name2 = Account.DisplayName(_lic) };
+            _avatar = new AvatarView { DisplayName = Account.DisplayName(_lic) };
             _avatar.SetBounds(pad, Theme.S(8), Theme.S(116), Theme.S(116));
             _avatar.Click += (s, e) => PickPhoto();
             _account.Controls.Add(_avatar);
@@ -256,7 +256,7 @@ namespace Cylelix.UI
             // Names shorter than 2 characters after trimming are rejected and nothing is saved.
             if (n.Length < 2) { SetMsg("Digite pelo menos 2 letras.", Theme.Bad); return; }
             // The avatar initials change before the save and stay even if it fails.
-            _avatar.Name2 = n;
+            _avatar.DisplayName = n;
             await SaveAsync(n, null, false, "Nome salvo.");
         }
 
@@ -349,7 +349,7 @@ namespace Cylelix.UI
     /// <summary>Foto de perfil — clicável, com anel girando e halo.</summary>
     public class AvatarView : NControl
     {
-        public string Name2 = "";
+        public string DisplayName = "";
         /// <summary>
         /// _pop at 1 means idle; Pop sets it to 0 to replay the swell.
         /// </summary>
@@ -389,7 +389,7 @@ namespace Cylelix.UI
             // Alpha is 55 at rest, plus up to 60 on hover and up to 80 at the start of a pop; the
             // most is 195, inside 0..255.
             Theme.Glow(g, new PointF(cx, cy), Width * 0.62f, Theme.Accent2, (int)(55 + 60 * HoverT + (_pop < 1 ? 80 * (1 - _pop) : 0)));
-            Theme.Avatar(g, r, Name2, 0);
+            Theme.Avatar(g, r, DisplayName, 0);
             // The gradient angle follows _spin, so the ring's colours rotate as it spins.
             using (var ring = new LinearGradientBrush(RectangleF.Inflate(r, 3, 3), Theme.Accent2, Theme.Accent, _spin))
             using (var pen = new Pen(ring, Theme.Sf(2.6f)))

@@ -114,10 +114,10 @@ namespace Cylelix.UI
             }
             // Same condition as DoLogout: with a session it signs out, otherwise it removes the
             // licence.
-            var out2 = new NButton(Account.Enabled && Account.LoggedIn ? "Sair da conta" : "Remover licença deste PC", "logout", ButtonKind.Danger);
-            out2.SetBounds(pad + cw - out2.PreferredWidth, ay, out2.PreferredWidth, Theme.S(40));
-            out2.Click += (s, e) => DoLogout();
-            _account.Controls.Add(out2);
+            var signOut = new NButton(Account.Enabled && Account.LoggedIn ? "Sair da conta" : "Remover licença deste PC", "logout", ButtonKind.Danger);
+            signOut.SetBounds(pad + cw - signOut.PreferredWidth, ay, signOut.PreferredWidth, Theme.S(40));
+            signOut.Click += (s, e) => DoLogout();
+            _account.Controls.Add(signOut);
             _account.Paint += PaintAccount;
 
             // ---------------- aba Aparência

@@ -176,19 +176,19 @@ namespace Cylelix.UI
 
             Theme.Lum = lum;
             Theme.Sober = StyleId == "sobrio";
-            Color f2 = ap.A;
+            Color accent = ap.A;
             // The luminous style with the blue preset uses the same blue as DesignLum's BorderHi,
             // not the preset's A.
-            if (lum && ap.Id == "azul") f2 = Theme.Hex("#1F4DFF");
+            if (lum && ap.Id == "azul") accent = Theme.Hex("#1F4DFF");
             if (Theme.Sober)
             {
-                float h2, s2, l2; ToHsl(f2, out h2, out s2, out l2);
+                float h2, s2, l2; ToHsl(accent, out h2, out s2, out l2);
                 // Sober mode cuts saturation by 18% and clamps lightness into 0.45..0.58.
-                f2 = FromHsl(h2, s2 * 0.82f, Math.Max(0.45f, Math.Min(0.58f, l2)));
+                accent = FromHsl(h2, s2 * 0.82f, Math.Max(0.45f, Math.Min(0.58f, l2)));
             }
-            Theme.Accent   = f2;
-            Theme.AccentHover = Theme.Mix(f2, Color.White, 0.16);
-            Theme.Accent2  = Theme.Sober ? Theme.Mix(f2, Color.White, 0.3) : lum ? Theme.Mix(f2, Color.White, 0.3) : ap.B;
+            Theme.Accent   = accent;
+            Theme.AccentHover = Theme.Mix(accent, Color.White, 0.16);
+            Theme.Accent2  = Theme.Sober ? Theme.Mix(accent, Color.White, 0.3) : lum ? Theme.Mix(accent, Color.White, 0.3) : ap.B;
             Theme.Ice      = Theme.Mix(Theme.Accent2, Color.White, 0.55);
             Theme.Good     = Theme.Hex(Theme.Sober ? "#34C38F" : "#22D39A");
             Theme.Warn     = Theme.Hex(Theme.Sober ? "#E2A33C" : "#F7A928");

@@ -446,7 +446,7 @@ namespace Cylelix.UI
             }
             float q = l < 0.5f ? l * (1f + s) : l + s - l * s;
             float p = 2f * l - q;
-            Func<float, float> Hic = t =>
+            Func<float, float> hueToRgb = t =>
             {
                 // This wraps t back into 0..1. Callers pass hh ± 1/3, which can fall outside by up
                 // to a third.
@@ -457,7 +457,7 @@ namespace Cylelix.UI
                 return p;
             };
             float hh = h / 360f;
-            return Color.FromArgb(Clamp(Hic(hh + 1f / 3f)), Clamp(Hic(hh)), Clamp(Hic(hh - 1f / 3f)));
+            return Color.FromArgb(Clamp(hueToRgb(hh + 1f / 3f)), Clamp(hueToRgb(hh)), Clamp(hueToRgb(hh - 1f / 3f)));
         }
         /// <summary>
         /// The value is rounded before clamping, so float overshoot still lands in 0..255.

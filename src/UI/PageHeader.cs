@@ -447,10 +447,10 @@ namespace Cylelix.UI
                 using (var grad = new LinearGradientBrush(new RectangleF(tile.X, tile.Y - 1, tile.Width, tile.Height / 2 + 2),
                     Color.FromArgb(45, 255, 255, 255), Color.FromArgb(0, 255, 255, 255), LinearGradientMode.Vertical))
                 {
-                    var st2 = g.Save();
+                    var st = g.Save();
                     g.SetClip(path, CombineMode.Intersect);
                     g.FillRectangle(grad, tile.X, tile.Y, tile.Width, tile.Height / 2);
-                    g.Restore(st2);
+                    g.Restore(st);
                 }
                 using (var border = new LinearGradientBrush(RectangleF.Inflate(tile, 1, 1), Theme.Accent2, Theme.Accent, 45))
                 using (var pen = new Pen(border, Theme.Sf(2))) g.DrawPath(pen, path);

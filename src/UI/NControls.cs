@@ -82,7 +82,7 @@ namespace Cylelix.UI
                     }
                     else
                     using (var b = new LinearGradientBrush(RectangleF.Inflate(r, 1, 1), Theme.Sober ? c2 : c1, Theme.Sober ? c1 : c2,
-                                                           Theme.Sober ? (float)90 : 0f))
+                                                           Theme.Sober ? 90f : 0f))
                         g.FillPath(b, path);
                     using (var top = new LinearGradientBrush(new RectangleF(r.X, r.Y - 1, r.Width, r.Height / 2 + 2),
                              Color.FromArgb(Enabled ? (Theme.Sober ? 18 : 45) : 10, 255, 255, 255), Color.FromArgb(0, 255, 255, 255), LinearGradientMode.Vertical))

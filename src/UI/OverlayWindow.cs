@@ -288,7 +288,7 @@ namespace Cylelix.UI
             // Under 60 ms is green, under 120 amber, otherwise red.
             if (Overlay.Has("ping") && _ping >= 0) cells.Add(Tuple.Create("PING", _ping + "ms", (double?)null, -1, _ping < 60 ? CGreen : (_ping < 120 ? CAmber : CRed)));
             if (Overlay.Has("cpu")) cells.Add(Tuple.Create("CPU", _cpu + "%", _cpuT, _cpu, LoadColor(_cpu, false)));
-            if (Overlay.Has("gpu") && (_gpu >= 0 || _gpuT != null)) { int g = Math.Max(0, _gpu); cells.Add(Tuple.Create("GPU", g + "%", (double?)_gpuT, g, LoadColor(g, false))); }
+            if (Overlay.Has("gpu") && (_gpu >= 0 || _gpuT != null)) { int g = Math.Max(0, _gpu); cells.Add(Tuple.Create("GPU", g + "%", _gpuT, g, LoadColor(g, false))); }
             if (Overlay.Has("ram")) cells.Add(Tuple.Create("RAM", _ram + "%", _ramT, _ram, LoadColor(_ram, false)));   // temperatura da RAM (HWiNFO); se ausente sai do rótulo
             if (Overlay.Has("mb") && _mbT != null) cells.Add(Tuple.Create("PLACA", Math.Round(_mbT.Value) + "°", (double?)null, -1, TempColor(_mbT.Value)));
             if (Overlay.Has("hora")) cells.Add(Tuple.Create("HORA", DateTime.Now.ToString("HH:mm"), (double?)null, -1, Color.White));

@@ -268,7 +268,7 @@ namespace Cylelix.UI
                 var pts = new PointF[count];
                 for (int i = 0; i < count; i++)
                 {
-                    float nv = (float)System.Math.Max(0, System.Math.Min(1, (double)s.Points[i] / System.Math.Max(1e-9, chartMax)));
+                    float nv = (float)System.Math.Max(0, System.Math.Min(1, s.Points[i] / System.Math.Max(1e-9, chartMax)));
                     // At at = 0 every point sits one step right, so the newest point starts past
                     // ch.Right. It moves left until it lands on ch.Right at at = 1.
                     pts[i] = new PointF(ch.Right + sx - sx * at - (count - 1 - i) * sx, ch.Bottom - nv * ch.Height);

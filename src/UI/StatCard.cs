@@ -109,7 +109,7 @@ namespace Cylelix.UI
                 new Rectangle(tx, pad - Theme.S(1), rw, Theme.S(16)), TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
             // In numeric mode the eased value is formatted, so the digits run through the
             // intermediate values.
-            string shown = double.IsNaN(_target) ? _text : _fmt((double)_shown);
+            string shown = double.IsNaN(_target) ? _text : _fmt(_shown);
             // The value text fades in with _appear.
             Theme.Text(g, shown, Theme.Huge, Theme.A(Theme.Fore, (int)(255 * _appear)),
                 new Rectangle(tx - Theme.S(2), pad + Theme.S(12), rw, Theme.S(40)), TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);

@@ -53,16 +53,16 @@ namespace Cylelix.Core {
     }
 
     static List<double> PingFor(int ms, CancellationToken stop, int warmMs = 0) {
-      var out2 = new List<double>();
+      var samples = new List<double>();
       var sw = Stopwatch.StartNew();
       while (sw.ElapsedMilliseconds < ms && !stop.IsCancellationRequested) {
         var p = Probe();
         // Probes before warmMs still run and use up time, but their results are dropped. The phase
         // length stays ms either way.
-        if (p != null && sw.ElapsedMilliseconds >= warmMs) out2.Add(p.Value);
+        if (p != null && sw.ElapsedMilliseconds >= warmMs) samples.Add(p.Value);
         Thread.Sleep(180);
       }
-      return out2;
+      return samples;
     }
 
     // Download sem parar até cancelar; retorna bytes recebidos

@@ -20,10 +20,10 @@ namespace Cylelix.Core
         public sealed class Moment
         {
             public DateTime T;
-            public string Cpu1;
-            public double Cpu1Pct;
-            public string Ram1;
-            public long Ram1Bytes;
+            public string TopCpu;
+            public double TopCpuPct;
+            public string TopRam;
+            public long TopRamBytes;
         }
 
         private static readonly List<Moment> _moments = new List<Moment>();
@@ -96,7 +96,7 @@ namespace Cylelix.Core
                         var r = ram.FirstOrDefault();
                         // Once the cap is reached, new moments are dropped rather than rotated in.
                         lock (_moments) if (_moments.Count < 8000)
-                                _moments.Add(new Moment { T = now, Cpu1 = topName, Cpu1Pct = Math.Round(topPct, 1), Ram1 = r?.Item1, Ram1Bytes = r?.Item2 ?? 0 });
+                                _moments.Add(new Moment { T = now, TopCpu = topName, TopCpuPct = Math.Round(topPct, 1), TopRam = r?.Item1, TopRamBytes = r?.Item2 ?? 0 });
                     }
                     // Group by pid first, because ToDictionary throws on a duplicate key.
                     lastCpu = procs.GroupBy(p => p.Pid).ToDictionary(g => g.Key, g => g.First().Cpu100ns); lastCpuAt = now;
@@ -224,16 +224,16 @@ namespace Cylelix.Core
             if (hits.Count < 3) return "";
             if (cause == "ram")
             {
-                var g = hits.Where(h => h.Ram1 != null).GroupBy(h => h.Ram1, StringComparer.OrdinalIgnoreCase).OrderByDescending(x => x.Count()).FirstOrDefault();
+                var g = hits.Where(h => h.TopRam != null).GroupBy(h => h.TopRam, StringComparer.OrdinalIgnoreCase).OrderByDescending(x => x.Count()).FirstOrDefault();
                 // RAM is blamed only if one process is top in at least 40% of the matched moments.
                 if (g != null && g.Count() >= hits.Count * 0.4)
-                    return "ram|" + g.Key + "|" + ((long)g.Average(h => h.Ram1Bytes)) + "|" + g.Count();
+                    return "ram|" + g.Key + "|" + ((long)g.Average(h => h.TopRamBytes)) + "|" + g.Count();
             }
-            var c = hits.Where(h => h.Cpu1 != null && h.Cpu1Pct >= 8).GroupBy(h => h.Cpu1, StringComparer.OrdinalIgnoreCase).OrderByDescending(x => x.Count()).FirstOrDefault();
+            var c = hits.Where(h => h.TopCpu != null && h.TopCpuPct >= 8).GroupBy(h => h.TopCpu, StringComparer.OrdinalIgnoreCase).OrderByDescending(x => x.Count()).FirstOrDefault();
             // CPU needs at least 2 matches and 30% of the matched moments.
             if (c == null || c.Count() < Math.Max(2, hits.Count * 0.3)) return "";
-            double hitAvg = c.Average(h => h.Cpu1Pct);
-            double gameAvg = ms.Where(m => string.Equals(m.Cpu1, c.Key, StringComparison.OrdinalIgnoreCase)).Select(m => m.Cpu1Pct).DefaultIfEmpty(0).Average();
+            double hitAvg = c.Average(h => h.TopCpuPct);
+            double gameAvg = ms.Where(m => string.Equals(m.TopCpu, c.Key, StringComparison.OrdinalIgnoreCase)).Select(m => m.TopCpuPct).DefaultIfEmpty(0).Average();
             // The process must stand out against its usual share. Example: it averages 12%
             // whenever it is top, and 13% at drops. Since 13 is below 13.8 and below 20, nothing
             // is blamed.

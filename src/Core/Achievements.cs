@@ -49,9 +49,9 @@ namespace Cylelix.Core
             {
                 A("primeiro", "Primeiro passo", "Ligue o primeiro ajuste do Cylelix.", "bolt", "bronze", tweaksOn, 1),
                 A("ajustado", "PC no grau", "Tenha 25 ajustes ligados pelo Cylelix.", "sliders", "prata", tweaksOn, 25),
-                A("faxina1", "Faxina", "Limpe 1 GB de arquivos inúteis.", "broom", "bronze", freed / 1073741824.0, 1),
-                A("faxina10", "10 GB limpos", "Limpe 10 GB no total.", "broom", "prata", freed / 1073741824.0, 10),
-                A("faxina50", "Disco novinho", "Limpe 50 GB no total.", "broom", "ouro", freed / 1073741824.0, 50),
+                A("faxina1", "Faxina", "Limpe 1 GB de arquivos inúteis.", "broom", "bronze", freed / (double)GB, 1),
+                A("faxina10", "10 GB limpos", "Limpe 10 GB no total.", "broom", "prata", freed / (double)GB, 10),
+                A("faxina50", "Disco novinho", "Limpe 50 GB no total.", "broom", "ouro", freed / (double)GB, 50),
                 A("partidas10", "Aquecendo", "Jogue 10 partidas com o Modo Jogo.", "rocket", "bronze", sessions, 10),
                 A("partidas50", "50 partidas", "Jogue 50 partidas com o Modo Jogo.", "rocket", "prata", sessions, 50),
                 A("partidas200", "Lenda", "Jogue 200 partidas com o Modo Jogo.", "rocket", "ouro", sessions, 200),

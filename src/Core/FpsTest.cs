@@ -11,11 +11,11 @@ namespace Cylelix.Core
     public static class FpsTest
     {
         public const int Seconds = 60;
-        private static readonly object L = new object();
+        private static readonly object Lock = new object();
         /// <summary>
         /// Null means no test is running, and Active and SecondsLeft depend on that.
         /// </summary>
-        private static List<int> _s;          // leituras válidas (>0)
+        private static List<int> _samples;    // leituras válidas (>0)
         private static DateTime _start;
         private static string _game, _exe;
         private static int _warm;             // segundos seguidos com FPS lido
@@ -30,14 +30,14 @@ namespace Cylelix.Core
             // Disarming also clears the warm-up count.
             set { Settings.Set("fpsteste.armado", value ? "1" : "0"); if (!value) _warm = 0; }
         }
-        public static bool Active { get { lock (L) return _s != null; } }
-        public static int SecondsLeft { get { lock (L) return _s == null ? 0 : Math.Max(0, Seconds - _s.Count); } }
+        public static bool Active { get { lock (Lock) return _samples != null; } }
+        public static int SecondsLeft { get { lock (Lock) return _samples == null ? 0 : Math.Max(0, Seconds - _samples.Count); } }
         public static FpsTestResult Recent
         {
             get
             {
                 // A finished result is offered for 8s only.
-                lock (L)
+                lock (Lock)
                     return (_justDone != null && (DateTime.Now - _doneAt).TotalSeconds < 8) ? _justDone : null;
             }
         }
@@ -45,10 +45,10 @@ namespace Cylelix.Core
         // Cancela o teste em curso; senão, com jogo aberto, começa na hora.
         public static string Toggle()
         {
-            lock (L)
+            lock (Lock)
             {
                 // Cancelling only discards the samples. Armed keeps its value.
-                if (_s != null) { _s = null; Log.Info("Teste de FPS cancelado"); return "cancelado"; }
+                if (_samples != null) { _samples = null; Log.Info("Teste de FPS cancelado"); return "cancelado"; }
                 var cur = GameMode.Current;
                 if (cur == null) return "sem jogo";
                 // A manual start skips the 90s warm-up.
@@ -59,7 +59,7 @@ namespace Cylelix.Core
 
         private static void Begin(GameSession cur)
         {
-            _s = new List<int>(); _start = DateTime.Now;
+            _samples = new List<int>(); _start = DateTime.Now;
             _game = cur.Game; _exe = cur.Exe; _warm = 0;
             Log.Info("Teste de FPS começou: " + cur.Game);
         }
@@ -68,12 +68,12 @@ namespace Cylelix.Core
         public static void Feed(int fps)
         {
             FpsTestResult done = null;
-            lock (L)
+            lock (Lock)
             {
                 var cur = GameMode.Current;
                 // With no game open, a running test is dropped without a result.
-                if (cur == null) { _s = null; _warm = 0; return; }
-                if (_s == null)
+                if (cur == null) { _samples = null; _warm = 0; return; }
+                if (_samples == null)
                 {
                     if (!Armed) return;
                     // Armado com o jogo aberto: começa só depois de 90s seguidos
@@ -84,15 +84,15 @@ namespace Cylelix.Core
                 }
                 // Zero readings are not stored and don't advance SecondsLeft, but the 180s clock
                 // still runs.
-                if (fps > 0) _s.Add(fps);
+                if (fps > 0) _samples.Add(fps);
                 // FINAL: 60 leituras, ou 3 min de relógio (jogo que não lê FPS não
                 // pode deixar o teste armado pra sempre).
-                if (_s.Count >= Seconds || (DateTime.Now - _start).TotalSeconds >= 180)
+                if (_samples.Count >= Seconds || (DateTime.Now - _start).TotalSeconds >= 180)
                 {
                     // Sorting ascending lets an index act as a percentile: with 60 readings the
                     // worst 5% is sorted[3], the fourth lowest, and with 30 it is sorted[1].
-                    var sorted = _s.OrderBy(x => x).ToList();
-                    _s = null;
+                    var sorted = _samples.OrderBy(x => x).ToList();
+                    _samples = null;
                     // Under 30 valid readings, nothing is saved and Armed stays on, so the 90s
                     // warm-up starts over.
                     if (sorted.Count >= 30)

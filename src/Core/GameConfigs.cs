@@ -60,18 +60,18 @@ namespace Cylelix.Core
         public static List<GameCfg> Scan()
         {
             string tier = Tier();
-            List<GameCfg> outp = new List<GameCfg>();
+            List<GameCfg> configs = new List<GameCfg>();
             // Each options.txt has its own try, so one unreadable file does not hide the other
             // instances.
             foreach (Tuple<string, string> f in MinecraftFiles())
-                try { var g = Minecraft(f.Item1, f.Item2, tier); if (g != null) outp.Add(g); }
+                try { var g = Minecraft(f.Item1, f.Item2, tier); if (g != null) configs.Add(g); }
                 catch (System.Exception e) { Log.Warn("Config Minecraft: " + e.Message); }
-            try { var g = Fortnite(tier); if (g != null) outp.Add(g); }
+            try { var g = Fortnite(tier); if (g != null) configs.Add(g); }
             catch (System.Exception e) { Log.Warn("Config Fortnite: " + e.Message); }
             // BackupAt is the timestamp text written with the backup, and null when no backup
             // exists.
-            foreach (GameCfg g in outp) g.BackupAt = Settings.Get("cfg.bak." + g.Id, null);
-            return outp;
+            foreach (GameCfg g in configs) g.BackupAt = Settings.Get("cfg.bak." + g.Id, null);
+            return configs;
         }
 
         private static string BackupPath(string id)

@@ -277,7 +277,7 @@ namespace Cylelix.Core
             GameCfg g = new GameCfg { Id = "fn", Game = "Fortnite", Where = "Epic Games", Path = f };
             bool fraco = tier == "fraco", forte = tier == "forte";
             string[] q = { "Baixo", "Médio", "Alto", "Épico", "Cinemático" };
-            var cub = new System.Action<string, int, string, string, string>((key, limit, label, impact, why) =>
+            var cap = new System.Action<string, int, string, string, string>((key, limit, label, impact, why) =>
             {
                 string s; int v;
                 // Because limit is at least 0, any v that passes is positive. So q[v] is only
@@ -285,13 +285,13 @@ namespace Cylelix.Core
                 if (!kv.TryGetValue(key, out s) || !int.TryParse(s, out v) || v <= limit) return;
                 g.Changes.Add(new GameCfgChange { Key = key, Label = label, Cur = v < 5 ? q[v] : v.ToString(), Rec = q[limit], Impact = impact, Why = why, NewRaw = limit.ToString() });
             });
-            cub("sg.ShadowQuality", 0, "Sombras", "alto", "É o que mais pesa no Fortnite. Sem sombras o jogo fica mais limpo e os pros jogam assim.");
+            cap("sg.ShadowQuality", 0, "Sombras", "alto", "É o que mais pesa no Fortnite. Sem sombras o jogo fica mais limpo e os pros jogam assim.");
             // Fraco and medio both go to 0, and only forte keeps 1.
-            cub("sg.GlobalIlluminationQuality", fraco ? 0 : forte ? 1 : 0, "Iluminação global", "alto", "A iluminação Lumen custa muito FPS.");
-            cub("sg.ReflectionQuality", fraco ? 0 : forte ? 1 : 0, "Reflexos", "médio", "Reflexos de qualidade alta pesam e não ajudam a jogar.");
-            cub("sg.PostProcessQuality", fraco ? 0 : 1, "Pós-processamento", "médio", "Efeitos de câmera (desfoque, brilho) que só atrapalham a visão.");
-            cub("sg.EffectsQuality", fraco ? 0 : forte ? 2 : 1, "Efeitos", "médio", "Explosões e construções com efeitos pesados derrubam o FPS na hora da luta.");
-            if (fraco) cub("sg.FoliageQuality", 0, "Folhagem", "baixo", "Menos mato e árvores detalhadas, mais FPS em PC de entrada.");
+            cap("sg.GlobalIlluminationQuality", fraco ? 0 : forte ? 1 : 0, "Iluminação global", "alto", "A iluminação Lumen custa muito FPS.");
+            cap("sg.ReflectionQuality", fraco ? 0 : forte ? 1 : 0, "Reflexos", "médio", "Reflexos de qualidade alta pesam e não ajudam a jogar.");
+            cap("sg.PostProcessQuality", fraco ? 0 : 1, "Pós-processamento", "médio", "Efeitos de câmera (desfoque, brilho) que só atrapalham a visão.");
+            cap("sg.EffectsQuality", fraco ? 0 : forte ? 2 : 1, "Efeitos", "médio", "Explosões e construções com efeitos pesados derrubam o FPS na hora da luta.");
+            if (fraco) cap("sg.FoliageQuality", 0, "Folhagem", "baixo", "Menos mato e árvores detalhadas, mais FPS em PC de entrada.");
             string vs; if (kv.TryGetValue("bUseVSync", out vs) && vs.Equals("True", System.StringComparison.OrdinalIgnoreCase))
                 g.Changes.Add(new GameCfgChange { Key = "bUseVSync", Label = "VSync", Cur = "Ligado", Rec = "Desligado", Impact = "médio", Why = "Trava o FPS e adiciona atraso no mouse.", NewRaw = "False" });
             // An open launcher also blocks Apply and Undo.

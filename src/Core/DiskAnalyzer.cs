@@ -58,8 +58,7 @@ namespace Cylelix.Core
             var topInfo = new Dictionary<string, DateTime>();
             long total = 0;
             var lastReport = Environment.TickCount;
-            var di = new DirectoryInfo(root);
-            res.Root = Walk(di, null);
+            res.Root = Walk(new DirectoryInfo(root), null);
             // The root shows the path exactly as given, not just its last segment.
             res.Root.Name = root;
             // Do maior pro menor.

@@ -112,7 +112,7 @@ namespace Cylelix.Core
             int now = Environment.TickCount;
             // Switching pid discards old counts and returns -1. The first real value comes at
             // least 0.5 s later.
-            if (pid != _lastPid) { _lastPid = pid; _lastTick = now; int[] _z; Counts.TryRemove(pid, out _z); _fps = -1; return -1; }
+            if (pid != _lastPid) { _lastPid = pid; _lastTick = now; Counts.TryRemove(pid, out _); _fps = -1; return -1; }
             double dt = (now - _lastTick) / 1000.0;
             // A short window returns the cached value without draining, so counts keep adding up.
             if (dt < 0.5) return _fps;
@@ -133,7 +133,7 @@ namespace Cylelix.Core
             // Once over 64 entries, everything except the current pid is dropped.
             if (Counts.Count <= 64) return;
             foreach (var k in Counts.Keys)
-                if (k != keep) { int[] _x; Counts.TryRemove(k, out _x); }
+                if (k != keep) { Counts.TryRemove(k, out _); }
         }
 
         // Lê os campos do EVENT_RECORD direto do ponteiro nativo.

@@ -180,7 +180,7 @@ namespace Cylelix.Core
                 if (view.ReadUInt32(0) == 0x44414544) return null;   // 'DEAD': o HWiNFO deixou de atualizar a memória
                 // Header layout: offset and size/count pairs for the sensor array and the reading
                 // array.
-                uint pollOff = view.ReadUInt32(20), grpSize = view.ReadUInt32(24), grpCount = view.ReadUInt32(28),
+                uint grpOff = view.ReadUInt32(20), grpSize = view.ReadUInt32(24), grpCount = view.ReadUInt32(28),
                      readOff = view.ReadUInt32(32), reSize = view.ReadUInt32(36), reCount = view.ReadUInt32(40);
                 // grupos: sensor local é 264 bytes com NameUser aos 136; leitura local é 316 bytes e sensIdx uint32 na 2ª posição
                 if (grpSize < 264 || reSize < 316 || grpCount == 0 || grpCount > 2000 || reCount == 0 || reCount > 20000) return null;
@@ -200,7 +200,7 @@ namespace Cylelix.Core
                 for (uint i = 0; i < grpCount; i++)
                 {
                     // Computed in long so index times size cannot wrap uint.
-                    long o = pollOff + (long)i * grpSize;
+                    long o = grpOff + (long)i * grpSize;
                     string name = Str(o + 136, 128);
                     // An empty user-set name falls back to the original name at offset 8.
                     if (name.Length == 0) name = Str(o + 8, 128);

@@ -41,7 +41,7 @@ namespace Cylelix.Core
         /// Reading Source triggers Read(), which can block on a refresh.
         /// </summary>
         private static string _source; public static string Source { get { Read(); return _source; } }
-        private static readonly Sensors Native = new Sensors();
+        private static readonly Sensors NativeSensors = new Sensors();
 
         public static List<Group> Read()
         {
@@ -295,8 +295,8 @@ namespace Cylelix.Core
             var groups = new List<Group>();
             var t = (double?)null;
             var g = (double?)null;
-            try { t = Native.CpuTemp(); } catch { }
-            try { g = Native.GpuTemp(); } catch { }
+            try { t = NativeSensors.CpuTemp(); } catch { }
+            try { g = NativeSensors.GpuTemp(); } catch { }
             // Windows gives one instant value, so Min and Max equal it.
             if (t.HasValue) groups.Add(new Group { Cat = "cpu", Name = "Processador",
                 Items = { new Reading { Label = "Processador", Unit = "°C", Type = Temp, Value = t.Value, Min = t.Value, Max = t.Value } } });

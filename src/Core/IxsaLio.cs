@@ -309,7 +309,7 @@ namespace Cylelix.Core
 
         uint[] _adapters;
         bool _gpuBroken, _cpuBroken;
-        IntPtr _q, _zone;
+        IntPtr _query, _zone;
 
         void OpenAdapters()
         {
@@ -389,18 +389,18 @@ namespace Cylelix.Core
             if (_cpuBroken) return null;
             try
             {
-                if (_q == IntPtr.Zero)
+                if (_query == IntPtr.Zero)
                 {
-                    if (PdhOpenQuery(null, IntPtr.Zero, out _q) != 0) { _cpuBroken = true; return null; }
+                    if (PdhOpenQuery(null, IntPtr.Zero, out _query) != 0) { _cpuBroken = true; return null; }
                     // contador de alta precisão e, se indisponível, o comum
-                    if (PdhAddEnglishCounter(_q, @"\Thermal Zone Information(*)\High Precision Temperature", IntPtr.Zero, out _zone) != 0 &&
-                        PdhAddEnglishCounter(_q, @"\Thermal Zone Information(*)\Temperature", IntPtr.Zero, out _zone) != 0)
+                    if (PdhAddEnglishCounter(_query, @"\Thermal Zone Information(*)\High Precision Temperature", IntPtr.Zero, out _zone) != 0 &&
+                        PdhAddEnglishCounter(_query, @"\Thermal Zone Information(*)\Temperature", IntPtr.Zero, out _zone) != 0)
                     { _cpuBroken = true; Log.Info("Este PC não informa a temperatura do processador ao Windows."); return null; }
                     // The collection right after adding the counter primes the query; values are
                     // read from the next collection.
-                    PdhCollectQueryData(_q);
+                    PdhCollectQueryData(_query);
                 }
-                if (PdhCollectQueryData(_q) != 0) return null;
+                if (PdhCollectQueryData(_query) != 0) return null;
                 uint bufSize = 0; uint count;
                 // The call without a buffer only reports the needed size; any result other than
                 // PDH_MORE_DATA means there is nothing to read.
@@ -446,9 +446,9 @@ namespace Cylelix.Core
 
         public void Dispose()
         {
-            try { if (_q != IntPtr.Zero) PdhCloseQuery(_q); } catch { }
+            try { if (_query != IntPtr.Zero) PdhCloseQuery(_query); } catch { }
             // Handles are cleared so a second Dispose does nothing more.
-            _q = IntPtr.Zero;
+            _query = IntPtr.Zero;
             try { if (_adapters != null) foreach (uint a in _adapters) { var c = new D3DKMT_CLOSEADAPTER { hAdapter = a }; D3DKMTCloseAdapter(ref c); } } catch { }
             _adapters = null;
         }

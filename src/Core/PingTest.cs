@@ -38,41 +38,41 @@ namespace Cylelix.Core
             try { ip = Resolve(Online.Probe(t.Host)); }
             catch { r.Sent = Samples; r.Lost = Samples; r.Method = "endereço não encontrado"; return r; }
 
-            var fora = new List<double>();
+            var tempos = new List<double>();
             bool usaTcp = t.TcpOnly;
             if (!usaTcp)
             {
                 int falhas;
-                fora = IcmpSeries(ip, Samples, out falhas);
-                if (fora.Count == 0) usaTcp = true; // ICMP bloqueado: muda o método, não o resultado
+                tempos = IcmpSeries(ip, Samples, out falhas);
+                if (tempos.Count == 0) usaTcp = true; // ICMP bloqueado: muda o método, não o resultado
                 else { r.Sent = Samples; r.Lost = falhas; r.Method = "ping"; }
             }
             if (usaTcp)
             {
                 int falhas;
-                fora = TcpSeries(ip, t.TcpPort, Samples, out falhas);
+                tempos = TcpSeries(ip, t.TcpPort, Samples, out falhas);
                 r.Sent = Samples; r.Lost = falhas; r.Method = "conexão TCP";
             }
 
             // Resposta impossivelmente rápida = algo no caminho respondeu pelo servidor.
             // É proxy, antivírus ou VPN interceptando — não use isso para decidir nada.
-            if (usaTcp && fora.Count > 0 && fora.Average() < 2)
+            if (usaTcp && tempos.Count > 0 && tempos.Average() < 2)
             {
                 r.Intercepted = true;
                 r.Method = "interceptado por proxy ou antivírus";
                 return r;
             }
 
-            if (fora.Count > 0)
+            if (tempos.Count > 0)
             {
-                r.Avg = fora.Average();
-                r.Min = fora.Min();
-                r.Max = fora.Max();
+                r.Avg = tempos.Average();
+                r.Min = tempos.Min();
+                r.Max = tempos.Max();
                 // Jitter is the mean absolute difference between consecutive samples, e.g. 20, 24,
                 // 21 ms gives (4 + 3) / 2 = 3.5 ms. A single sample gives 0.
                 double s = 0;
-                for (int i = 1; i < fora.Count; i++) s += Math.Abs(fora[i] - fora[i - 1]);
-                r.Jitter = fora.Count > 1 ? s / (fora.Count - 1) : 0;
+                for (int i = 1; i < tempos.Count; i++) s += Math.Abs(tempos[i] - tempos[i - 1]);
+                r.Jitter = tempos.Count > 1 ? s / (tempos.Count - 1) : 0;
                 Save(t.Id, r.Avg.Value);
             }
             return r;

@@ -51,24 +51,24 @@ namespace Cylelix.Core
 
         public static List<Point> Load(string id)
         {
-            List<Point> outp = new List<Point>();
+            List<Point> points = new List<Point>();
             try
             {
                 // Only a plain file name inside Dir is accepted. Anything else returns an empty
                 // list.
-                if (string.IsNullOrEmpty(id) || id.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0 || id.Contains("..")) return outp;
+                if (string.IsNullOrEmpty(id) || id.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0 || id.Contains("..")) return points;
                 string f = System.IO.Path.Combine(Dir, id + ".csv");
-                if (!System.IO.File.Exists(f)) return outp;
+                if (!System.IO.File.Exists(f)) return points;
                 foreach (string ln in System.IO.File.ReadAllLines(f))
                 {
                     string[] p = ln.Split(';');
                     // Lines with fewer than 5 fields are skipped. A non-numeric field ends reading
                     // and returns the points read so far.
-                    if (p.Length >= 5) outp.Add(new Point { Fps = int.Parse(p[0]), CpuT = int.Parse(p[1]), GpuT = int.Parse(p[2]), Cpu = int.Parse(p[3]), Gpu = int.Parse(p[4]) });
+                    if (p.Length >= 5) points.Add(new Point { Fps = int.Parse(p[0]), CpuT = int.Parse(p[1]), GpuT = int.Parse(p[2]), Cpu = int.Parse(p[3]), Gpu = int.Parse(p[4]) });
                 }
             }
             catch { }
-            return outp;
+            return points;
         }
 
         public static void Clear() { try { if (System.IO.Directory.Exists(Dir)) System.IO.Directory.Delete(Dir, true); } catch { } }

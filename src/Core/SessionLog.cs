@@ -33,10 +33,10 @@ namespace Cylelix.Core
                     // stores 0.
                     List<int> fps = seg.Where(q => q.Fps > 0).Select(q => q.Fps).ToList();
                     sb.Append(fps.Count == 0 ? 0 : (int)Math.Round(fps.Average()))
-                      .Append(';').Append(Z(q => q.CpuT, ref seg))
-                      .Append(';').Append(Z(q => q.GpuT, ref seg))
-                      .Append(';').Append(Z(q => q.Cpu, ref seg))
-                      .Append(';').Append(Z(q => q.Gpu, ref seg)).Append('\n');
+                      .Append(';').Append(PositiveAverage(q => q.CpuT, ref seg))
+                      .Append(';').Append(PositiveAverage(q => q.GpuT, ref seg))
+                      .Append(';').Append(PositiveAverage(q => q.Cpu, ref seg))
+                      .Append(';').Append(PositiveAverage(q => q.Gpu, ref seg)).Append('\n');
                 }
                 System.IO.Directory.CreateDirectory(Dir);
                 // The file is named after the start second, so two sessions starting in the same
@@ -88,7 +88,7 @@ namespace Cylelix.Core
         /// <summary>
         /// Zero or negative readings count as missing, and all-missing gives 0.
         /// </summary>
-        static int Z(System.Func<GameSession.Sample, double> sel, ref List<GameSession.Sample> seg)
+        static int PositiveAverage(System.Func<GameSession.Sample, double> sel, ref List<GameSession.Sample> seg)
         {
             List<double> v = seg.Select(sel).Where(x => x > 0).ToList(); return v.Count == 0 ? 0 : (int)Math.Round(v.Average());
         }

@@ -128,11 +128,11 @@ namespace Cylelix.Core
         }
 
         // Consulta WMI de um único objeto, com teto de tempo.
-        static string Wmi1(string scope, string query, Func<ManagementObject, string> f)
+        static string WmiFirst(string scope, string query, Func<ManagementObject, string> f)
         {
-            return Wmi.Guard(() => Wmi1Raw(scope, query, f), null, 6000, null);
+            return Wmi.Guard(() => WmiFirstRaw(scope, query, f), null, 6000, null);
         }
-        static string Wmi1Raw(string scope, string query, Func<ManagementObject, string> f)
+        static string WmiFirstRaw(string scope, string query, Func<ManagementObject, string> f)
         {
             try
             {
@@ -163,7 +163,7 @@ namespace Cylelix.Core
 
         public static string Motherboard()
         {
-            string r = Wmi1(@"\\.\root\cimv2", "SELECT Manufacturer, Product FROM Win32_BaseBoard",
+            string r = WmiFirst(@"\\.\root\cimv2", "SELECT Manufacturer, Product FROM Win32_BaseBoard",
                             o => ((o["Manufacturer"] as string) + " " + (o["Product"] as string)).Trim()) ?? "—";
             return r;
         }
@@ -215,7 +215,7 @@ namespace Cylelix.Core
         public static int DiskBusyPercent()
         {
             int idle;
-            string v = Wmi1(@"\\.\root\cimv2", "SELECT PercentIdleTime FROM Win32_PerfFormattedData_PerfDisk_PhysicalDisk WHERE Name='_Total'",
+            string v = WmiFirst(@"\\.\root\cimv2", "SELECT PercentIdleTime FROM Win32_PerfFormattedData_PerfDisk_PhysicalDisk WHERE Name='_Total'",
                             o => o["PercentIdleTime"] == null ? null : o["PercentIdleTime"].ToString());
             // A missing counter reads as 0% busy.
             if (!int.TryParse(v, out idle)) return 0;

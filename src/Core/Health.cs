@@ -33,9 +33,8 @@ namespace Cylelix.Core
             // Each output line is one disk. Empty or failed output gives an empty list, not an
             // error.
             var list = new List<DiskHealth>();
-            string output = r.Output;
 
-            string[] lines = output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = r.Output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string lineRaw in lines)
             {
                 // Fields are positional: name, media type, health, size, temperature, wear. Lines

@@ -163,9 +163,8 @@ namespace Cylelix.Core
 
         public static string Motherboard()
         {
-            string r = WmiFirst(@"\\.\root\cimv2", "SELECT Manufacturer, Product FROM Win32_BaseBoard",
-                            o => ((o["Manufacturer"] as string) + " " + (o["Product"] as string)).Trim()) ?? "—";
-            return r;
+            return WmiFirst(@"\\.\root\cimv2", "SELECT Manufacturer, Product FROM Win32_BaseBoard",
+                        o => ((o["Manufacturer"] as string) + " " + (o["Product"] as string)).Trim()) ?? "—";
         }
 
         public static Tuple<int, double> CpuCoresClock()

@@ -275,7 +275,7 @@ namespace Cylelix.Core
                         RegOp.Dword(Hive.HKLM, LM_Pol + @"\DataCollection", "AllowTelemetry", 0),
                         RegOp.Dword(Hive.HKLM, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\DataCollection", "AllowTelemetry", 0),
                         RegOp.Dword(Hive.HKLM, LM_Pol + @"\DataCollection", "DoNotShowFeedbackNotifications", 1)),
-                    new ServiceTweak(4, "DiagTrack", "dmwappushservice")),
+                    new ServiceTweak(ServiceTweak.Disabled, "DiagTrack", "dmwappushservice")),
                 "priv.telemetry", CatPrivacidade, "Desativar telemetria do Windows",
                 "Reduz ao mínimo o envio de dados de uso para a Microsoft e desliga o serviço de rastreamento (DiagTrack), que roda o tempo todo.", Risk.Seguro, recommended: true);
 
@@ -396,35 +396,35 @@ namespace Cylelix.Core
                 .WithAvailability(win11);
 
             // ===================== SERVIÇOS =====================
-            yield return Def(new ServiceTweak(4, "SysMain"),
+            yield return Def(new ServiceTweak(ServiceTweak.Disabled, "SysMain"),
                 "svc.sysmain", CatServicos, "SysMain (Superfetch)",
                 "Pré-carrega programas na memória. Desative só se o Windows estiver em SSD e o disco viver em 100%. Em HD comum, mantenha ligado.", Risk.Moderado);
 
-            yield return Def(new ServiceTweak(4, "WSearch"),
+            yield return Def(new ServiceTweak(ServiceTweak.Disabled, "WSearch"),
                 "svc.search", CatServicos, "Indexação da Pesquisa do Windows",
                 "Para de indexar arquivos em segundo plano, o que alivia disco e CPU. A busca continua funcionando, só fica mais lenta. O Outlook pode ser afetado.", Risk.Moderado);
 
-            yield return Def(new ServiceTweak(4, "Spooler"),
+            yield return Def(new ServiceTweak(ServiceTweak.Disabled, "Spooler"),
                 "svc.print", CatServicos, "Spooler de impressão",
                 "Desative só se você NÃO usa impressora nem \"Imprimir em PDF\".", Risk.Moderado);
 
-            yield return Def(new ServiceTweak(4, "XblAuthManager", "XblGameSave", "XboxNetApiSvc", "XboxGipSvc"),
+            yield return Def(new ServiceTweak(ServiceTweak.Disabled, "XblAuthManager", "XblGameSave", "XboxNetApiSvc", "XboxGipSvc"),
                 "svc.xbox", CatServicos, "Serviços do Xbox",
                 "Desative só se você não usa o app Xbox, Game Pass nem controle de Xbox.", Risk.Moderado);
 
-            yield return Def(new ServiceTweak(4, "Fax"), "svc.fax", CatServicos, "Fax",
+            yield return Def(new ServiceTweak(ServiceTweak.Disabled, "Fax"), "svc.fax", CatServicos, "Fax",
                 "Serviço de fax, sem uso na grande maioria dos PCs.", Risk.Seguro, recommended: true);
-            yield return Def(new ServiceTweak(4, "MapsBroker"), "svc.maps", CatServicos, "Gerenciador de mapas baixados",
+            yield return Def(new ServiceTweak(ServiceTweak.Disabled, "MapsBroker"), "svc.maps", CatServicos, "Gerenciador de mapas baixados",
                 "Atualiza mapas offline do app Mapas em segundo plano.", Risk.Seguro, recommended: true);
-            yield return Def(new ServiceTweak(4, "RetailDemo"), "svc.retail", CatServicos, "Modo de demonstração de loja",
+            yield return Def(new ServiceTweak(ServiceTweak.Disabled, "RetailDemo"), "svc.retail", CatServicos, "Modo de demonstração de loja",
                 "Usado só em PCs de vitrine de loja.", Risk.Seguro, recommended: true);
-            yield return Def(new ServiceTweak(4, "WerSvc"), "svc.wer", CatServicos, "Relatório de erros do Windows",
+            yield return Def(new ServiceTweak(ServiceTweak.Disabled, "WerSvc"), "svc.wer", CatServicos, "Relatório de erros do Windows",
                 "Para de coletar e enviar relatórios de travamentos para a Microsoft.", Risk.Seguro, recommended: true);
-            yield return Def(new ServiceTweak(4, "RemoteRegistry"), "svc.remotereg", CatServicos, "Registro remoto",
+            yield return Def(new ServiceTweak(ServiceTweak.Disabled, "RemoteRegistry"), "svc.remotereg", CatServicos, "Registro remoto",
                 "Impede que outros computadores alterem o registro deste PC pela rede. Mais segurança.", Risk.Seguro, recommended: true);
-            yield return Def(new ServiceTweak(4, "WMPNetworkSvc"), "svc.wmp", CatServicos, "Compartilhamento do Windows Media Player",
+            yield return Def(new ServiceTweak(ServiceTweak.Disabled, "WMPNetworkSvc"), "svc.wmp", CatServicos, "Compartilhamento do Windows Media Player",
                 "Compartilha sua biblioteca de mídia na rede; quase ninguém usa.", Risk.Seguro, recommended: true);
-            yield return Def(new ServiceTweak(4, "wisvc"), "svc.insider", CatServicos, "Programa Windows Insider",
+            yield return Def(new ServiceTweak(ServiceTweak.Disabled, "wisvc"), "svc.insider", CatServicos, "Programa Windows Insider",
                 "Só é necessário para quem testa versões beta do Windows.", Risk.Seguro, recommended: true);
         }
 

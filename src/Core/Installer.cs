@@ -124,7 +124,7 @@ namespace Cylelix.Core
             if (status != null) status("Registrando no Windows...");
             Hive h = KeyHive;
             Reg.Set(h, UninstallKey, "DisplayName", "IxsaLio");
-            Reg.Set(h, UninstallKey, "DisplayVersion", "3.3.2");
+            Reg.Set(h, UninstallKey, "DisplayVersion", Brand.Version);
             Reg.Set(h, UninstallKey, "Publisher", "Cylelix Studio");
             Reg.Set(h, UninstallKey, "DisplayIcon", InstalledExe + ",0");
             Reg.Set(h, UninstallKey, "InstallLocation", InstallDir);
@@ -200,7 +200,7 @@ namespace Cylelix.Core
                 // later fails, so it is not retried.
                 Process.Start(psi)?.Dispose();
                 // marca a versão sem esperar o ngen terminar
-                Settings.Set("ngen", "3.3.2");
+                Settings.Set("ngen", Brand.Version);
                 Log.Info("Pré-compilação (NGen) iniciada");
             }
             catch (Exception ex) { Log.Warn("NGen: " + ex.Message); }
@@ -214,7 +214,7 @@ namespace Cylelix.Core
             {
                 // This runs only from the installed copy, so a copy run elsewhere never triggers
                 // ngen.
-                if (RunningInstalled && Settings.Get("ngen") != "3.3.2")
+                if (RunningInstalled && Settings.Get("ngen") != Brand.Version)
                     Precompile(InstalledExe);
             }
             catch { }

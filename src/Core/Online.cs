@@ -163,7 +163,7 @@ namespace Cylelix.Core {
             if (!Configured) return;
             // The score is clamped to 0..10, so 15 sends 10 and -2 sends 0. Request errors reach
             // the caller.
-            var j = Request("POST", Url("/nps"), "{\"machineId\":\"" + Esc(MachineId.Current) + "\",\"score\":" + Math.Max(0, Math.Min(10, score)) + ",\"comment\":\"" + Esc(comment ?? "") + "\",\"version\":\"" + Esc("3.3.2") + "\"}", 10000);
+            var j = Request("POST", Url("/nps"), "{\"machineId\":\"" + Esc(MachineId.Current) + "\",\"score\":" + Math.Max(0, Math.Min(10, score)) + ",\"comment\":\"" + Esc(comment ?? "") + "\",\"version\":\"" + Esc(Brand.Version) + "\"}", 10000);
             if (!Regex.IsMatch(j ?? "", "\"ok\"\\s*:\\s*true")) throw new InvalidOperationException(JsonField(j, "error") ?? "Não foi possível enviar agora.");
             // The flags are cleared only after the server confirms, so a failed send will ask
             // again.
@@ -186,7 +186,7 @@ namespace Cylelix.Core {
             if (!Configured) return;
             try {
                 var errs = Usage.PendingErrorsJson();
-                var j = Request("POST", Url("/ping"), "{\"machineId\":\"" + Esc(MachineId.Current) + "\",\"version\":\"" + Esc("3.3.2")
+                var j = Request("POST", Url("/ping"), "{\"machineId\":\"" + Esc(MachineId.Current) + "\",\"version\":\"" + Esc(Brand.Version)
                     + "\",\"kind\":\"" + Esc(kind) + "\",\"use\":" + Usage.PagesJson() + ",\"errs\":" + errs + "}", 10000);
                 // A reply without ok:true changes nothing, so pending errors stay queued for the
                 // next ping.
@@ -220,7 +220,7 @@ namespace Cylelix.Core {
             Version remote, local;
             // Components compare numerically, so "3.3.10" is newer than "3.3.2". An unparseable
             // version means no update.
-            if (!Version.TryParse(u.Version, out remote) || !Version.TryParse("3.3.2", out local)) return null;
+            if (!Version.TryParse(u.Version, out remote) || !Version.TryParse(Brand.Version, out local)) return null;
             return remote > local ? u : null;
         }
 

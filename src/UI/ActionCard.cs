@@ -52,7 +52,7 @@ namespace Cylelix.UI
             if (_buttons.Count > 0) h += Theme.S(18) + ButtonRowsHeight(width);
             return h + Pad;
         }
-        // 按钮文字变长/窗口变窄时会换行，必须和 OnLayout 算同一份高度，否则底部被裁掉
+        // Texto de botão maior ou janela mais estreita quebra a linha: a altura tem de ser a mesma que o OnLayout calcula, senão o rodapé é cortado
         int ButtonRowsHeight(int width)
         {
             int x = TextLeft, rows = 1;

@@ -32,10 +32,10 @@ namespace Cylelix.UI
         public void Set(string value, string sub, int? progress = null) { _text = value; _target = double.NaN; Sub = sub; _progTarget = progress != null ? (float?)progress : null; Kick(); }
         public void SetNumber(double value, Func<double, string> fmt, string sub, int? progress = null)
         {
-            // 十位数的小数差别根本看不出来，却会让整个磁贴连动好几秒；
-            // 差距不大就直接定住
+            // Uma diferença de décimos numa dezena nem se vê, mas faria o card inteiro animar por segundos;
+            // se a diferença é pequena, o número fica parado
             bool tiny = !double.IsNaN(_target) && Math.Abs(value - _target) <= Math.Max(2, Math.Abs(_target) * 0.05);
-            // 数值与进度条都没变就不要重绘（定时刷新会同时传入两者）
+            // Nem o número nem a barra mudaram: não redesenha (a atualização periódica passa os dois)
             bool same = !double.IsNaN(_target) && value == _target && sub == Sub && (progress != null) == (_progTarget != null) && (progress == null || progress == _progTarget);
             // The new values are stored before the early return, so a changed fmt or sub is kept
             // even when nothing is redrawn.

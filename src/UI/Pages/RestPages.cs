@@ -165,7 +165,7 @@ namespace Cylelix.UI.Pages {
             supportCard.Glow = Theme.Good;
             supportCard.AddButton("Falar no WhatsApp", "chat", ButtonKind.Primary, delegate {
                 // The message and ID are escaped so they survive as one query-string value.
-                LicensePage.OpenUrl("https://wa.me/5500000000000?text=" + Uri.EscapeDataString("Olá! Preciso de ajuda com o IxsaLio. Meu ID: " + MachineId.Current));
+                LicensePage.OpenUrl("https://wa.me/" + Brand.WhatsAppNumber + "?text=" + Uri.EscapeDataString("Olá! Preciso de ajuda com o IxsaLio. Meu ID: " + MachineId.Current));
             });
             supportCard.AddButton("Ver o tour de novo", "play", ButtonKind.Secondary, delegate {
                 TourForm.Show(FindForm(), true);
@@ -271,7 +271,7 @@ namespace Cylelix.UI.Pages {
                 try { Clipboard.SetText(MachineId.Current); Ui.Status("ID copiado.", false); } catch { }
             });
             lic2.AddButton("Suporte no WhatsApp", "chat", ButtonKind.Primary, delegate {
-                OpenUrl("https://wa.me/5500000000000?text=" + Uri.EscapeDataString("Olá! Preciso de suporte com o IxsaLio. Meu ID: " + MachineId.Current));
+                OpenUrl("https://wa.me/" + Brand.WhatsAppNumber + "?text=" + Uri.EscapeDataString("Olá! Preciso de suporte com o IxsaLio. Meu ID: " + MachineId.Current));
             });
             // The update button is only offered when online services are configured.
             if (Online.Configured) {

@@ -610,7 +610,7 @@ namespace Cylelix.UI
                 if (userAsked) Ui.Error("Sem conexão", "Não foi possível procurar atualizações: " + ex.Message);
                 return;
             }
-            if (info == null) { if (userAsked) Ui.Info("Tudo atualizado", "Você já está usando a versão mais nova (3.3.2)."); return; }
+            if (info == null) { if (userAsked) Ui.Info("Tudo atualizado", "Você já está usando a versão mais nova (" + Brand.Version + ")."); return; }
             // Declining the prompt leaves the current version running.
             if (!Ui.Confirm("Nova versão " + info.Version + " disponível", (string.IsNullOrWhiteSpace(info.Notes) ? "" : info.Notes + "\n\n") + "O app vai baixar, conferir a assinatura e reiniciar sozinho. Atualizar agora?", "Atualizar", false)) return;
             try

@@ -145,7 +145,7 @@ namespace Cylelix.UI
         void RefreshMenu()
         {
             var g = GameMode.Current;
-            _statusItem.Text = "IxsaLio v3.3.2";
+            _statusItem.Text = "IxsaLio v" + Brand.Version;
             _gameItem.Text = g != null ? "● Modo Jogo ativo: " + g.Game
                 : GameMode.AutoEnabled ? "Modo Jogo: aguardando um jogo" : "Modo Jogo: desligado";
             _gameItem.ForeColor = g != null ? Theme.Good : Theme.Dim;

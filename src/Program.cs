@@ -39,14 +39,14 @@ namespace Cylelix
                 using (var f = new LicenseForm(lic)) { f.ShowDialog(); lic = f.Result; }
                 if (lic == null) return 1;
             }
-            if (!has("--bandeja") && Installer.ShouldOffer)
+            if (!has(AutoStart.TrayArg) && Installer.ShouldOffer)
                 using (var f = new InstallForm())
                 {
                     f.ShowDialog();
                     if (f.Installed) { Installer.LaunchInstalledAfterExit(); return 0; }
                     Installer.Decline();
                 }
-            Application.Run(new MainForm(lic, has("--bandeja")));
+            Application.Run(new MainForm(lic, has(AutoStart.TrayArg)));
             return 0;
         }
 

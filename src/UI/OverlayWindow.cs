@@ -71,9 +71,9 @@ namespace Cylelix.UI
             if (FLabel != null && Math.Abs(_fk - k) < 0.01f) return;
             _fk = k;
             // rótulos em Inter SemiBold, valores em Archivo
-            FLabel = BrandFonts.Get("Cylelix Inter SB", 7.2f * k, FontStyle.Regular);
-            FValue = BrandFonts.Get("Cylelix Archivo", 12f * k, FontStyle.Regular);
-            FTemp = BrandFonts.Get("Cylelix Inter SB", 8f * k, FontStyle.Regular);
+            FLabel = BrandFonts.Get(BrandFonts.InterSemiBold, 7.2f * k, FontStyle.Regular);
+            FValue = BrandFonts.Get(BrandFonts.Archivo, 12f * k, FontStyle.Regular);
+            FTemp = BrandFonts.Get(BrandFonts.InterSemiBold, 8f * k, FontStyle.Regular);
         }
 
         private readonly Sensors _sensors = new Sensors();

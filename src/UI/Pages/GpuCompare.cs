@@ -113,7 +113,7 @@ namespace Cylelix.UI.Pages
             base.OnLayout(e);
         }
 
-        static readonly Font BigFont = BrandFonts.Get("Cylelix Archivo", 40f, FontStyle.Regular);
+        static readonly Font BigFont = BrandFonts.Get(BrandFonts.Archivo, 40f, FontStyle.Regular);
 
         protected override void OnPaint(PaintEventArgs e) {
             var g = e.Graphics;

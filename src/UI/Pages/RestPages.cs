@@ -263,24 +263,24 @@ namespace Cylelix.UI.Pages {
             // Only the first row (status) gets the highlight colour.
             info.CellColor = delegate (int r, int c) { return r == 0 ? Theme.Good : Theme.Fore; };
 
-            var lic2 = new ActionCard("Sua licença", "A licença vale para este computador. Se trocar de PC ou formatar, fale com o suporte para receber uma nova chave.", "key");
-            lic2.SetExtra(info);
-            lic2.AddButton("Copiar ID do PC", "copy", ButtonKind.Secondary, delegate {
+            var licenseCard = new ActionCard("Sua licença", "A licença vale para este computador. Se trocar de PC ou formatar, fale com o suporte para receber uma nova chave.", "key");
+            licenseCard.SetExtra(info);
+            licenseCard.AddButton("Copiar ID do PC", "copy", ButtonKind.Secondary, delegate {
                 // The clipboard can be held by another process and throw, and that is ignored
                 // here.
                 try { Clipboard.SetText(MachineId.Current); Ui.Status("ID copiado.", false); } catch { }
             });
-            lic2.AddButton("Suporte no WhatsApp", "chat", ButtonKind.Primary, delegate {
+            licenseCard.AddButton("Suporte no WhatsApp", "chat", ButtonKind.Primary, delegate {
                 OpenUrl("https://wa.me/" + Brand.WhatsAppNumber + "?text=" + Uri.EscapeDataString("Olá! Preciso de suporte com o IxsaLio. Meu ID: " + MachineId.Current));
             });
             // The update button is only offered when online services are configured.
             if (Online.Configured) {
-                lic2.AddButton("Procurar atualizações", "refresh", ButtonKind.Secondary, async delegate {
+                licenseCard.AddButton("Procurar atualizações", "refresh", ButtonKind.Secondary, async delegate {
                     await Ui.Main.CheckForUpdates(true);
                 });
             }
 
-            var t = new HRow(0, new LicenseVisual(lic), lic2);
+            var t = new HRow(0, new LicenseVisual(lic), licenseCard);
             t.Weights = new float[] { 1F, 1.45F };
             Body.Add(t);
         }

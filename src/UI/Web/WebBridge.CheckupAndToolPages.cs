@@ -261,8 +261,8 @@ namespace Cylelix.UI.Web
 
                 case "drivers":
                     // An empty list is the fallback passed in for reading the graphics cards.
-                    var gg = await Task.Run(() => Wmi.Guard(() => GamerCheck.ReadGpus(), new List<GamerCheck.GpuInfo>(), 8000, "placa de vídeo"));
-                    return gg.Select(g =>
+                    var gpus = await Task.Run(() => Wmi.Guard(() => GamerCheck.ReadGpus(), new List<GamerCheck.GpuInfo>(), 8000, "placa de vídeo"));
+                    return gpus.Select(g =>
                     {
                         string v = Vendor(g.Name);
                         // Age is days divided by 30.4, truncated to whole months. For example, 150
